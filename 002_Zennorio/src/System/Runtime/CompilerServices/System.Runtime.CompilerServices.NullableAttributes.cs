@@ -1,0 +1,25 @@
+using System;
+
+
+namespace System.Runtime.CompilerServices {
+	[AttributeUsage(
+		AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event |
+		AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter,
+
+		AllowMultiple = false,
+		Inherited = false
+	)]
+	internal sealed partial class NullableAttribute : Attribute {
+		/// <summary>
+		/// A single flag is stored as a one-element array, so readers handle only the array form.
+		/// </summary>
+		public NullableAttribute(byte flag) {
+			NullableFlags = new byte[] { flag };
+		}
+
+		public NullableAttribute(byte[] flags) {
+			NullableFlags = flags;
+		}
+	}
+
+}
