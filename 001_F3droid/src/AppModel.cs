@@ -465,7 +465,7 @@ namespace F3droid
         catch (Exception ex)
         {
             Log.Error("Failed to load application settings!", ex);
-                AndroidGUI.ShowShortToast(GeneralSettings.NotNullReference() ? GeneralSettings.Translator.GetText("Common", "ApplicationLoadFailed") : "Failed to load application settings!");
+                AndroidGUI.ShowShortToast(GeneralAppSettings.NotNullReference() ? GeneralAppSettings.Translator.GetText("Common", "ApplicationLoadFailed") : "Failed to load application settings!");
 
                 // When translations loaded but the settings file did not, defaults replace the
                 // settings and overwrite the unreadable file.

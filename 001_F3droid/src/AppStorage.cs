@@ -1,5 +1,4 @@
 using Android.Content;
-using Android.Webkit;
 using AndroidX.DocumentFile.Provider;
 
 using Zennorio.Common;

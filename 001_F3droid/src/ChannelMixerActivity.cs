@@ -11,7 +11,6 @@ using Zennorio.Common;
 using Zennorio.Translation;
 using Mechanical.Core;
 using Mechanical.MVVM;
-using Mechanical.Retriever;
 
 namespace F3droid
 {

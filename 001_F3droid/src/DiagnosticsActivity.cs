@@ -16,11 +16,8 @@ using Zennorio.SerialPort.Zennorio3D;
 using Zennorio.SerialPort.Readers;
 using Zennorio.Translation;
 
-using Mechanical.Android;
 using Mechanical.Core;
 using Mechanical.Conditions;
-using Mechanical.Conditions.GUI;
-using Mechanical.FileStorage;
 using Mechanical.MVVM;
 
 
@@ -55,10 +52,10 @@ namespace F3droid {
                 // lambda.
                 this.statusView.StartStopClick += async (object s, EventArgs e) => {
                     try {
-                        // Both buttons are hidden while starting or stopping so a second tap
+                        // The button is disabled while starting or stopping so a second tap
                         // cannot run a start and a stop at the same time.
-                        // OnBluetoothConnectionOpened shows the stop button again once data flows.
-                        this.statusView.UpdateButton(enableVisible: false, stopVisible: false);
+                        // OnBluetoothConnectionOpened enables the stop button again once data flows.
+                        this.statusView.UpdateButton(false, false);
                         if (!this.IsBluetoothConnected) {
                             this.statusView.UpdateStatus_TurningOn();
                             await this.StartBluetoothAsync();
@@ -130,7 +127,7 @@ namespace F3droid {
                 );
 
             this.statusView.UpdateStatus_DataOK();
-            this.statusView.UpdateButton(enableVisible: false, stopVisible: true);
+            this.statusView.UpdateButton(false, true);
 
             return rawReader;
         }
@@ -208,13 +205,13 @@ namespace F3droid {
                 // only be touched through RunOnUiThread. The line is captured by value before
                 // posting.
                 activity.RunOnUiThread(() => {
-                    this.textView.Text += $"{line}{Environment.NewLine}";
+                    this.textView.Text += $"{line}{System.Environment.NewLine}";
 
                     // An extra blank line follows any line ending in ">" (ignoring trailing
                     // whitespace), which separates groups of output visually. A null line prints
                     // as an empty line and adds no separator.
                     if (line?.TrimEnd()?.EndsWith(">", StringComparison.Ordinal) == true)
-                        this.textView.Text += Environment.NewLine;
+                        this.textView.Text += System.Environment.NewLine;
 
                     this.scrollView.FullScroll(FocusSearchDirection.Down);
                 });

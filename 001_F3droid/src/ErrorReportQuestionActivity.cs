@@ -231,7 +231,7 @@ namespace F3droid
 				return null;
 			reportAlreadyCreated = true;
 
-			var report = F3droidErrorReport.FromException(error, forceCurrentGUIState: false);
+			var report = F3droidErrorReport.FromException(error, isFatalError: false);
 			if (AppModel.CurrentProject != null)
 			{
 				report.AddCurrentProjectArchive();

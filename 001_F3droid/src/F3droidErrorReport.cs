@@ -451,7 +451,7 @@ namespace F3droid
         }
 
         public async Task<SaveAndSendResult> TrySaveAndSendAsync(
-            CancellationToken cancellationToken,
+            CancellationToken cancellationToken = default,
             IProgress<int> progress = null)
         {
             string filePath = null;

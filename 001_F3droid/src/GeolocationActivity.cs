@@ -106,7 +106,7 @@ namespace F3droid
                 // Any exit before the search starts leaves locationSearchTask null, which the
                 // button handlers would not survive, so the app moves to the state activity
                 // instead.
-                var locationIsTurnedOn = await LocationHelper.TryTurnOnLocation(this, description: null, turnOnLocationMsg, okText);
+                var locationIsTurnedOn = await LocationHelper.TryTurnOnLocation(this, titleText: null, turnOnLocationMsg, okText);
                 if (!locationIsTurnedOn)
                 {
                     AppModel.StartActivityForState();

@@ -6,7 +6,6 @@ using Android.Views;
 using Android.Widget;
 using Zennorio.Common;
 using Mechanical.Core;
-using Mechanical.Android;
 using Zennorio.Translation;
 using Zennorio.F3DModel;
 using Android.Text;

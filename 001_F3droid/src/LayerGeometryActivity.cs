@@ -4,23 +4,15 @@ using System.Globalization;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
-using Familie.Android;
-using Familie.Geometry;
-using Familie.Mechanics.Parts;
 using Zennorio.SerialPort.Zennorio3D;
 using Zennorio.Common;
 using Android.Content;
 using Android.App;
-using Zennorio.LaTeX;
 using System.Net.Http;
 using Mechanical.Core;
-using Zennorio.Data;
 using Android.Graphics;
-using Zennorio.Language;
 using Zennorio.Translation;
 using Zennorio.F3DModel;
-using Zennorio.Extensions;
-using Mechanical.Android.Extensions;
 
 namespace F3droid
 {
@@ -313,7 +305,7 @@ namespace F3droid
 		void SensorLayoutParameters_CurrentErrorChanged()
 		{
 			var e = sensorLayoutParameters.CurrentError;
-			if (e.Level == GeometryParametersController.ErrorLevel.None)
+			if (e.Level == GeometryParametersController.ErrorLevel.Valid)
 			{
 				layoutIsValidTextView.Text = e.StatusLabelMessage;
 				layoutIsValidTextView.Typeface = Typeface.Default;

@@ -118,7 +118,7 @@ namespace F3droid
 						return;
 					try
 					{
-						await AppStorage.SAF.RequestProjectDirectoryChangeAsync(onCancelled: (() => { }), onSuccess: ((treeUri) => AppStorage.SAF.TrySetProjectDirectoryUri(treeUri)));
+						await AppStorage.SAF.RequestProjectDirectoryChangeAsync(onCancel: (() => { }), onSuccess: ((treeUri) => AppStorage.SAF.TrySetProjectDirectoryUri(treeUri)));
 					}
 					catch (Exception ex)
 					{

@@ -11,7 +11,6 @@ using Android.Runtime;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
-using Mechanical.Android;
 using Zennorio.Common;
 using Zennorio.Taxonomy;
 using Mechanical.Core;

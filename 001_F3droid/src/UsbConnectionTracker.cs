@@ -1,5 +1,4 @@
 using Android.Content;
-using Android.Hardware.Usb;
 using AndroidX.Core.App;
 using AndroidX.Core.Content;
 using Zennorio.Common;

@@ -7,6 +7,8 @@ namespace Zennorio.F3DModel
     {
         Circle,
         Ellipse,
-        Irregular
+        Irregular,
+        StickOnRunner,
+        StickOnTube
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using Mechanical.Collections;
+using ReadOnlyList = Mechanical.Collections.ReadOnlyList;
 using System.Collections.Generic;
 using System.Text;
 using Mechanical.Conditions;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using Mechanical.Collections;
+using ReadOnlyList = Mechanical.Collections.ReadOnlyList;
 using Mechanical.Conditions;
 using Mechanical.Core;
 using Mechanical.FileFormats;
@@ -189,11 +190,13 @@ namespace Zennorio.Taxonomy {
             Dictionary<int, SlimTaxonomyNode> createdNodes = new Dictionary<int, SlimTaxonomyNode>();
             bool newAdditions = true;
             // Rows may come in any order. Each pass attaches the rows whose parent already exists,
-            // and passes repeat while some row is still waiting for its parent. Rows with Parent
+            // and passes repeat while some row is still waiting for its parent and the last pass
+            // attached a row, so a row whose parent never appears is left out. Rows with Parent
             // ID -1 become roots. A row whose ID already has a node is skipped, so only one row
             // per ID becomes a node.
             while (newAdditions) {
                 newAdditions = false;
+                int createdBefore = createdNodes.Count;
                 foreach (var entry in entries) {
                     if (!createdNodes.ContainsKey(entry.ID)) {
                         if (entry.ParentID == NoParentID) {
@@ -205,6 +208,7 @@ namespace Zennorio.Taxonomy {
                         }
                     }
                 }
+                newAdditions &= createdNodes.Count > createdBefore;
             }
 
             List<SlimTaxonomyNode> roots = new List<SlimTaxonomyNode>();

@@ -19,7 +19,7 @@ namespace Zennorio.Taxonomy
         /// Often this will point to the attributes portion of an entry.
         /// A missing space could get you to the previous entry or attribute. Similar problems could arise with a missing quote or semicolon.
         /// </summary>
-        public TaxonomyError(string shortDescription, int? lineNumber, int? columnNumber, bool isWarning)
+        public TaxonomyError(string shortDescription, int? lineNumber = null, int? columnNumber = null, bool asWarning = false)
         {
             // Only the description is required; line and column are each optional, but when given
             // they must not be negative, so zero passes the check.
@@ -38,7 +38,7 @@ namespace Zennorio.Taxonomy
             this.ShortDescription = shortDescription;
             this.LineNumber = lineNumber;
             this.ColumnNumber = columnNumber;
-            this.IsWarning = isWarning;
+            this.IsWarning = asWarning;
         }
 
         /// <summary>

@@ -115,12 +115,12 @@ namespace Zennorio.Translation
             return TranslationResult.None;
         }
 
-        public String GetText(String catalog, String key, CultureInfo language = null, Boolean checkEnglish = true)
+        public String GetText(String catalog, String key, CultureInfo language = null, Boolean checkEnglish = true, Boolean throwException = false)
         {
             String result;
-            // The result code is dropped, so callers cannot tell a placeholder from a real
-            // translation.
-            Find(catalog, key, out result, language, checkEnglish);
+            // Unless throwException is set, the result code is dropped, so callers cannot tell a
+            // placeholder from a real translation.
+            if (Find(catalog, key, out result, language, checkEnglish) == TranslationResult.None && throwException) throw new KeyNotFoundException(result).StoreFileLine();
             return result;
         }
 

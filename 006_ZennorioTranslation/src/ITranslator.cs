@@ -78,7 +78,8 @@ namespace Zennorio.Translation
         /// <param name="key">Key to look up translation for.</param>
         /// <param name="language">Optional language, if omitted <see cref="CurrentLanguage">current language</see> is used.</param>
         /// <param name="checkEnglish">True to match English version of <paramref name="key">key</paramref>.</param>
+        /// <param name="throwException">True to throw instead of returning the placeholder when no text is found.</param>
         /// <returns>Translation of the <paramref name="key">key</paramref>.</returns>
-        string GetText(string catalog, string key, CultureInfo language = null, bool checkEnglish = true);
+        string GetText(string catalog, string key, CultureInfo language = null, bool checkEnglish = true, bool throwException = false);
     }
 }

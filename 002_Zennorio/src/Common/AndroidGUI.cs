@@ -241,7 +241,7 @@ namespace Zennorio.Common
         /// Returns true for the positive button and false for the negative one. The dialog is not
         /// cancellable, so leaving out the negative button makes confirming the only way out.
         /// </summary>
-        public static Task<bool> OpenMessageDialog(string title, string message, string positiveButton, string negativeButton)
+        public static Task<bool> OpenMessageDialog(string title, string message, string positiveButton, string negativeButton = null)
         {
             Ensure.That(message).NotNullOrWhiteSpace();
             Ensure.That(positiveButton).NotNullOrWhiteSpace();

@@ -51,18 +51,18 @@ namespace Zennorio.Common
         /*
          *     /storage/emulated/0/Android/data/{AppId}/files
          */
-        public static string ExternalFilePath => GetAbsolutePath(Application.Context.GetExternalFilesDir(null));
+        public static string ExternalFilePath => GetAbsolutePath(Android.App.Application.Context.GetExternalFilesDir(null));
 
-        public static string ExternalCachePath => GetAbsolutePath(Application.Context.ExternalCacheDir);
+        public static string ExternalCachePath => GetAbsolutePath(Android.App.Application.Context.ExternalCacheDir);
 
         /*
          *   /data/user/0/{AppID}/files/
          */
-        public static string InternalFilePath => GetAbsolutePath(Application.Context.FilesDir);
+        public static string InternalFilePath => GetAbsolutePath(Android.App.Application.Context.FilesDir);
 
         /*
          *   /data/user/0/{AppID}/cache/
          */
-        public static string InternalCachePath => GetAbsolutePath(Application.Context.CacheDir);
+        public static string InternalCachePath => GetAbsolutePath(Android.App.Application.Context.CacheDir);
     }
 }

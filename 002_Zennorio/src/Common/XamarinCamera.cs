@@ -89,7 +89,7 @@ namespace Zennorio.Common
       // The library always stores JPEG, so any original extension is swapped for ".jpg"; with no
       // base name, a UTC timestamp is used, with ':' replaced because it is not valid in file
       // names.
-      var imageFile = Path.GetFileNameWithoutExtension(image.FileName);
+      var imageFile = System.IO.Path.GetFileNameWithoutExtension(image.FileName);
       var date = DateTime.UtcNow.ToString("s").Replace(':', '_');
       var fileName = ((string.IsNullOrEmpty(imageFile) ? date : imageFile) + ".jpg");
       fileName = LegacyCamera.GenerateUniqueImageFileName(project, fileName);

@@ -99,6 +99,40 @@ namespace Zennorio.Common
         static bool fullyInitialized = false;
         static Action<Exception> exceptionHandler = null;
 
+        /// <summary>
+        /// Makes the activity the current one; the first call also starts the app: safe mode, the
+        /// log on the given file system, the UI thread handler, the magic bag, the sink that
+        /// forwards exceptions to ExceptionEventHandler and Xamarin.Essentials.
+        /// </summary>
+        public static void InitializeActivity(Activity activity, IFileSystem logFileSystem)
+        {
+            CurrentActivity = activity;
+
+            // Unlocked fast path, as in InitializeSafeMode.
+            if (fullyInitialized)
+                return;
+
+            lock (ZennorioApp.InitializationSync)
+            {
+                if (fullyInitialized == false)
+                {
+                    InitializeSafeMode();
+
+                    AppCore.Log = CreateAdvancedLogEntrySerializer(logFileSystem);
+                    AppCore.Register(new AndroidUIHandler());
+                    AppCore.MagicBag = BuildMagicBag();
+
+                    DelegateExceptionSink delegateSink = new DelegateExceptionSink(ex => ExceptionEventHandler?.Invoke(ex));
+                    AppCore.Register(delegateSink, includeCriticals: false);
+                    AppCore.Register(delegateSink, includeCriticals: true);
+
+                    Xamarin.Essentials.Platform.Init(activity, null);
+
+                    fullyInitialized = true;
+                }
+            }
+        }
+
         public static bool InitializeSafeMode()
         {
             // Unlocked fast path; the locked check below decides for real, so only one caller gets

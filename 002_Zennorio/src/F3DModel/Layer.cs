@@ -189,6 +189,38 @@ namespace Zennorio.F3DModel
             }
         }
 
+        /// <summary>
+        /// One entry per sensor (index = sensor ID - 1): the readings in which it was tapped, and
+        /// the largest relative spread (in percent) of the times the other sensors measured in
+        /// them. Times of at most invalidMeasurementLimit microseconds are invalid measurements and
+        /// are left out.
+        /// </summary>
+        public SensorInfo[] GetSensorInfo(int invalidMeasurementLimit)
+        {
+            var result = new SensorInfo[SensorCount];
+            for (int id = 1; id <= SensorCount; id++)
+            {
+                var rows = readings.Where(r => r.TappedSensorID == id).ToList();
+                double maxRelativeDeviation = 0;
+                for (int j = 0; j < SensorCount; j++)
+                {
+                    var times = rows.Where(r => r[j].HasValue)
+                        .Select(r => (double)F3DRawData.ToMicroseconds(r[j].Value))
+                        .Where(t => t > invalidMeasurementLimit)
+                        .ToList();
+                    // A spread needs two values; the tapped sensor's own zeros are all invalid.
+                    if (times.Count < 2)
+                        continue;
+
+                    double mean = times.Average();
+                    double stdDev = Math.Sqrt(times.Sum(t => (t - mean) * (t - mean)) / (times.Count - 1));
+                    maxRelativeDeviation = Math.Max(maxRelativeDeviation, stdDev / mean * 100);
+                }
+                result[id - 1] = new SensorInfo(rows.Count, maxRelativeDeviation);
+            }
+            return result;
+        }
+
         public Color32[,] Render2D(FlatTaxonomyNode treeSpecies, CancellationToken cancellationToken, IProgress<float> progress)
         {
             Ensure.That(treeSpecies).NotNull();

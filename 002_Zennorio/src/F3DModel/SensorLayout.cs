@@ -2,12 +2,10 @@ using Zennorio.F3DModel.Velocity;
 using Zennorio.Translation;
 using Mechanical;
 using Mechanical.Collections;
-using Mechanical.Collections.Dictionary;
-using Mechanical.Collections.ReadOnlyDictionary;
+using ReadOnlyList = Mechanical.Collections.ReadOnlyList;
 using Mechanical.Collections.ReadOnlyList;
 using Mechanical.Conditions;
 using Mechanical.Core;
-using Mechanical.Core.Serialization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -348,7 +346,7 @@ namespace Zennorio.F3DModel
 					this.sensorCount = value;
 
 					// If the number of sensors is changed then the irregular parameteres should be updated, because the PD and BT changed.
-					if (this.Shape == SensorLayoutShape.Irregular)
+					if (this.Shape == SensorLayoutShape.Irregular || this.Shape == SensorLayoutShape.StickOnRunner || this.Shape == SensorLayoutShape.StickOnTube)
 						this.SetDefaultParameters();
 
 					// A validation error is not thrown here; it only clears the calculated
@@ -499,6 +497,8 @@ namespace Zennorio.F3DModel
 						OnEllipseParametersChanged();
 						break;
 					case SensorLayoutShape.Irregular:
+					case SensorLayoutShape.StickOnRunner:
+					case SensorLayoutShape.StickOnTube:
 						OnIrregularParametersChanged();
 						break;
 
@@ -536,6 +536,8 @@ namespace Zennorio.F3DModel
 					SetDefaultParameters_Ellipse();
 					break;
 				case SensorLayoutShape.Irregular:
+				case SensorLayoutShape.StickOnRunner:
+				case SensorLayoutShape.StickOnTube:
 					SetDefaultParameters_Irregular();
 					break;
 

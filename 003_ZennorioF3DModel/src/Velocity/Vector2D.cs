@@ -150,7 +150,7 @@ namespace Zennorio.F3DModel.Velocity
         /// </summary>
         /// <param name="tr">Transformation matrix.</param>
         /// <returns>Transformed 2D vector.</returns>
-        public Vector2D Transform(MathNet.Numerics.LinearAlgebra.Generic.Matrix<double> tr)
+        public Vector2D Transform(MathNet.Numerics.LinearAlgebra.Matrix<double> tr)
         {
             // tr acts as a 3x3 homogeneous matrix on (X, Y, 1). Its third row must map this point
             // to 1 within 1e-9, so no division by w is needed. A bottom row of (0, 0, 1) always

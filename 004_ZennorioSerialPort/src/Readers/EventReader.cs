@@ -9,7 +9,7 @@ namespace Zennorio.SerialPort.Readers
 {
     public static class EventReader
     {
-        public enum CloseReason { PortClosed, Dispose }
+        public enum CloseReason { PortClosed, Dispose, UnderlyingPortClosed = PortClosed, UserAction = Dispose }
 
         public static EventReader<T> From<T>(ISerialPortReader<T> reader) => new EventReader<T>(reader);
 

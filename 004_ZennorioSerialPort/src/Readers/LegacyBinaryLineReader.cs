@@ -8,15 +8,17 @@ namespace Zennorio.SerialPort.Readers
     {
         private readonly Encoding encoding;
         private readonly bool stripHighBit;
+        private readonly bool autoClose;
         private readonly byte[] buffer = new byte[1024];
         private readonly IBinarySerialPortReader reader;
         private int bufferSize;
 
-        public LegacyBinaryLineReader(IBinarySerialPortReader reader, Encoding encoding, bool stripHighBit)
+        public LegacyBinaryLineReader(IBinarySerialPortReader reader, Encoding encoding, bool stripHighBit = false, bool autoClose = true)
         {
             this.reader = reader ?? throw new ArgumentNullException(nameof(reader));
             this.encoding = encoding ?? throw new ArgumentNullException(nameof(encoding));
             this.stripHighBit = stripHighBit;
+            this.autoClose = autoClose;
         }
 
         public void Close()
@@ -71,9 +73,10 @@ namespace Zennorio.SerialPort.Readers
                 }
             }
 
-            // The reader closes itself at end of stream, and any unterminated trailing bytes are
-            // dropped.
-            Close();
+            // With autoClose the reader closes itself at end of stream; any unterminated trailing
+            // bytes are dropped.
+            if (autoClose)
+                Close();
 
             data = default(KeyValuePair<string, byte[]>);
             return false;

@@ -84,7 +84,7 @@ namespace Zennorio.SerialPort.Zennorio3D
 			var lineReader = new LineReader(
 				binaryReader,
 				DefaultNewLine,
-				trimEachLine: true);
+				removeNewLine: true);
 
 			var textReader = new TimeStampReader<string>(lineReader);
 
@@ -103,7 +103,7 @@ namespace Zennorio.SerialPort.Zennorio3D
 			var lineReader = new LineReader(
 				textReader,
 				DefaultNewLine,
-				trimEachLine: true);
+				removeNewLine: true);
 
 			var timestampedLines = new TimeStampReader<string>(lineReader);
 

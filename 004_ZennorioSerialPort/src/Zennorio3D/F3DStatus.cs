@@ -29,6 +29,9 @@ namespace Zennorio.SerialPort.Zennorio3D
 		/// <summary>
 		/// Set when a given text line is only an XML / Metadata information line, not a measurement.
 		/// </summary>
-		XmlOrMetadataLineOnly = 1<<4
+		XmlOrMetadataLineOnly = 1<<4,
+		// Names used by the app and the layer: Ok is OK; a metadata-only block (no time row) is
+		// neither stored nor an error.
+		Ok = OK, GoodRecording = XmlOrMetadataLineOnly, TappedOnly = XmlOrMetadataLineOnly
 	};
 }

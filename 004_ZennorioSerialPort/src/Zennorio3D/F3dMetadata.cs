@@ -28,6 +28,11 @@ namespace Zennorio.SerialPort.Zennorio3D
 		public DateTime? GpsTimestamp { get; }
 		public Char Version { get; }
 
+		public F3DMetadata(Int32 battery, GpsPos? gpsPosition, DateTime? gpsTimestamp, Char version)
+		{
+			Battery = battery; GpsPosition = gpsPosition; GpsTimestamp = gpsTimestamp; Version = version;
+		}
+
 		public override String ToString()
 		{
 			return String.Format("{0}; {1}; {2}; {3}", Version, Battery, GpsPosition != null ? GpsPosition.ToString() : "no position", GpsTimestamp != null ? GpsTimestamp.Value.ToString("s") : "no timestamp");

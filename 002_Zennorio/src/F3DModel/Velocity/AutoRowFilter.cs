@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Mechanical.Collections;
+using ReadOnlyList = Mechanical.Collections.ReadOnlyList;
 using Mechanical.Conditions;
 
 using Zennorio.SerialPort.Zennorio3D;

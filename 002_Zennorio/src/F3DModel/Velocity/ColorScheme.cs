@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 
 using Mechanical.Collections;
+using ReadOnlyList = Mechanical.Collections.ReadOnlyList;
 using Mechanical.Conditions;
 
 namespace Zennorio.F3DModel.Velocity

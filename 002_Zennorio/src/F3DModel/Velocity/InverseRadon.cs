@@ -3,14 +3,15 @@ using System.Threading;
 using System.Runtime.CompilerServices;
 
 using MathNet.Numerics.LinearAlgebra.Double;
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 
 using Mechanical.Collections;
+using ReadOnlyList = Mechanical.Collections.ReadOnlyList;
 using Mechanical.Conditions;
 
 namespace Zennorio.F3DModel.Velocity
 {
-    using Vector = MathNet.Numerics.LinearAlgebra.Generic.Vector<double>;
+    using Vector = MathNet.Numerics.LinearAlgebra.Vector<double>;
 
     /// <summary>
     /// Reconstructs a slowness map from sensor-to-sensor travel times by a Radon transform,

@@ -4,7 +4,6 @@ using System.Threading;
 using Android.Graphics;
 using Zennorio.SerialPort.Zennorio3D;
 using MathNet.Numerics.LinearAlgebra;
-using MathNet.Numerics.LinearAlgebra.Generic;
 using MathNet.Numerics.LinearAlgebra.Double;
 using Mechanical.Conditions;
 using Mechanical.Core;
@@ -108,7 +107,7 @@ namespace Zennorio.F3DModel.Velocity
             var m = new Android.Graphics.Matrix();
             // Android takes the nine values in row-major order, which is the order the row
             // enumerator yields them.
-            m.SetValues(matrix.RowEnumerator().SelectMany(row => row.Item2).Select(v => (float)v).ToArray());
+            m.SetValues(matrix.EnumerateRowsIndexed().SelectMany(row => row.Item2).Select(v => (float)v).ToArray());
             return m;
         }
 

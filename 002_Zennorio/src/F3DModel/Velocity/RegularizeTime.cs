@@ -1,6 +1,7 @@
 using Mechanical.Collections;
+using ReadOnlyList = Mechanical.Collections.ReadOnlyList;
 using Mechanical.Conditions;
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 using System;
 

@@ -1,6 +1,6 @@
 using Mechanical.Collections;
 using Mechanical.Conditions;
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 using Zennorio.SerialPort.Zennorio3D;
 using System;

@@ -1,7 +1,7 @@
 using Mechanical;
 using Mechanical.Collections;
+using ReadOnlyList = Mechanical.Collections.ReadOnlyList;
 using MathNet.Numerics.LinearAlgebra;
-using Zennorio3D.Visualization;
 using Mechanical.Collections.ReadOnlyCollection;
 using Mechanical.Collections.ReadOnlyList;
 using Mechanical.Conditions;
@@ -16,7 +16,7 @@ namespace Zennorio.F3DModel.Velocity {
 		/// </summary>
 		/// <returns>Egy számnégyzet mátrix.</returns>
 		/// <param name="planeCoordinates">point list of 2D points on a plane.</param>
-		internal static MathNet.Numerics.LinearAlgebra.Generic.Matrix<double> CalculateDistances(ReadOnlyList.Base<Vector2D> planeCoordinates) {
+		internal static MathNet.Numerics.LinearAlgebra.Matrix<double> CalculateDistances(ReadOnlyList.Base<Vector2D> planeCoordinates) {
 			// Row and column count are the point count. An empty list gives a 0x0 matrix.
 			Ensure.That(planeCoordinates).NotNull();
 			int numberOfPoints = planeCoordinates.Count;
@@ -39,9 +39,9 @@ namespace Zennorio.F3DModel.Velocity {
 		/// </summary>
 		/// <param name="distances">Távolságok mátrixa.</param>
 		/// <param name="regularizedTimes">Regularizált idők mátrixa.</param>
-		internal static MathNet.Numerics.LinearAlgebra.Generic.Matrix<double> CalculateGraph(
-			MathNet.Numerics.LinearAlgebra.Generic.Matrix<double> distances,
-			MathNet.Numerics.LinearAlgebra.Generic.Matrix<double> regularizedTimes) {
+		internal static MathNet.Numerics.LinearAlgebra.Matrix<double> CalculateGraph(
+			MathNet.Numerics.LinearAlgebra.Matrix<double> distances,
+			MathNet.Numerics.LinearAlgebra.Matrix<double> regularizedTimes) {
 			Ensure.That(distances).NotNull();
 			Ensure.That(regularizedTimes).NotNull();
 			// Each velocity pairs the distance and the time at the same index, so both matrices

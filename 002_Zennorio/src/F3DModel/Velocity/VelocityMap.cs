@@ -3,10 +3,10 @@ using System.Threading;
 using System.Runtime.CompilerServices;
 using Mechanical;
 using Mechanical.Collections;
+using ReadOnlyList = Mechanical.Collections.ReadOnlyList;
 using Mechanical.Collections.ReadOnlyList;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
-using MathNet.Numerics.LinearAlgebra.Generic;
 using Mechanical.Conditions;
 
 namespace Zennorio.F3DModel.Velocity {

@@ -110,7 +110,7 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
             }
 
             double totalArea = 0;
-            centerHeight = double.NaN;
+            double weightedCenterSum = 0;
 
             for (int i = 1; i < this.values.Length; i++)
             {
@@ -146,15 +146,12 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
                     totalArea += result;
 
                     double centerHeightFromTrapezoidBottom = GetTrapezoidCentroidHeightFromBottom(insideSliceWidthLower, insideSliceWidthUpper, insideSliceHeight);
-                    if (double.IsNaN(centerHeight))
-                    {
-                        centerHeight = minHeightInsideInterval;
-                    }
-
-                    centerHeight += centerHeightFromTrapezoidBottom;
+                    // The slice centre is the area-weighted mean of the segment centroids.
+                    weightedCenterSum += result * (minHeightInsideInterval + centerHeightFromTrapezoidBottom);
                 }
             }
 
+            centerHeight = weightedCenterSum / totalArea;
             return totalArea;
         }
 

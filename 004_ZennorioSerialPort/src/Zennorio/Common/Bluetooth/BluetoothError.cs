@@ -28,6 +28,12 @@ namespace Zennorio.Common.Bluetooth
 		/// <summary>
 		/// An error occured while trying to read data from the connector.
 		/// </summary>
-		ParseError = 5
+		ParseError = 5,
+		// The same errors under the names that the app and the Bluetooth reader use.
+		Unknown = Unspecified, Other = Unspecified,
+		AdapterNotAvailable = AdapterNotFound, NoBluetoothSupport = AdapterNotFound,
+		AdapterIsNotTurnedOn = AdapterDisabled,
+		ConnectionFailed = FailedToConnect, ConnectionError = FailedToConnect,
+		ParsingError = ParseError
 	}
 }
