@@ -66,10 +66,17 @@ namespace F3droid.Tests.Translation
         [Fact]
         public void SwitchingLanguageUpdatesTargets()
         {
-            // The language change is raised through UI.Invoke; run it inline unless a working UI
-            // thread handler is registered.
-            try { UI.Invoke(() => { }); }
-            catch (InvalidOperationException) { AppCore.Register(new InlineUIThread()); }
+            // The language change is raised through UI.Invoke: here on an inline UI thread, and
+            // the app's handler, if any, comes back afterwards.
+            IUIThreadHandler appHandler = null;
+            try { appHandler = UI.Handler; } catch (InvalidOperationException) { }
+            AppCore.Register(new InlineUIThread());
+            try { SwitchLanguage(); }
+            finally { if (appHandler != null) AppCore.Register(appHandler); }
+        }
+
+        static void SwitchLanguage()
+        {
             var translator = Load("Catalog,Key,en-US,de-DE\r\nLayer,ListenButton,Measure,Messen\r\nLayer,RenderButton,Render,\r\n");
             var button = new Button();
             var notifier = new NotifierTarget("Layer", "RenderButton");

@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Android.Widget;
+using AndroidHost;
+using Xunit;
+
+// The stand-in device, the app's model and its settings are one per process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace F3droid.Tests.Support
+{
+    /// <summary>
+    /// Runs the app as the device program does: a fresh device data folder, the launcher started on
+    /// the stand-in host, and the user's and system's actions through <see cref="Device"/>.
+    /// </summary>
+    internal sealed class Phone : IDisposable
+    {
+        public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "f3droid-tests", Guid.NewGuid().ToString("N"));
+
+        /// <summary>With the Storage Access Framework (SdkInt above 29) the projects folder is chosen here.</summary>
+        public string ProjectsFolder => Path.Combine(DataFolder, "external", "Documents", "Trees");
+
+        // settings: DROID_* names without the prefix, and their values
+        public Phone(params string[] settings)
+        {
+            foreach (var name in new[] { "SDK_INT", "BLUETOOTH", "BLUETOOTH_ON", "LOCATION", "LOCATION_ON", "CAMERA_IMAGE", "REPORT_DIR" })
+                Settings.Set(name, null);
+            for (int i = 0; i + 1 < settings.Length; i += 2)
+                Settings.Set(settings[i], settings[i + 1]);
+            Settings.Set("DATA", DataFolder);
+
+            // What a new process starts without: no open project, settings not yet read.
+            AppModel.CurrentProject = null;
+            typeof(AppModel).GetField("GeneralAppSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+
+            Device.Start(typeof(MainActivity).Assembly);
+            Idle();
+        }
+
+        /// <summary>Starts the app and chooses the projects folder on the first start's question.</summary>
+        public static Phone WithProjectsFolder(params string[] settings)
+        {
+            var phone = new Phone(settings);
+            phone.Dialog("OK");
+            phone.System("Documents/Trees");
+            return phone;
+        }
+
+        public void Idle() => Assert.True(Device.WaitIdle(20000), "The app did not become idle.");
+
+        public void Tap(string view) { Device.Tap(Device.Find(view)); Idle(); }
+        public void Type(string view, string text) { Device.Type(Device.Find(view), text); Idle(); }
+        public void Select(string view, int index) { Device.Select(Device.Find(view), index); Idle(); }
+        public void Dialog(string answer) { Device.AnswerDialog(answer); Idle(); }
+        public void System(string answer) { Device.AnswerSystem(answer); Idle(); }
+        public void Back() { Device.Back(); Idle(); }
+
+        public string Screen => Device.CurrentActivity?.GetType().Name;
+        public string Text(string view) => Device.Invoke(() => ((TextView)Device.Find(view)).Text);
+        public string[] Items(string view) => Device.Invoke(() =>
+        {
+            var list = (AdapterView)Device.Find(view);
+            return Enumerable.Range(0, list.Count).Select(list.ItemText).ToArray();
+        });
+        public string[] Events(string kind) => Device.Events.Where(e => e.Kind == kind).Select(e => e.Text).ToArray();
+
+        public void Dispose() => Device.Stop();
+    }
+}
