@@ -304,7 +304,7 @@ namespace F3droid
                 tempDirPath = AppStorage.InternalStorage.GetExtractionDirPath("f3dtest_" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(tempDirPath);
 
-                ExportF3d(project, filePath: tempFilePath);
+                ExportF3d(project.CreateShallowCopy(), filePath: tempFilePath);
                 Project reimportedProject = ImportF3d(filePath: tempFilePath, extractionDirPath: tempDirPath, out bool notSupported);
 
                 // A null result is accepted when the file is reported as not supported.

@@ -31,7 +31,7 @@ namespace F3droid
         private SensorRow[] sensorRows;
         private MediaPlayer dingMediaPlayer, errorMediaPlayer;
         private Layer layer;
-        private BinarySerializationReader lastRecordingReader;
+        private string lastRecordingFilePath;
 
         private class SensorRow
         {
@@ -325,7 +325,7 @@ namespace F3droid
             var reader = new F3DReader(binaryReader,
                 AppModel.CurrentLayer.SensorCount,
                 AppModel.GeneralSettings.ChannelMixer,
-                layer.GetNewRecordingFilePath()
+                lastRecordingFilePath = layer.GetNewRecordingFilePath()
                 );
             // This is reset on each new connection so that a reconnect without data does not add a
             // recording for an earlier session.
@@ -425,10 +425,10 @@ namespace F3droid
                         // on this connection; otherwise the empty connection leaves no recording
                         // behind.
                         if (dataReceived)
-                            AppModel.CurrentLayer.AddRecording(lastRecordingReader?.FilePath);
+                            AppModel.CurrentLayer.AddRecording(lastRecordingFilePath);
                         // This is cleared on every normal close, so a later connection starts
-                        // without a recording reader.
-                        lastRecordingReader = null;
+                        // without a recording file.
+                        lastRecordingFilePath = null;
                         AppModel.StartActivityForState(); // return to record page
                         break;
                     default:

@@ -23,7 +23,12 @@ namespace F3droid
         /// </summary>
         private const string SERVICE_STARTED_KEY = "has_service_been_started";
 
-        private static bool isStarted = false;
+        /// <summary>
+        /// The application context of the process that has run StartUp; one per process.
+        /// </summary>
+        private static Android.Content.Context startedApplication;
+        // One sink for all starts: AppCore ignores a sink registered again.
+        private static readonly DelegateExceptionSink errorReportSink = new DelegateExceptionSink(ErrorReportQuestionActivity.ShowGui);
 
         ListView projectListView;
         /// <summary>
@@ -102,12 +107,11 @@ namespace F3droid
         /// </summary>
         static void StartUp()
         {
-            if (isStarted)
+            if (startedApplication == Android.App.Application.Context)
                 return;
-            isStarted = true;
+            startedApplication = Android.App.Application.Context;
 
             // Every reported exception, caught or unhandled, opens the error report screen.
-            var errorReportSink = new DelegateExceptionSink(ErrorReportQuestionActivity.ShowGui);
             AppCore.Register(errorReportSink, includeCriticals: false);
             AppCore.Register(errorReportSink, includeCriticals: true);
             UsbConnectionTracker.Initialize();

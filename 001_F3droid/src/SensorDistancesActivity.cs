@@ -24,7 +24,9 @@ namespace F3droid
 		{
 			var translator = AppModel.GeneralSettings.Translator;
 
-			FindViewById<TextView>(Resource.Id.SensorDistancesTable_Label).Text = translator.GetText("SensorDistances", "SensorDistancesLabel");
+			// Stays blank on resume when there are no distances (see OnCreate).
+			if (AppModel.CurrentLayer.SensorLayout.SensorDistancesInCM.Count != 0)
+				FindViewById<TextView>(Resource.Id.SensorDistancesTable_Label).Text = translator.GetText("SensorDistances", "SensorDistancesLabel");
 		}
 
 		protected override void OnCreate(Bundle bundle)

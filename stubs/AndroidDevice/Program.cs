@@ -1,6 +1,7 @@
 // Stand-in for the phone: starts the app on the stand-in host and reads commands, one per line, acting as the user and the system.
 using System;
 using System.Reflection;
+using System.Threading;
 using AndroidHost;
 
 namespace AndroidDevice {
@@ -30,7 +31,7 @@ namespace AndroidDevice {
 						Device.Stop();
 						return 0;
 					case "show": break;
-					case "wait": Device.WaitIdle(60000); break;
+					case "wait": WaitForWork(); break;
 					case "tap": Device.Tap(Device.Find(Arg(1))); break;
 					case "type": Device.Type(Device.Find(Arg(1)), parts.Length > 2 ? parts[2] : ""); break;
 					case "select": Device.Select(Device.Find(Arg(1)), int.Parse(Arg(2))); break;
@@ -50,6 +51,19 @@ namespace AndroidDevice {
 			}
 			Device.Stop();
 			return 0;
+		}
+
+		// idle, and no pool thread runs the app's background work (a render), for at most a minute
+		private static void WaitForWork() {
+			var until = DateTime.UtcNow.AddMinutes(1);
+			while( !(Device.WaitIdle(60000) && BusyWorkers() == 0) && DateTime.UtcNow < until )
+				Thread.Sleep(50);
+		}
+
+		private static int BusyWorkers() {
+			ThreadPool.GetMaxThreads(out int max, out _);
+			ThreadPool.GetAvailableThreads(out int available, out _);
+			return max - available;
 		}
 	}
 }

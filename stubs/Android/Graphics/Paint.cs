@@ -53,9 +53,9 @@ namespace Android.Graphics {
 			return typeface;
 		}
 
-		// as Android: the bounds enclosing the glyphs, relative to the origin on the baseline, rounded outwards
+		// as Android: the bounds enclosing the glyphs (without the stroke), relative to the origin on the baseline, rounded outwards
 		public void GetTextBounds(string text, int start, int end, Rect bounds) {
-			Font.MeasureText(text.Substring(start, end - start), out SKRect r, Native);
+			Font.MeasureText(text.Substring(start, end - start), out SKRect r);
 			bounds.Left = (int)Math.Floor(r.Left);
 			bounds.Top = (int)Math.Floor(r.Top);
 			bounds.Right = (int)Math.Ceiling(r.Right);

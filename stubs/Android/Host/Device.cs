@@ -55,6 +55,12 @@ namespace AndroidHost {
 						dialog.Dismiss();
 					for( int i = stack.Count - 1; i >= 0; i-- )
 						Destroy(stack[i]);
+				});
+				// what the closing activities posted (a save's service start) runs, and a started service
+				// finishes its work and stops itself, before the process ends
+				WaitIdle();
+				SpinWait.SpinUntil(() => Invoke(() => services.Count == 0), 30000);
+				Invoke(() => {
 					foreach( var service in services.Values.ToList() )
 						service.OnDestroy();
 				});

@@ -30,13 +30,24 @@ namespace F3droid.Tests.Support
             for (int i = 0; i + 1 < settings.Length; i += 2)
                 Settings.Set(settings[i], settings[i + 1]);
             Settings.Set("DATA", DataFolder);
+            Start();
+        }
 
+        private void Start()
+        {
             // What a new process starts without: no open project, settings not yet read.
             AppModel.CurrentProject = null;
             typeof(AppModel).GetField("GeneralAppSettings", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
             Device.Start(typeof(MainActivity).Assembly);
             Idle();
+        }
+
+        /// <summary>Stops the app and starts it again on the same device data (the next start).</summary>
+        public void Restart()
+        {
+            Device.Stop();
+            Start();
         }
 
         /// <summary>Starts the app and chooses the projects folder on the first start's question.</summary>
@@ -49,6 +60,16 @@ namespace F3droid.Tests.Support
         }
 
         public void Idle() => Assert.True(Device.WaitIdle(20000), "The app did not become idle.");
+
+        /// <summary>Waits for what the app does off the UI queue (connections, renders, saves), checked on the UI thread.</summary>
+        public void Until(Func<bool> done, int seconds = 10)
+        {
+            var watch = global::System.Diagnostics.Stopwatch.StartNew();
+            while (!Device.Invoke(done) && watch.Elapsed.TotalSeconds < seconds)
+                global::System.Threading.Thread.Sleep(50);
+            Idle();
+            Assert.True(Device.Invoke(done), Device.Describe());
+        }
 
         public void Tap(string view) { Device.Tap(Device.Find(view)); Idle(); }
         public void Type(string view, string text) { Device.Type(Device.Find(view), text); Idle(); }

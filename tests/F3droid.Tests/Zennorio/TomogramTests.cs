@@ -11,7 +11,7 @@ namespace F3droid.Tests.ZennorioPart
     {
         // A trunk of 100 cm diameter, wood of 1500 m/s with a 600 m/s region of 22 cm radius
         // around (20, 0).
-        static readonly Vector2D SlowCenter = new Vector2D(20, 0);
+        internal static readonly Vector2D SlowCenter = new Vector2D(20, 0);
 
         static bool IsSlow(Vector2D p) => (p - SlowCenter).Length < 22;
 
@@ -25,9 +25,9 @@ namespace F3droid.Tests.ZennorioPart
             return (int)Math.Round(25 + time);
         }
 
-        static Layer RoundLayerWithSlowRegion()
+        internal static Layer RoundLayerWithSlowRegion(Project project = null)
         {
-            Project project = TestProjects.NewProject();
+            project = project ?? TestProjects.NewProject();
             Layer layer = project.AddLayer("L");
             layer.SensorCount = 8;
             layer.SensorLayout.SetParameter("C", 100 * Math.PI, out Exception _);
@@ -43,6 +43,10 @@ namespace F3droid.Tests.ZennorioPart
             }
             return layer;
         }
+
+        // red to yellow (decayed) or blue (hollow) against green (intact)
+        internal static bool SlowColour(Color32 c) => c.A == 0xFF && (c.R > 0x80 || c.B > 0x80);
+        internal static bool IntactColour(Color32 c) => c.A == 0xFF && c.R < 0x80 && c.B < 0x80 && c.G > 0x30;
 
         [Fact]
         public void SlowRegionShowsInTheSlowColours()
@@ -60,10 +64,6 @@ namespace F3droid.Tests.ZennorioPart
                     .OrderBy(k => (Layer2DRenderer.Transform(map2Plane, new Vector2D(k / 51, k % 51)) - p).Length).First();
                 return pixels[nearest / 51, nearest % 51];
             }
-            // red to yellow (decayed) or blue (hollow) against green (intact)
-            bool SlowColour(Color32 c) => c.A == 0xFF && (c.R > 0x80 || c.B > 0x80);
-            bool IntactColour(Color32 c) => c.A == 0xFF && c.R < 0x80 && c.B < 0x80 && c.G > 0x30;
-
             Assert.True(SlowColour(PixelAt(SlowCenter)));
             Assert.True(IntactColour(PixelAt(new Vector2D(-25, 0))));
             Assert.True(IntactColour(PixelAt(new Vector2D(-20, -25))));

@@ -1,0 +1,259 @@
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Android.Graphics;
+using AndroidHost;
+using F3droid.Tests.Support;
+using Xunit;
+
+namespace F3droid.Tests.App
+{
+    // A project from creation to reopening: species, GPS, images, saving, reopening.
+    public class ProjectJobTests
+    {
+        static void NewProject(Phone phone, string name, string search)
+        {
+            phone.Tap("mainNewProjectButton");
+            phone.Dialog(name);
+            phone.Dialog("OK");
+            phone.Type("taxonomySearchText", search);
+            phone.Select("android:list", 0);
+        }
+
+        static string ProjectXml(string f3dx)
+        {
+            using (var zip = ZipFile.OpenRead(f3dx))
+            using (var reader = new StreamReader(zip.GetEntry("project.xml").Open()))
+                return reader.ReadToEnd();
+        }
+
+        static string[] Entries(string f3dx)
+        {
+            using (var zip = ZipFile.OpenRead(f3dx))
+                return zip.Entries.Select(e => e.FullName).ToArray();
+        }
+
+        [Fact]
+        public void SpeciesIsFoundByLocalOrLatinName()
+        {
+            using (var phone = Phone.WithProjectsFolder())
+            {
+                phone.Tap("mainNewProjectButton");
+                phone.Dialog("Oak 1");
+                phone.Dialog("OK");
+
+                phone.Type("taxonomySearchText", "english oak");
+                Assert.Equal("1 results", phone.Text("taxonomySearchResultLabel"));
+                Assert.Equal(new[] { "English oak (Quercus robur)" }, phone.Items("android:list"));
+                phone.Type("taxonomySearchText", "petraea");
+                Assert.Equal("1 results", phone.Text("taxonomySearchResultLabel"));
+                Assert.Equal(new[] { "Quercus petraea" }, phone.Items("android:list"));
+                phone.Select("android:list", 0);
+
+                Assert.Equal("ProjectActivity", phone.Screen);
+                Assert.Equal("Sessile oak (Quercus petraea)", phone.Text("projectSpeciesValueTextView"));
+            }
+        }
+
+        [Fact]
+        public void ChangingTheSpeciesOffersTheRecentOnesFirst()
+        {
+            using (var phone = Phone.WithProjectsFolder())
+            {
+                NewProject(phone, "Oak 1", "robur");
+                phone.Tap("projectSpeciesButton");
+                Assert.Contains("item 0: English oak (Quercus robur)", Device.Describe());
+                phone.Dialog("Cancel");
+                phone.Type("taxonomySearchText", "petraea");
+                phone.Select("android:list", 0);
+                Assert.Equal("Sessile oak (Quercus petraea)", phone.Text("projectSpeciesValueTextView"));
+
+                phone.Tap("projectSpeciesButton");
+                phone.Dialog("English oak (Quercus robur)");
+                Assert.Equal("ProjectActivity", phone.Screen);
+                Assert.Equal("English oak (Quercus robur)", phone.Text("projectSpeciesValueTextView"));
+            }
+        }
+
+        [Fact]
+        public void GpsPositionIsKeptOnOkAndDroppedOnCancel()
+        {
+            using (var phone = Phone.WithProjectsFolder())
+            {
+                NewProject(phone, "Oak 1", "robur");
+                phone.Tap("projectGpsButton");
+                phone.System("grant");
+                // no fix yet: the screen says so and there is nothing to accept
+                Assert.Equal("Waiting for a GPS position...", phone.Text("gps_status_label"));
+                Assert.False(Device.Find("gps_ok").Enabled);
+                phone.Tap("gps_cancel");
+                Assert.Equal("Phone: -\nDevice: -", phone.Text("projectGpsValueTextView"));
+
+                Settings.Set("LOCATION", "47.5,19.05");
+                phone.Tap("projectGpsButton");
+                Assert.Contains("47.500000 19.050000", phone.Text("gps_status_label"));
+                phone.Tap("gps_ok");
+                Assert.Equal("ProjectActivity", phone.Screen);
+                Assert.Equal("Phone: 47.5, 19.05\nDevice: -", phone.Text("projectGpsValueTextView"));
+
+                Settings.Set("LOCATION", "48,20");
+                phone.Tap("projectGpsButton");
+                phone.Tap("gps_cancel");
+                Assert.Equal("Phone: 47.5, 19.05\nDevice: -", phone.Text("projectGpsValueTextView"));
+            }
+        }
+
+        static string TreePhoto()
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "f3droid-tests", "tree.jpg");
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+            using (var bitmap = Bitmap.CreateBitmap(40, 30, Bitmap.Config.Argb8888))
+            using (var file = File.Create(path))
+            {
+                bitmap.SetPixel(1, 1, Color.Green);
+                bitmap.Compress(Bitmap.CompressFormat.Jpeg, 90, file);
+            }
+            return path;
+        }
+
+        [Fact]
+        public void PhotosLandInTheProjectImagesAndOneIsDeleted()
+        {
+            using (var phone = Phone.WithProjectsFolder("CAMERA_IMAGE", TreePhoto()))
+            {
+                NewProject(phone, "Oak 1", "robur");
+                phone.Tap("projectTakePhotoButton");
+                phone.System("grant");
+                phone.Tap("projectPickPhotoButton");
+                Assert.Equal("Images (2)...", phone.Text("projectImagesButton"));
+
+                phone.Tap("projectImagesButton");
+                string first = phone.Text("imagesImageNameText");
+                phone.Tap("imagesNextButton");
+                Assert.Contains("tree.jpg", new[] { first, phone.Text("imagesImageNameText") });
+                Assert.NotEqual(first, phone.Text("imagesImageNameText"));
+                Assert.False(Device.Find("imagesNextButton").Enabled);
+                phone.Tap("imagesDeleteButton");
+                Assert.Equal(first, phone.Text("imagesImageNameText"));
+                phone.Back();
+                Assert.Equal("Images (1)...", phone.Text("projectImagesButton"));
+
+                phone.Back();
+                Assert.Equal(new[] { "project.xml", "images/" + first }, Entries(System.IO.Path.Combine(phone.ProjectsFolder, "Oak 1.f3dx")));
+            }
+        }
+
+        [Fact]
+        public void SavingWritesTheFileInTheForegroundServiceWhoseNotificationOpensTheMainScreen()
+        {
+            using (var phone = Phone.WithProjectsFolder())
+            {
+                NewProject(phone, "Oak 1", "robur");
+                string file = System.IO.Path.Combine(phone.ProjectsFolder, "Oak 1.f3dx");
+                Assert.Contains("<Latin>Quercus robur</Latin>", ProjectXml(file));
+                Assert.Contains("created ProjectSaveQueueService", phone.Events("service"));
+                Assert.Contains(phone.Events("notification"), n => n.Contains("Saving the project"));
+
+                phone.Tap("projectAddLayerButton");
+                phone.Dialog("Crown");
+                phone.Dialog("OK");
+                phone.Back();
+                // a save held in the queue keeps the service and its notification up
+                using (var held = new ManualResetEventSlim())
+                {
+                    Device.Invoke(() => ProjectSaveQueueService.Schedule(() => held.Wait()));
+                    Assert.True(SpinWait.SpinUntil(() => Device.Describe().Contains("Notification 0:"), 5000));
+                    Device.Back();
+                    Device.FireNotification(0);
+                    held.Set();
+                    phone.Idle();
+                }
+
+                Assert.Equal("MainActivity", phone.Screen);
+                Assert.Contains("<Name>Crown</Name>", ProjectXml(file));
+            }
+        }
+
+        [Fact]
+        public void ProjectWithoutSpeciesIsNotWritten()
+        {
+            using (var phone = Phone.WithProjectsFolder())
+            {
+                phone.Tap("mainNewProjectButton");
+                phone.Dialog("Oak 1");
+                phone.Dialog("OK");
+                phone.Back();
+                Assert.Equal("ProjectActivity", phone.Screen);
+                Assert.Equal("-", phone.Text("projectSpeciesValueTextView"));
+                phone.Back();
+
+                Assert.Equal("MainActivity", phone.Screen);
+                Assert.Equal(new[] { "demo.f3dx" }, phone.Items("mainProjectListView"));
+                Assert.False(File.Exists(System.IO.Path.Combine(phone.ProjectsFolder, "Oak 1.f3dx")));
+            }
+        }
+
+        [Fact]
+        public void ReopeningRestoresTheProjectOnTheLegacyStorage()
+        {
+            using (var phone = new Phone("SDK_INT", "29", "LOCATION", "47.5,19.05", "CAMERA_IMAGE", TreePhoto()))
+            {
+                phone.System("grant");
+                NewProject(phone, "Oak 1", "robur");
+                phone.Tap("projectGpsButton");
+                phone.System("grant");
+                phone.Tap("gps_ok");
+                phone.Tap("projectPickPhotoButton");
+                phone.Tap("projectAddLayerButton");
+                phone.Dialog("Crown");
+                phone.Dialog("OK");
+                phone.Back();
+                phone.Back();
+                Assert.Equal(new[] { "Oak 1.f3dx", "demo.f3dx" }, phone.Items("mainProjectListView"));
+                Assert.Single(Directory.GetFiles(System.IO.Path.Combine(phone.DataFolder, "external"), "Oak 1.f3dx", SearchOption.AllDirectories));
+
+                phone.Restart();
+                phone.System("grant");
+                phone.Select("mainProjectListView", 0);
+
+                Assert.Equal("ProjectActivity", phone.Screen);
+                Assert.Equal("English oak (Quercus robur)", phone.Text("projectSpeciesValueTextView"));
+                Assert.Equal("Phone: 47.5, 19.05\nDevice: -", phone.Text("projectGpsValueTextView"));
+                Assert.Equal("Images (1)...", phone.Text("projectImagesButton"));
+                Assert.Equal(new[] { "Crown" }, phone.Items("projectLayerListView"));
+            }
+        }
+
+        [Fact]
+        public void OpeningKeepsTheReadingsAndSavesTheRepairsMadeWhileLoading()
+        {
+            using (var phone = Phone.WithProjectsFolder())
+            {
+                // a layout parameter out of range, which loading repairs (BT 20 becomes 0)
+                string demo = System.IO.Path.Combine(phone.ProjectsFolder, "demo.f3dx");
+                using (var zip = ZipFile.Open(demo, ZipArchiveMode.Update))
+                {
+                    var entry = zip.GetEntry("project.xml");
+                    string xml;
+                    using (var reader = new StreamReader(entry.Open()))
+                        xml = reader.ReadToEnd();
+                    entry.Delete();
+                    using (var writer = new StreamWriter(zip.CreateEntry("project.xml").Open()))
+                        writer.Write(xml.Replace("<BT>0</BT>", "<BT>20</BT>"));
+                }
+
+                phone.Select("mainProjectListView", 0);
+                phone.Back();
+                Assert.Contains("<BT>0</BT>", ProjectXml(demo));
+                Assert.Equal(8, Regex.Matches(ProjectXml(demo), "<Reading>").Count);
+
+                phone.Select("mainProjectListView", 0);
+                phone.Select("projectLayerListView", 0);
+                Assert.Equal("LayerActivity", phone.Screen);
+                Assert.True(Device.Find("Layer2DRenderButton").Enabled);
+            }
+        }
+    }
+}
