@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using Android.Graphics;
@@ -33,18 +32,6 @@ namespace F3droid.Tests.App
         static bool Enabled(string view) => Device.Invoke(() => Device.Find(view).Enabled);
         static bool Shown(string view) => Device.Invoke(() => Device.Find(view).Visibility == Android.Views.ViewStates.Visible);
 
-        // The saved demo project; "" while it is being written.
-        static string DemoXml(Phone phone)
-        {
-            try
-            {
-                using (var zip = ZipFile.OpenRead(System.IO.Path.Combine(phone.ProjectsFolder, "demo.f3dx")))
-                using (var reader = new StreamReader(zip.GetEntry("project.xml").Open()))
-                    return reader.ReadToEnd();
-            }
-            catch (Exception e) when (e is IOException || e is InvalidDataException) { return ""; }
-        }
-
         [Fact]
         public void LayerIsRenamedAndDeleted()
         {
@@ -57,7 +44,7 @@ namespace F3droid.Tests.App
                 Assert.True(Enabled("EditLayerGeometryButton") && Enabled("deleteLayerButton"));
                 phone.Back();
                 Assert.Equal(new[] { "Base" }, phone.Items("projectLayerListView"));
-                phone.Until(() => DemoXml(phone).Contains("<Name>Base</Name>"));
+                phone.Until(() => Phone.SavedXml(phone.DemoFile).Contains("<Name>Base</Name>"));
 
                 phone.Select("projectLayerListView", 0);
                 phone.Tap("deleteLayerButton");
@@ -67,7 +54,7 @@ namespace F3droid.Tests.App
                 phone.Dialog("OK");
                 Assert.Equal("ProjectActivity", phone.Screen);
                 Assert.Empty(phone.Items("projectLayerListView"));
-                phone.Until(() => DemoXml(phone) is var xml && xml != "" && !xml.Contains("<Layer>"));
+                phone.Until(() => Phone.SavedXml(phone.DemoFile) is var xml && xml != "" && !xml.Contains("<Layer>"));
             }
         }
 
@@ -113,7 +100,7 @@ namespace F3droid.Tests.App
                 Assert.Equal("125", phone.Text("layerHeightEditText"));
                 Assert.Equal("1", phone.Text(Field(1)));
                 Assert.Equal("The geometry is valid", phone.Text("layoutIsValidTextView"));
-                phone.Until(() => DemoXml(phone).Contains("<HeightInMeters>1.25</HeightInMeters>") && DemoXml(phone).Contains("<PD>1</PD>"));
+                phone.Until(() => Phone.SavedXml(phone.DemoFile).Contains("<HeightInMeters>1.25</HeightInMeters>") && Phone.SavedXml(phone.DemoFile).Contains("<PD>1</PD>"));
 
                 phone.Select("layerSensorShapeSpinner", 3);
                 Assert.True(Shown("caliperButton"));

@@ -22,19 +22,6 @@ namespace F3droid.Tests.App
             phone.Select("android:list", 0);
         }
 
-        static string ProjectXml(string f3dx)
-        {
-            using (var zip = ZipFile.OpenRead(f3dx))
-            using (var reader = new StreamReader(zip.GetEntry("project.xml").Open()))
-                return reader.ReadToEnd();
-        }
-
-        static string[] Entries(string f3dx)
-        {
-            using (var zip = ZipFile.OpenRead(f3dx))
-                return zip.Entries.Select(e => e.FullName).ToArray();
-        }
-
         [Fact]
         public void SpeciesIsFoundByLocalOrLatinName()
         {
@@ -141,7 +128,7 @@ namespace F3droid.Tests.App
                 Assert.Equal("Images (1)...", phone.Text("projectImagesButton"));
 
                 phone.Back();
-                Assert.Equal(new[] { "project.xml", "images/" + first }, Entries(System.IO.Path.Combine(phone.ProjectsFolder, "Oak 1.f3dx")));
+                Assert.Equal(new[] { "project.xml", "images/" + first }, Phone.Entries(System.IO.Path.Combine(phone.ProjectsFolder, "Oak 1.f3dx")));
             }
         }
 
@@ -152,7 +139,7 @@ namespace F3droid.Tests.App
             {
                 NewProject(phone, "Oak 1", "robur");
                 string file = System.IO.Path.Combine(phone.ProjectsFolder, "Oak 1.f3dx");
-                Assert.Contains("<Latin>Quercus robur</Latin>", ProjectXml(file));
+                Assert.Contains("<Latin>Quercus robur</Latin>", Phone.SavedXml(file));
                 Assert.Contains("created ProjectSaveQueueService", phone.Events("service"));
                 Assert.Contains(phone.Events("notification"), n => n.Contains("Saving the project"));
 
@@ -172,7 +159,7 @@ namespace F3droid.Tests.App
                 }
 
                 Assert.Equal("MainActivity", phone.Screen);
-                Assert.Contains("<Name>Crown</Name>", ProjectXml(file));
+                Assert.Contains("<Name>Crown</Name>", Phone.SavedXml(file));
             }
         }
 
@@ -246,8 +233,8 @@ namespace F3droid.Tests.App
 
                 phone.Select("mainProjectListView", 0);
                 phone.Back();
-                Assert.Contains("<BT>0</BT>", ProjectXml(demo));
-                Assert.Equal(8, Regex.Matches(ProjectXml(demo), "<Reading>").Count);
+                Assert.Contains("<BT>0</BT>", Phone.SavedXml(demo));
+                Assert.Equal(8, Regex.Matches(Phone.SavedXml(demo), "<Reading>").Count);
 
                 phone.Select("mainProjectListView", 0);
                 phone.Select("projectLayerListView", 0);

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using AndroidHost;
@@ -84,29 +83,10 @@ namespace F3droid.Tests.App
 
                 device.Dispose();
                 phone.Until(() => phone.Screen == "LayerActivity");
-                phone.Until(() => ProjectXml(phone).Contains("<Recordings>01.txt</Recordings>"));
+                phone.Until(() => Phone.SavedXml(phone.DemoFile).Contains("<Recordings>01.txt</Recordings>") && Phone.Entries(phone.DemoFile).Contains("recordings/01.txt"));
                 Assert.Equal(9, AppModel.CurrentLayer.Readings.Count);
                 phone.Back();
                 Assert.Contains("Device: 47.468723, 19.059463", phone.Text("projectGpsValueTextView"));
-            }
-        }
-
-        // the project as saved in the projects folder: its project.xml, and the recording beside it
-        private static string ProjectXml(Phone phone)
-        {
-            try
-            {
-                using (var zip = ZipFile.OpenRead(Path.Combine(phone.ProjectsFolder, "demo.f3dx")))
-                {
-                    if (zip.GetEntry("recordings/01.txt") == null)
-                        return "";
-                    using (var reader = new StreamReader(zip.Entries.First(e => e.Name == "project.xml").Open()))
-                        return reader.ReadToEnd();
-                }
-            }
-            catch (IOException)
-            {
-                return "";
             }
         }
 
@@ -121,7 +101,7 @@ namespace F3droid.Tests.App
                 phone.Tap(Start);
 
                 phone.Until(() => phone.Screen == "LayerActivity");
-                phone.Until(() => ProjectXml(phone).Contains("<Recordings>01.txt</Recordings>"));
+                phone.Until(() => Phone.SavedXml(phone.DemoFile).Contains("<Recordings>01.txt</Recordings>") && Phone.Entries(phone.DemoFile).Contains("recordings/01.txt"));
             }
         }
 

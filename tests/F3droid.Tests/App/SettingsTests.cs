@@ -20,12 +20,6 @@ namespace F3droid.Tests.App
 
         static string Error(string view) => Device.Invoke(() => ((TextView)Device.Find(view)).Error);
 
-        static string[] Entries(string zipPath)
-        {
-            using (var zip = ZipFile.OpenRead(zipPath))
-                return zip.Entries.Select(e => e.FullName).ToArray();
-        }
-
         [Fact]
         public void LanguageSwitchesTheTextsOfEveryScreen()
         {
@@ -94,8 +88,8 @@ namespace F3droid.Tests.App
 
                 var report = Assert.Single(Directory.GetFiles(reports));
                 Assert.StartsWith("Logs_", Path.GetFileName(report));
-                Assert.Contains("info.txt", Entries(report));
-                Assert.Contains(Entries(report), e => e.StartsWith("logs/f3droidlog_"));
+                Assert.Contains("info.txt", Phone.Entries(report));
+                Assert.Contains(Phone.Entries(report), e => e.StartsWith("logs/f3droidlog_"));
                 Assert.False(File.Exists(oldLog));
                 Assert.Equal(new[] { "The logs have been sent." }, phone.Events("toast"));
             }
@@ -182,7 +176,7 @@ namespace F3droid.Tests.App
 
                 var report = Assert.Single(Directory.GetFiles(reports));
                 Assert.StartsWith("ErrorReport_", Path.GetFileName(report));
-                var entries = Entries(report);
+                var entries = Phone.Entries(report);
                 foreach (var entry in new[] { "info.txt", "demo.f3dx", "project.xml", "deviceid.txt" })
                     Assert.Contains(entry, entries);
                 Assert.Contains(entries, e => e.StartsWith("logs/"));
@@ -229,9 +223,7 @@ namespace F3droid.Tests.App
                 Assert.True(SpinWait.SpinUntil(() => AppModel.SavingEnabled, 5000));
                 phone.Idle();
                 phone.Back();
-                using (var zip = ZipFile.OpenRead(Path.Combine(phone.ProjectsFolder, "demo.f3dx")))
-                using (var xml = new StreamReader(zip.GetEntry("project.xml").Open()))
-                    Assert.Contains("Crown", xml.ReadToEnd());
+                Assert.Contains("Crown", Phone.SavedXml(phone.DemoFile));
             }
         }
 

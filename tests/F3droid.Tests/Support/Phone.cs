@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using Android.Widget;
@@ -86,6 +87,31 @@ namespace F3droid.Tests.Support
             return Enumerable.Range(0, list.Count).Select(list.ItemText).ToArray();
         });
         public string[] Events(string kind) => Device.Events.Where(e => e.Kind == kind).Select(e => e.Text).ToArray();
+
+        /// <summary>The project.xml of a saved project file; "" while the file is being written.</summary>
+        public static string SavedXml(string f3dx)
+        {
+            try
+            {
+                using (var zip = ZipFile.OpenRead(f3dx))
+                using (var reader = new StreamReader(zip.GetEntry("project.xml").Open()))
+                    return reader.ReadToEnd();
+            }
+            catch (Exception e) when (e is IOException || e is InvalidDataException) { return ""; }
+        }
+
+        /// <summary>The entries of a saved zip file; none while it is being written.</summary>
+        public static string[] Entries(string zipPath)
+        {
+            try
+            {
+                using (var zip = ZipFile.OpenRead(zipPath))
+                    return zip.Entries.Select(e => e.FullName).ToArray();
+            }
+            catch (Exception e) when (e is IOException || e is InvalidDataException) { return new string[0]; }
+        }
+
+        public string DemoFile => Path.Combine(ProjectsFolder, "demo.f3dx");
 
         public void Dispose() => Device.Stop();
     }
