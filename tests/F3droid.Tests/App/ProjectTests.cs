@@ -80,6 +80,7 @@ namespace F3droid.Tests.App
 
                 Settings.Set("LOCATION", "47.5,19.05");
                 phone.Tap("projectGpsButton");
+                phone.Until(() => Device.Find("gps_ok").Enabled);
                 Assert.Contains("47.500000 19.050000", phone.Text("gps_status_label"));
                 phone.Tap("gps_ok");
                 Assert.Equal("ProjectActivity", phone.Screen);
@@ -191,6 +192,7 @@ namespace F3droid.Tests.App
                 NewProject(phone, "Oak 1", "robur");
                 phone.Tap("projectGpsButton");
                 phone.System("grant");
+                phone.Until(() => Device.Find("gps_ok").Enabled);
                 phone.Tap("gps_ok");
                 phone.Tap("projectPickPhotoButton");
                 phone.Tap("projectAddLayerButton");
