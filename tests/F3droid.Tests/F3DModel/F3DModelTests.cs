@@ -69,6 +69,14 @@ namespace F3droid.Tests.F3DModel
             crown.CrownShape = CalculatorCrownShape.Triangle;
             Assert.True(crown.TryGetTotalArea(out var area));
             Assert.Equal(10, area, 9);
+
+            // Bands wholly below or above the crown (4 m to 8 m) hold none of it, whatever the shape.
+            foreach (var shape in new[] { CalculatorCrownShape.Rectangle, CalculatorCrownShape.Triangle, CalculatorCrownShape.Ellipse })
+            {
+                crown.CrownShape = shape;
+                Assert.Equal(0, crown.GetAreaBetween(0, 2, out _));
+                Assert.Equal(0, crown.GetAreaBetween(9, 10, out _));
+            }
         }
 
         [Fact]

@@ -184,10 +184,10 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
             minHeight = minHeight - MinHeightInMeters; // Normalize to start at 0
             maxHeight = maxHeight - MinHeightInMeters;
     
-            // If the requested range lies outside the crown, min can end up above max. The slice
-            // helpers then get an inverted range.
-            minHeight = Math.Max(0, minHeight); // Clamp to shape height (being below will yield no thickness)
-            maxHeight = Math.Min(HeightInMeters, maxHeight);
+            // Both ends are clamped into the shape, so a range lying wholly outside the crown
+            // becomes an empty slice at its edge and yields no area.
+            minHeight = Math.Min(HeightInMeters, Math.Max(0, minHeight)); // Clamp to shape height (being below will yield no thickness)
+            maxHeight = Math.Max(0, Math.Min(HeightInMeters, maxHeight));
 
             double areaBetween;
             switch (CrownShape)

@@ -31,9 +31,9 @@ namespace Zennorio.F3DModel.Evaluation.Uniform
 
         public bool TryGetTotalArea(out double areaInSquareMeters)
         {
-            // Always reports success, even when the area was never set and is still zero.
+            // Zero means the area was never set, because the setter rejects zero.
             areaInSquareMeters = CrownAreaInSquareMeters;
-            return true;
+            return areaInSquareMeters != 0;
         }
     }
 }

@@ -176,14 +176,8 @@ namespace Zennorio.F3DModel.Evaluation.Uniform
         {
             if (crownModel.NullReference()) throw new ArgumentNullException().StoreFileLine();
 
-            // If the model can't report an area, the previous crown area is kept.
-            if (crownModel.TryGetTotalArea(out var area))
-            {
-                CrownAreaInSquareMeters = area;
-            }
-
-            // Center height is read per concrete type. Any other ICrownModel is rejected only
-            // after its area has already been stored.
+            // Center height is read per concrete type. Any other ICrownModel, or one without a
+            // center height, is rejected before its area is stored.
             if (crownModel is ManualCrownModel manualModel)
             {
                 CrownCenterHeightInMeters = manualModel.CrownCenterHeightInMeters;
@@ -195,6 +189,12 @@ namespace Zennorio.F3DModel.Evaluation.Uniform
             else
             {
                 throw new ArgumentException("Unknown crown model!").Store("crownModelType", crownModel.GetType());
+            }
+
+            // If the model can't report an area, the previous crown area is kept.
+            if (crownModel.TryGetTotalArea(out var area))
+            {
+                CrownAreaInSquareMeters = area;
             }
         }
     }
