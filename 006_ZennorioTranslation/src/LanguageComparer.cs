@@ -14,9 +14,9 @@ namespace Zennorio.Translation
 		{
 			if ((object)x == (object)y)
 				return true;
-			// Reaching this point means x and y are not the same reference, so a null x cannot
-			// equal y.
-			if (x.NullReference())
+			// Reaching this point means x and y are not the same reference, so a null x or y
+			// cannot equal the other.
+			if (x.NullReference() || y.NullReference())
 				return false;
 			// ReSharper disable PossibleNullReferenceException
 			return x.LCID == y.LCID;
@@ -27,7 +27,7 @@ namespace Zennorio.Translation
 		{
 			if (obj.NullReference())
 				return 0;
-			return obj.GetHashCode();
+			return obj.LCID;
 		}
 
 		internal static readonly LanguageComparer Default = new LanguageComparer();

@@ -94,6 +94,7 @@ namespace F3droid.Tests.Translation
 
                 translator.CurrentLanguage = new CultureInfo("de-DE");
                 Assert.Equal(1, notified);
+                Assert.False(Translator.LanguageComparer.Equals(German, null));
             }
             translator.CurrentLanguage = English;
             Assert.Equal("Messen", button.Text);
