@@ -61,7 +61,7 @@ namespace Zennorio.Common
                 var dlg = new AlertDialog.Builder(ZennorioApp.CurrentActivity);
                 // Cancelling is only allowed when there is a negative button. Otherwise the back
                 // key would close the dialog and leave the task never completed.
-                dlg.SetCancelable(negativeButton.NotNullReference());
+                dlg.SetCancelable(!string.IsNullOrEmpty(negativeButton));
                 dlg.SetTitle(title);
                 dlg.SetItems(_items, (sender, e) =>
                 {
@@ -113,8 +113,8 @@ namespace Zennorio.Common
 
         /// <summary>
         /// Returns every item paired with its final checked state, or null if the dialog is
-        /// declined or cancelled. It throws if items is null or empty, or if initialChecked does
-        /// not match items in length.
+        /// declined or cancelled; with no positive button it can only be cancelled. It throws if
+        /// items is null or empty, or if initialChecked does not match items in length.
         /// </summary>
         public static async Task<System.Collections.Generic.KeyValuePair<string, bool>[]> OpenMultipleChoiceDialogAsync(string title, string[] items, bool[] initialChecked = null, string positiveButton = null, string negativeButton = null)
         {
@@ -135,7 +135,9 @@ namespace Zennorio.Common
             UI.Invoke(() =>
             {
                 var dlg = new AlertDialog.Builder(ZennorioApp.CurrentActivity);
-                dlg.SetCancelable(negativeButton.NotNullReference());
+                // Ticking rows never closes the dialog, so without a positive button it must be
+                // cancellable, or nothing could complete the task.
+                dlg.SetCancelable(!string.IsNullOrEmpty(negativeButton) || string.IsNullOrEmpty(positiveButton));
                 dlg.SetTitle(title);
 
                 dlg.SetMultiChoiceItems(itemsCopy, checkedCopy, (sender, e) =>
@@ -150,10 +152,9 @@ namespace Zennorio.Common
                     dlg.SetPositiveButton(positiveButton, (s, e) => tcs.SetResult(true));
 
                 if (!string.IsNullOrEmpty(negativeButton))
-                {
                     dlg.SetNegativeButton(negativeButton, (s, e) => tcs.SetResult(false));
-                    dlg.SetOnCancelListener(new CancelListener(() => tcs.SetResult(false)));
-                }
+
+                dlg.SetOnCancelListener(new CancelListener(() => tcs.SetResult(false)));
 
                 dlg.Show();
             });
