@@ -227,16 +227,28 @@ namespace Zennorio.Common
 
         public void DeleteFile(string dataStorePath)
         {
-            // Both deletes run with no try/catch. If primary throws, secondary is never asked to
-            // delete.
-            primary.DeleteFile(dataStorePath);
-            secondary.DeleteFile(dataStorePath);
+            // Secondary is asked to delete even if primary throws; primary's error is still
+            // thrown afterwards.
+            try
+            {
+                primary.DeleteFile(dataStorePath);
+            }
+            finally
+            {
+                secondary.DeleteFile(dataStorePath);
+            }
         }
 
         public void DeleteDirectory(string dataStorePath)
         {
-            primary.DeleteDirectory(dataStorePath);
-            secondary.DeleteDirectory(dataStorePath);
+            try
+            {
+                primary.DeleteDirectory(dataStorePath);
+            }
+            finally
+            {
+                secondary.DeleteDirectory(dataStorePath);
+            }
         }
 
         public ITextWriter CreateNewText(string dataStorePath, bool overwriteIfExists)
