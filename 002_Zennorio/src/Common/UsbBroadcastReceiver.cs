@@ -287,6 +287,9 @@ namespace Zennorio.Common
           buildr.SetCancelable(false);
           buildr.SetTitle(en.GetText("Home", "UsbLockDialog_Title"));
           buildr.SetMessage(en.GetText("Home", "UsbLockDialog_Message"));
+          // An earlier call may have shown its dialog after this call's HideDialog ran; it is
+          // dismissed here, so it is not lost when the field is overwritten.
+          dialog?.Dismiss();
           dialog = buildr.Show();
         }
       });
