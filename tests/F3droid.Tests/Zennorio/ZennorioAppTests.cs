@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Android.App;
 using Android.Content.PM;
 using AndroidHost;
@@ -10,6 +11,7 @@ using Mechanical.IO.FileSystem;
 using Mechanical.MVVM;
 using Xunit;
 using Zennorio.Common;
+using Zennorio.Common.Bluetooth;
 using Zennorio.Translation;
 
 namespace F3droid.Tests.ZennorioPart
@@ -76,6 +78,59 @@ namespace F3droid.Tests.ZennorioPart
                 ZennorioApp.ExceptionEventHandler = previous;
                 Assert.Same(handled, received);
             });
+        }
+
+        [Fact]
+        public void DialogsEndAndCloseAsAsked()
+        {
+            OnDevice(() =>
+            {
+                // with no buttons, ticking rows and then back cancels the choice
+                var choice = AndroidGUI.OpenMultipleChoiceDialogAsync("Sensors", new[] { "1", "2" });
+                Device.AnswerDialog("2");
+                Device.Back();
+                Assert.True(choice.Wait(5000), Device.Describe());
+                Assert.Null(choice.Result);
+
+                // the USB notice asked for twice before the UI thread shows it is hidden by one call
+                var busy = new ManualResetEventSlim();
+                Device.CurrentActivity.RunOnUiThread(() => busy.Wait());
+                UsbBroadcastReceiver.ShowDialog();
+                UsbBroadcastReceiver.ShowDialog();
+                busy.Set();
+                Assert.True(Device.WaitIdle());
+                Assert.Contains("Dialog: ", Device.Describe());
+                UsbBroadcastReceiver.HideDialog();
+                Assert.True(Device.WaitIdle());
+                Assert.DoesNotContain("Dialog: ", Device.Describe());
+            });
+        }
+
+        [Fact]
+        public void ANewDeviceSearchEndsTheOneStillRunning()
+        {
+            Settings.Set("SDK_INT", "30");
+            Settings.Set("BLUETOOTH", "Box=127.0.0.1:1");
+            try
+            {
+                OnDevice(() =>
+                {
+                    using (var discovery = new BluetoothDiscoveryHelper())
+                    {
+                        discovery.TurnAdapterOnAsync().Wait();
+                        var (first, second) = Device.Invoke(() => (discovery.FindAllDevices(name => name == "Box"), discovery.FindAllDevices(name => name == "Box")));
+                        Assert.True(second.Wait(5000), Device.Describe());
+                        Assert.Equal("Box", second.Result.Single().Name);
+                        Assert.True(first.Wait(5000));
+                        Assert.Empty(first.Result);
+                    }
+                });
+            }
+            finally
+            {
+                Settings.Set("SDK_INT", null);
+                Settings.Set("BLUETOOTH", null);
+            }
         }
 
         [Fact]

@@ -188,6 +188,10 @@ namespace Zennorio.Common.Bluetooth {
 
 			var tsc = new TaskCompletionSource<List<BluetoothDevice>>();
 			lock(syncLock) {
+				// A search still running is finished first, so its receiver is unregistered and
+				// its task completes with what it found.
+				CancelDiscovery();
+
 				// Subscription to the receiver
 				btDeviceReceiver = new BtDiscoveryReceiver(this, isTargetDeviceName);
 				btSearchTaskSource = tsc;
