@@ -64,8 +64,8 @@ namespace Zennorio.Common {
 
 			public override bool TryGetValue(string key, out XElement value) {
 				SettingValue sv;
-				bool found = this.settings.TryGetValue(key, out sv);
-				value = sv.Element;
+				bool found = this.settings.TryGetValue(key, out sv) && sv.MinVersion <= appVersion;
+				value = found ? sv.Element : null;
 				return found;
 			}
 
