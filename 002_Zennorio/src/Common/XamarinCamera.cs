@@ -112,7 +112,7 @@ namespace Zennorio.Common
         // the file on disk.
         if (exif is not null)
         {
-          // Copy all EXIF tags from the original image (except orientation tag, because we rotated the image already based on that orientation value),
+          // Copy all EXIF tags from the original image (except orientation tag, because we rotated the image already based on that orientation value, and the size tags),
           // and write these to the correct position in the app's image folder.
           string resultFilePath = project.Images.GetFullPath(fileName);
           AddExifTagsTo(exif, resultFilePath);
@@ -293,6 +293,8 @@ namespace Zennorio.Common
         // Otherwise, PDF readers etc. might consider the image pre-rotated from
         // a position in the image library that is often Orientation.Normal.
         if (ExifTagNameComparer.Equals(tag, ExifInterface.TagOrientation)) continue;
+        // Skip the sizes too: the saved image may be scaled or rotated, so the original's are wrong.
+        if (new[] { "ImageWidth", "ImageLength", "PixelXDimension", "PixelYDimension" }.Contains(tag, ExifTagNameComparer)) continue;
         // On API 29+ the existence of a tag is checked first and missing tags are skipped.
         if (apiLevel >= (int)BuildVersionCodes.Q && !source.HasAttribute(tag))
           continue;
@@ -319,8 +321,8 @@ namespace Zennorio.Common
     }
     
     /// <summary>
-    /// Fixed list of tag names to copy. Orientation is in it but is skipped in CopyTags. Duplicates
-    /// only cause the same value to be set again.
+    /// Fixed list of tag names to copy. Orientation and the sizes are in it but are skipped in
+    /// CopyTags. Duplicates only cause the same value to be set again.
     /// </summary>
     static readonly string[] ExifInterfaceTags = new []
     {
