@@ -84,17 +84,21 @@ namespace Zennorio.Common.Bluetooth {
 			// Hack BluetoothDevice to Connect() without using the SDP protocol
 			// https://stackoverflow.com/questions/18657427/ioexception-read-failed-socket-might-closed-bluetooth-on-android-4-3
 			// https://stackoverflow.com/questions/38709060/android-bluetooth-app-crashes-passing-data-with-reflection
+			// A socket whose Connect fails is closed before the next method is tried.
+			BluetoothSocket socket = null;
 			try {
-				var socket = device.CreateRfcommSocketToServiceRecord(SerialPortProfile_UUID);
+				socket = device.CreateRfcommSocketToServiceRecord(SerialPortProfile_UUID);
 				socket.Connect();
 				return socket;
 			} catch(Exception ex1) {
 				try {
-					var socket = device.CreateInsecureRfcommSocketToServiceRecord(SerialPortProfile_UUID);
+					socket?.Close();
+					socket = device.CreateInsecureRfcommSocketToServiceRecord(SerialPortProfile_UUID);
 					socket.Connect();
 					return socket;
 				} catch(Exception ex2) {
 					try {
+						socket?.Close();
 						// Hook: BluetoothDevice.CreateRfcommSocket
 						const string createRfcommSocketMethodName = "createRfcommSocket";
 						// JNI signature for createRfcommSocket(int) returning BluetoothSocket; the
@@ -113,13 +117,14 @@ namespace Zennorio.Common.Bluetooth {
 							new Android.Runtime.JValue(1)
 						);
 
-						var result = Java.Lang.Object.GetObject<BluetoothSocket>(
+						socket = Java.Lang.Object.GetObject<BluetoothSocket>(
 							javaObject,
 							Android.Runtime.JniHandleOwnership.TransferLocalRef
 						);
-						result.Connect();
-						return result;
+						socket.Connect();
+						return socket;
 					} catch(Exception ex3) {
+						socket?.Close();
 						throw new AggregateException(ex1, ex2, ex3);
 					}
 				}
