@@ -42,10 +42,9 @@ namespace Zennorio.F3DModel
             foreach (var empty in emptyFiles)
                 File.Delete(empty);
 
-            // This filters again after the delete pass, so each file is checked twice. If a file
-            // is removed between the two passes, IsFileEmpty throws FileNotFoundException.
+            // The deleted files are left out of the listing without checking them again.
             return allFiles
-                .Where(path => !IsFileEmpty(path))
+                .Except(emptyFiles)
                 .Select(path => Path.GetFileName(path))
                 .ToArray();
         }
