@@ -10,7 +10,7 @@ namespace Zennorio.F3DModel
 		public const string FirstSaveTime = "FirstSaveTime";
 		public const string LastSaveTime = "LastSaveTime";
 
-		/// <summary><see cref="DateTime.ToString(string)"/> - yyyy-MM-dd'T'HH:mm:ss.fffK.</summary>
+		/// <summary><see cref="DateTime.ToString(string, IFormatProvider)"/> - yyyy-MM-dd'T'HH:mm:ss.fffK.</summary>
 		private const string ProjectDateTimeFormat = "yyyy-MM-dd'T'HH:mm:ss.fffK";
 
 		/// <summary>
@@ -23,7 +23,7 @@ namespace Zennorio.F3DModel
 			// offset.
 			if (timestamp.Kind == DateTimeKind.Unspecified)
 				throw new ArgumentException("DateTimeKind.Unspecified is not supported!");
-			return timestamp.ToUniversalTime().ToString(ProjectUtils.ProjectDateTimeFormat);
+			return timestamp.ToUniversalTime().ToString(ProjectUtils.ProjectDateTimeFormat, CultureInfo.InvariantCulture);
 		}
 
 		public static DateTime? TryParseDateTime(string str)
