@@ -421,10 +421,10 @@ namespace Zennorio.F3DModel
 					}
 					catch (Exception ex)
 					{
-						// A failing file is logged and left out, and the rest are still written;
-						// the health check afterwards only catches a missing or unreadable project
-						// file.
+						// A failing file is logged and fails the save, so no archive missing it is
+						// written.
 						Log.Error($"Failed to write ZIP entry! ({entry.FullFilePath})", ex);
+						throw;
 					}
 				}
 			}
