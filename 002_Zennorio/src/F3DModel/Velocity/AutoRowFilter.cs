@@ -102,8 +102,8 @@ namespace Zennorio.F3DModel.Velocity
                     movingAvgDists.Add(avgDist);
                 }
 
-                // A sensor with no readings leaves movingAvgDists empty, so this index throws.
-                var minimalAvgDist = movingAvgDists[0];
+                // A sensor with no readings leaves movingAvgDists empty and gets an empty Result.
+                var minimalAvgDist = movingAvgDists.Count != 0 ? movingAvgDists[0] : 0;
                 var minimalAvgDistIndex = 0;
                 for (int i = 1; i < sensorRows.Count; i++)
                 {
