@@ -627,19 +627,6 @@ namespace Zennorio.F3DModel
 					throw new ParameterMissingException("D2");
 
 
-				// Calculate the ratio between the senses circumference and the ellipsoids circumference.
-				double CRatio = c / (2 * (Math.PI * d1 * d2 + Math.Pow(d1 - d2, 2)) / (d1 + d2));
-
-				// Error if this ratio of circumferences is too small or big (42).
-				if (CRatio > 1.15 || CRatio < 0.85)
-					throw new TooFarFromEllipseException(CRatio < 0.85);
-
-
-				// Error if the ellipse is too plane (42).
-				if (d1 / d2 > 3.5 || d2 / d1 > 3.5)
-					throw new TooPlaneException();
-
-
 				// Invalid parameters:
 				if (c == 0)
 					throw new ParameterMissingException("C");
@@ -653,6 +640,19 @@ namespace Zennorio.F3DModel
 					throw new ParameterNegativeException("PD");
 				if (bt < 0)
 					throw new ParameterNegativeException("BT");
+
+
+				// Calculate the ratio between the senses circumference and the ellipsoids circumference.
+				double CRatio = c / (2 * (Math.PI * d1 * d2 + Math.Pow(d1 - d2, 2)) / (d1 + d2));
+
+				// Error if this ratio of circumferences is too small or big (42).
+				if (CRatio > 1.15 || CRatio < 0.85)
+					throw new TooFarFromEllipseException(CRatio < 0.85);
+
+
+				// Error if the ellipse is too plane (42).
+				if (d1 / d2 > 3.5 || d2 / d1 > 3.5)
+					throw new TooPlaneException();
 
 
 				// Process the sensor coordinates on the plane:
@@ -853,11 +853,11 @@ namespace Zennorio.F3DModel
 				}
 
 				// Load PD and height values:
-				double PD = Math.Abs(param[param.Length - 2]);
+				double PD = param[param.Length - 2];
 				if (PD < 0)
 					throw new ParameterNegativeException("PD").StoreFileLine();
 
-				double BT = Math.Abs(param[param.Length - 1]);
+				double BT = param[param.Length - 1];
 				if (BT < 0)
 					throw new ParameterNegativeException("BT").StoreFileLine();
 

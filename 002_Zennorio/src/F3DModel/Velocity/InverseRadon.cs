@@ -383,7 +383,7 @@ namespace Zennorio.F3DModel.Velocity
         {
             if (x0 <= xmin) return y[0];
             if (x0 >= xmax) return y[n-1];
-            int i = (int)((x0 - xmin) * (n-1) / (xmax - xmin));
+            int i = (int)Math.Round((x0 - xmin) * (n-1) / (xmax - xmin));
             return y[i];
         }
     }
