@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -25,6 +26,9 @@ namespace F3droid.Tests.ZennorioPart
             project.AddLayer("Crown").HeightInMeters = 4.0;
             using (Stream image = project.Images.AddFileStream("bark.jpg"))
                 image.Write(new byte[] { 1, 2, 3, 4 });
+            // an image left empty is dropped from the listing
+            project.Images.AddFileStream("empty.jpg").Dispose();
+            Assert.Equal(new[] { "bark.jpg" }, project.Images.GetFileNames());
             string recording = layer.GetNewRecordingFilePath();
             Directory.CreateDirectory(Path.GetDirectoryName(recording));
             File.WriteAllText(recording, "raw");
@@ -60,6 +64,23 @@ namespace F3droid.Tests.ZennorioPart
                 Assert.Equal(new byte[] { 1, 2, 3, 4 }, image.ToArray());
             }
             Assert.True(File.Exists(Path.Combine(files.ExtractedFilesDir, "recordings", Path.GetFileName(recording))));
+
+            // a recording locked elsewhere fails the save instead of being left out
+            using (File.Open(recording, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.ThrowsAny<IOException>(() => project.Files.SaveTo(() => File.Create(archive)));
+        }
+
+        [Fact]
+        public void SaveTimeReadsBackUnderAnotherCalendar()
+        {
+            var time = new DateTime(2024, 5, 6, 7, 8, 9, 123, DateTimeKind.Utc);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+                Assert.Equal(time, ProjectUtils.TryParseDateTime(ProjectUtils.ToString(time)));
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]
