@@ -13,10 +13,12 @@ namespace F3droid.F3dFormat {
 	static class F3dImagesRecordings {
 		internal static void SaveImageContent(Project androidProject, XElement projectRoot, XElement emptyRoot) {
 			// Reuses the project's existing image container. Otherwise it clones the one from the
-			// empty template so that template is not changed.
+			// empty template so that template is not changed, and adds the clone to the tree's
+			// children, where the template keeps it.
 			var imageContent = F3dContent.FindFirstContent(projectRoot, "Zennorio.Content.ImageContainerContentType", "ImageContainer");
 			if (imageContent == null) {
 				imageContent = XElementHelper.Clone(F3dContent.FindFirstContent(emptyRoot, "Zennorio.Content.ImageContainerContentType", "ImageContainer"));
+				F3dContent.GetChildren(F3dContent.FindFirstContent(projectRoot, "Zennorio.Content.TreeContentType", "Tree")).Add(imageContent);
 			}
 
 			var imagesInProject = GetAndroidImageFilePaths(androidProject);
@@ -35,9 +37,9 @@ namespace F3droid.F3dFormat {
 			var filesWithEntries = new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase);
 			foreach (var pair in fileToOriginalEntry) {
 				if (imageFileNamesInProject.Contains(pair.Key)) {
-					// Add throws if two existing entries name the same file ignoring case. Entries
-					// for files no longer on disk are dropped.
-					filesWithEntries.Add(pair.Key, pair.Value);
+					// Of two existing entries naming the same file ignoring case, the first is kept.
+					// Entries for files no longer on disk are dropped.
+					filesWithEntries.TryAdd(pair.Key, pair.Value);
 				}
 			}
 

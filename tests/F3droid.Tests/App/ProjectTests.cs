@@ -1,10 +1,14 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Linq;
 using Android.Graphics;
 using AndroidHost;
+using F3droid.F3dFormat;
 using F3droid.Tests.Support;
 using Xunit;
 
@@ -130,6 +134,42 @@ namespace F3droid.Tests.App
 
                 phone.Back();
                 Assert.Equal(new[] { "project.xml", "images/" + first }, Phone.Entries(System.IO.Path.Combine(phone.ProjectsFolder, "Oak 1.f3dx")));
+            }
+        }
+
+        // An F3D file made elsewhere, with a photo: its image container is missing, or names the photo twice
+        [Theory]
+        [InlineData(null)]
+        [InlineData("<o><File t='s' v='tree.jpg' /><Title t='s' v='Tree' /></o><o><File t='s' v='TREE.JPG' /><Title t='s' v='Tree' /></o>")]
+        public void ImportedF3dKeepsItsPhotoInTheExport(string entries)
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "f3droid-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var f3d = F3dSerializer.LoadEmptyXElement(CultureInfo.GetCultureInfo("en-US"));
+            var contents = f3d.Descendants("o").Where(o => o.Element("Name") != null).ToDictionary(o => (string)o.Element("Name").Attribute("v"));
+            contents["LayerContent1"].Remove();
+            if (entries == null)
+                contents["ImageContainer"].Remove();
+            else
+                contents["ImageContainer"].Element("Data").Add(XElement.Parse("<a>" + entries + "</a>").Elements());
+            string file = System.IO.Path.Combine(dir, "tree.f3d");
+            using (var zip = ZipFile.Open(file, ZipArchiveMode.Create))
+            {
+                using (var stream = zip.CreateEntry("project.f3d").Open())
+                    f3d.Save(stream);
+                zip.CreateEntryFromFile(TreePhoto(), "project_Images/tree.jpg");
+            }
+
+            var project = AppModel.ImportF3d(file, System.IO.Path.Combine(dir, "extracted"), out _);
+            using (var export = new MemoryStream())
+            {
+                F3dSerializer.SaveZip(project, CultureInfo.GetCultureInfo("en-US"), export, "1.0");
+                using (var zip = new ZipArchive(export))
+                using (var stream = zip.GetEntry("project.f3d").Open())
+                {
+                    var images = XElement.Load(stream).Descendants("o").Single(o => (string)o.Element("Name")?.Attribute("v") == "ImageContainer");
+                    Assert.Equal(new[] { "tree.jpg" }, images.Element("Data").Elements().Select(o => (string)o.Element("File").Attribute("v")));
+                }
             }
         }
 
