@@ -214,7 +214,8 @@ namespace F3droid
             }
         }
         /// <summary>
-        /// Reapplies button labels so a language change made elsewhere shows on return.
+        /// Reapplies button labels so a language change made elsewhere shows on return, and
+        /// loads the selected image again when OnPause has freed it.
         /// </summary>
         protected override void OnResume()
         {
@@ -222,12 +223,14 @@ namespace F3droid
             {
                 base.OnResume();
                 LoadTranslations();
+                if (selectedImage.NullReference())
+                    SelectImage(selectedImageIndex);
             }
             catch (Exception ex) { ex.HandleException(); }
         }
         /// <summary>
-        /// Leaving the screen frees the bitmap and queues a project save. That save does nothing
-        /// when there are no unsaved changes.
+        /// Leaving the screen frees the bitmap, which OnResume loads again, and queues a project
+        /// save. That save does nothing when there are no unsaved changes.
         /// </summary>
         protected override void OnPause()
         {

@@ -123,6 +123,10 @@ namespace F3droid.Tests.App
 
                 phone.Tap("projectImagesButton");
                 string first = phone.Text("imagesImageNameText");
+                // another app in front and back again: the photo is shown again
+                Device.Invoke(() => Device.CurrentActivity.StartActivity(typeof(Android.App.Activity)));
+                phone.Back();
+                Assert.NotNull(Device.Invoke(() => ((Android.Widget.ImageView)Device.Find("imagesImageView")).Bitmap));
                 phone.Tap("imagesNextButton");
                 Assert.Contains("tree.jpg", new[] { first, phone.Text("imagesImageNameText") });
                 Assert.NotEqual(first, phone.Text("imagesImageNameText"));
