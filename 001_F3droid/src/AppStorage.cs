@@ -370,9 +370,9 @@ namespace F3droid
 					}
 
 					string timestampDirPath = EmailShareAttachments.CreateDirPath(attachmentTimestamp);
-					// The file name is combined with the directory without further checks, so a
-					// name containing directory separators leads outside the timestamp directory.
-					attachmentFilePath = Path.Combine(timestampDirPath, attachmentFileNameAndExt);
+					// Only the last part of the name is used, so a name containing directory
+					// separators stays inside the timestamp directory.
+					attachmentFilePath = Path.Combine(timestampDirPath, Path.GetFileName(attachmentFileNameAndExt));
 
 					// The caller's stream is disposed here. The second overload disposes it again
 					// in its finally block, which must tolerate a double dispose.

@@ -25,6 +25,12 @@ namespace F3droid
 
             using (Bitmap bitmap = LoadImage(filePath))
             {
+                // An image that cannot be decoded is left as it is.
+                if (bitmap == null)
+                {
+                    return;
+                }
+
                 Matrix matrix = new Matrix();
 
                 // Scale is added before rotation, so the matrix scales first, then rotates or

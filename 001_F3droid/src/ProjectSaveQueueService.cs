@@ -55,9 +55,9 @@ namespace F3droid
             {
                 const string channelName = "ProjectSaveQueueServiceNotification channel";
 
-                // Importance None keeps the notification from making a sound or disturbing the
+                // Importance Low shows the notification without a sound, so it does not disturb the
                 // user while a save runs.
-                var channel = new NotificationChannel(channelId, channelName, NotificationImportance.None);
+                var channel = new NotificationChannel(channelId, channelName, NotificationImportance.Low);
 
                 var manager = (NotificationManager)GetSystemService(NotificationService);
                 manager.CreateNotificationChannel(channel);
@@ -131,7 +131,7 @@ namespace F3droid
                 }
                 catch (Exception ex)
                 {
-                    Log.Error($"Failed to save! (scheduled at: {saveOp})", ex);
+                    Log.Error($"Failed to save! (scheduled at: {saveOp.SourcePos})", ex);
                     AppModel.ShowProjectSaveFailedToast();
                 }
             }

@@ -270,8 +270,9 @@ namespace F3droid {
 		}
 
 		/// <summary>
-		/// Returns false only when a file with that name exists and overwrite is off. An existing
-		/// file is rewritten through a plain "w" stream.
+		/// Returns false when a file with that name exists and overwrite is off, or when the
+		/// destination file cannot be created. An existing file is rewritten through a truncating
+		/// "wt" stream, so no bytes of its old content remain.
 		/// </summary>
 		public static bool CopyFile(string sourceNativeFilePath, TreeUri destinationTreeUri, string destinationNameAndExt, string destinationMimeType, bool overwrite) {
 			if(string.IsNullOrEmpty(sourceNativeFilePath)) {
@@ -293,11 +294,14 @@ namespace F3droid {
 			}
 			if(destinationFile == null) {
 				destinationFile = destinationTreeUri.CreateFile(destinationNameAndExt, destinationMimeType);
+				if(destinationFile == null) {
+					return false;
+				}
 			}
 
 			// Copy the file:
 			using(FileStream source = File.OpenRead(sourceNativeFilePath))
-			using(Stream destination = OpenStream(destinationFile, FileAccess.Write)) {
+			using(Stream destination = OpenStream(destinationFile, FileAccess.Write, FileMode.Truncate)) {
 				source.CopyTo(destination);
 			}
 			return true;
@@ -470,8 +474,12 @@ namespace F3droid {
 					} else if(IsDownloadsDocument(uri)) {
 						// DownloadsProvider
 						string id = DocumentsContract.GetDocumentId(uri);
-						// Downloads document ids are read here as numeric row ids.
-						Uri contentUri = ContentUris.WithAppendedId(Uri.Parse("content://downloads/public_downloads"), long.Parse(id, NumberStyles.Integer, CultureInfo.InvariantCulture));
+						// Downloads document ids are read here as numeric row ids; any other id has no
+						// path that can be derived.
+						if(!long.TryParse(id, NumberStyles.Integer, CultureInfo.InvariantCulture, out long rowId)) {
+							return null;
+						}
+						Uri contentUri = ContentUris.WithAppendedId(Uri.Parse("content://downloads/public_downloads"), rowId);
 						return GetDataColumn(context, contentUri, null, null);
 					} else if(IsMediaDocument(uri)) {
 						// MediaProvider
