@@ -348,12 +348,13 @@ namespace F3droid
                 }
                 catch (Exception exception)
                 {
-                    this.BeginHandlingBluetoothException(exception);
+                    // The opened port is released, and the failure is reported as an unknown
+                    // Bluetooth error, which closes the connection.
+                    binaryReader.Dispose();
+                    this.BeginHandlingBluetoothException(TryWrapAsUnspecifiedBluetoothException(exception, nameof(BluetoothReadingActivityBase<T>) + "." + nameof(this.OpenBluetoothConnectionAsync)).StoreFileLine());
+                    return;
                 }
 
-                // Reached even when OnBluetoothConnectionOpened threw or returned null; in that
-                // case the handler above has already closed the connection, and the reader is
-                // still built from a null deviceReader.
                 EventReader<T> reader = new EventReader<T>(deviceReader);
                 reader.DataReceived += (T data) =>
                 {
@@ -467,8 +468,8 @@ namespace F3droid
                     return;
 
                 Log.Debug("Opening Bluetooth connection...");
-                // Discovery is filtered to Success names only, so the Undefined fallback in
-                // SelectBluetoothDeviceAsync can only see devices that pass this predicate.
+                // A Success name only ends discovery early; every device found still reaches the
+                // Undefined fallback in SelectBluetoothDeviceAsync.
                 await this.GetAdapterAndOpenConnectionAsync((string? name) => this.MatchBluetoothDeviceName(name) == BluetoothNameMatch.Success);
             }
             catch (Exception exception)
