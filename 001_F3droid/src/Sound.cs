@@ -35,7 +35,7 @@ namespace F3droid
 
             /// <summary>
             /// Builds a fresh player for each playback. Any creation failure leaves the field null,
-            /// and Start then does nothing.
+            /// and PlayAsync then ends the playback at once.
             /// </summary>
             void RecreateMP()
             {
@@ -86,15 +86,15 @@ namespace F3droid
                 // playing completes at once without waiting.
                 if (!SetIsPlaying(true))
                 {
+                    // The task is created before Start, so even a very fast completion finds it.
+                    var source = tsc = new TaskCompletionSource<object>();
                     RecreateMP();
                     UI.Invoke(() =>
                     {
-                        try { mediaPlayer?.Start(); } catch { }
+                        // A player that could not be created or started ends the playback at once.
+                        try { mediaPlayer.Start(); } catch { OnPlaybackStopped(); }
                     });
-                    // The task is created after Start is queued, so a very fast completion may
-                    // find a null or older source and leave this task waiting.
-                    tsc = new TaskCompletionSource<object>();
-                    return tsc.Task;
+                    return source.Task;
                 }
                 return Task.FromResult<object>(null);
             }
