@@ -183,14 +183,14 @@ namespace F3droid
                     try
                     {
                         var translator = AppModel.GeneralSettings.Translator;
-                        // The dialog is not awaited. Its result is handled in the continuation,
-                        // and the layer is removed only when OK is chosen.
+                        // The dialog is not awaited. Its result is handled in the continuation on
+                        // the UI thread, and the layer is removed only when OK is chosen.
                         AndroidGUI.OpenMessageDialog(
                             translator.GetText("Layer", "DeleteLayerDialog_Title"),
                             translator.GetText("Layer", "DeleteLayerDialog_Message"),
                             translator.GetText("Common", "OKButton"),
                             translator.GetText("Common", "CancelButton"))
-                            .ContinueWith((t) => { OnDeleteLayerDialogReturned(t); });
+                            .ContinueWith((t) => { OnDeleteLayerDialogReturned(t); }, TaskScheduler.FromCurrentSynchronizationContext());
                     }
                     catch (Exception ex) { AppCore.HandleException(ex); }
                 };
@@ -229,8 +229,9 @@ namespace F3droid
                 base.OnResume();
 
                 // Reloaded on every resume, so a language change made on another screen shows on
-                // return.
-                LoadTranslations();
+                // return. There are no views to translate when OnCreate returned early.
+                if (layer2DRenderButton.NotNullReference())
+                    LoadTranslations();
                 // Coming back to this screen, including from the geometry editor, ends geometry
                 // editing.
                 AppModel.IsEditingGeometry = false;

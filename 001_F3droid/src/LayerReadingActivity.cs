@@ -244,7 +244,9 @@ namespace F3droid
             try
             {
                 base.OnResume();
-                LoadTranslations();
+                // There are no views to translate when OnCreate returned early.
+                if (statusView.NotNullReference())
+                    LoadTranslations();
             }
             catch (Exception ex)
             {

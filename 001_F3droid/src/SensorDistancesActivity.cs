@@ -110,7 +110,9 @@ namespace F3droid
 			try
 			{
 				base.OnResume();
-				LoadTranslations();
+				// There are no views to translate when OnCreate returned early.
+				if (FindViewById(Resource.Id.SensorDistancesTable_Label).NotNullReference())
+					LoadTranslations();
 			}
 			catch (Exception ex)
 			{

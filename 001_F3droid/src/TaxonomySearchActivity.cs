@@ -29,8 +29,8 @@ namespace F3droid
 			var translator = AppModel.GeneralSettings.Translator;
 
 			FindViewById<TextView>(Resource.Id.taxonomySearchLabel).Text = translator.GetText("Taxonomy", "SearchLabel");
-			// Before any search the result label shows a count of 0.
-			FindViewById<TextView>(Resource.Id.taxonomySearchResultLabel).Text = SafeString.Format(translator.CurrentLanguage, translator.GetText("Taxonomy", "SearchResultLabel"), 0);
+			// The result label shows the count of the listed results, 0 before any search.
+			FindViewById<TextView>(Resource.Id.taxonomySearchResultLabel).Text = SafeString.Format(translator.CurrentLanguage, translator.GetText("Taxonomy", "SearchResultLabel"), this.searchResults.Count);
 		}
 
 		protected override void OnCreate(Bundle bundle)
@@ -78,7 +78,7 @@ namespace F3droid
 						var translator = AppModel.GeneralSettings.Translator;
 						// Long names are cut to 64 characters plus "...". A 70-character name
 						// shows its first 64.
-						openRecentListTask = AndroidGUI.OpenItemsDialog(translator.GetText("Taxonomy", "RecentTreeSpeciesDialog_Title"), recentList.Select((n) => EmbeddedTaxonomy.GetDisplayName(n, translator.CurrentLanguage)).Select((str) => (str.Length < 64) ? str : str.Substring(0, 64) + "...").ToArray(), null, translator.GetText("Common", "CancelButton")).ContinueWith((t) =>
+						openRecentListTask = AndroidGUI.OpenItemsDialog(translator.GetText("Taxonomy", "RecentTreeSpeciesDialog_Title"), recentList.Select((n) => EmbeddedTaxonomy.GetDisplayName(n, translator.CurrentLanguage)).Select((str) => (str.Length <= 64) ? str : str.Substring(0, 64) + "...").ToArray(), null, translator.GetText("Common", "CancelButton")).ContinueWith((t) =>
 								{
 									// Cancelling yields null, which falls through to the search.
 									if (t.Result.DialogResult)
@@ -209,7 +209,9 @@ namespace F3droid
 
 				Zennorio.Common.ZennorioApp.InitializeActivity(this, AppStorage.LogFileSystem);
 
-				LoadTranslations();
+				// There are no views to translate when OnCreate redirected instead.
+				if (this.taxonomySearchEditText.NotNullReference())
+					LoadTranslations();
 			}
 			catch (Exception ex)
 			{
