@@ -212,7 +212,7 @@ namespace F3droid
 
 				if (terminate)
 				{
-					await report?.TrySaveAndSendAsync();
+					await (report?.TrySaveAndSendAsync() ?? Task.CompletedTask);
 					FinishAffinity();
 				}
 			}

@@ -88,8 +88,9 @@ namespace F3droid
             {
               try
               {
-                // The field is set to null before disposing so OnBackPressed sees no running
-                // render and leaves the screen instead of cancelling a disposed source.
+                // The field is set to null before disposing so OnBackPressed, which also runs on
+                // the UI thread, sees no running render and leaves the screen instead of
+                // cancelling a disposed source.
                 CancellationTokenSource cts = cancellationTokenSource;
                 Interlocked.Exchange(ref cancellationTokenSource, null);
                 cts.Dispose();
@@ -103,8 +104,7 @@ namespace F3droid
                   AppModel.StartActivityForState();
                 else
                 {
-                  // The continuation runs on a pool thread, so view changes are marshalled to the
-                  // UI thread.
+                  // The continuation already runs on the UI thread, so this runs inline.
                   RunOnUiThread(() =>
                   {
                     textView.Visibility = ViewStates.Gone;
@@ -119,7 +119,7 @@ namespace F3droid
               {
                 AppCore.HandleException(e);
               }
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
       }
       catch (Exception e)
