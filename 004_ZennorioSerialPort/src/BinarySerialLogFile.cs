@@ -70,7 +70,7 @@ namespace Zennorio.SerialPort
                 {
                     // The "K" specifier writes the offset or "Z" according to timestamp.Kind, and
                     // Parser reads it back with AdjustToUniversal.
-                    var timestampString = timestamp.ToString(TimestampFormatString);
+                    var timestampString = timestamp.ToString(TimestampFormatString, CultureInfo.InvariantCulture);
 
                     var dateBytes = Encoding.ASCII.GetBytes(timestampString);
                     stream.Write(dateBytes, 0, dateBytes.Length);
@@ -210,11 +210,13 @@ namespace Zennorio.SerialPort
             }
 
             /// <summary>
-            /// Tops the buffer up until it is full or the stream ends. Returns false only when
-            /// nothing at all was read.
+            /// Tops the buffer up until it is full or the stream ends, doubling a buffer that is
+            /// already full. Returns false only when nothing at all was read.
             /// </summary>
             private bool FillBuffer()
             {
+                if (count == buffer.Length)
+                    Array.Resize(ref buffer, buffer.Length * 2);
                 var required = buffer.Length - count;
                 var flag = false;
                 while (required > 0)
@@ -235,10 +237,11 @@ namespace Zennorio.SerialPort
 
             private int GetLineLength()
             {
-                // Starts at 1, so a '\n' in the first byte is not treated as a line end.
+                // A record ends with the "\r\n" that Append writes, so a lone '\n' in a payload
+                // stays inside its record. Starts at 1, so the '\r' before the '\n' can be checked.
                 for (var i = 1; i < this.count; i++)
                 {
-                    if (this.buffer[i] == '\n')
+                    if (this.buffer[i] == '\n' && this.buffer[i - 1] == '\r')
                     {
                         return i + 1;
                     }
@@ -262,8 +265,8 @@ namespace Zennorio.SerialPort
             {
                 while (true)
                 {
-                    // A line longer than the 1024-byte buffer never finds its '\n' even after
-                    // refilling, so reading stops there without error.
+                    // A line longer than the buffer fills it without a line end; FillBuffer then
+                    // grows the buffer and reads on.
                     var lineLength = GetLineLength();
                     if (lineLength == -1)
                     {
@@ -275,6 +278,9 @@ namespace Zennorio.SerialPort
                         lineLength = GetLineLength();
                         if (lineLength == -1)
                         {
+                            if (count == buffer.Length)
+                                continue;
+
                             // Trailing bytes with no final newline are left unread.
                             break;
                         }

@@ -13,10 +13,9 @@ namespace Zennorio.SerialPort.Readers
         private readonly IBinarySerialPortReader reader;
         /// <summary>
         /// Holds unconsumed bytes in positions 0 to bufferSize-1; a line longer than 1024 bytes
-        /// without a terminator fills it, so the next read asks for zero bytes and Read returns
-        /// false.
+        /// without a terminator fills it, and Read then doubles it before reading on.
         /// </summary>
-        private readonly byte[] buffer = new byte[1024];
+        private byte[] buffer = new byte[1024];
         private int bufferSize;
 
         public BinaryLineReader(IBinarySerialPortReader binaryReader)
@@ -56,6 +55,9 @@ namespace Zennorio.SerialPort.Readers
                 }
                 else
                 {
+                    if (bufferSize == buffer.Length)
+                        Array.Resize(ref buffer, buffer.Length * 2);
+
                     int numBytesRead = ReadBytes();
                     bufferSize += numBytesRead;
                     // Zero bytes read ends the loop; any bytes still buffered without a terminator

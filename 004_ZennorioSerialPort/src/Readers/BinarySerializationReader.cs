@@ -49,6 +49,14 @@ namespace Zennorio.SerialPort.Readers
 
         public bool Read(out KeyValuePair<TimeSpan, string> dataOut)
         {
+            // A closed reader gives no more readings; one that closes itself after serving its
+            // last reading still has that reading logged and returned.
+            if (!IsOpen)
+            {
+                dataOut = new KeyValuePair<TimeSpan, string>();
+                return false;
+            }
+
             KeyValuePair<TimeSpan, KeyValuePair<string, byte[]>> line;
             try
             {
@@ -68,13 +76,6 @@ namespace Zennorio.SerialPort.Readers
                 throw;
             }
 
-            // The inner reader may have closed during the read; the reading is then neither logged
-            // nor returned.
-            if (!IsOpen)
-            {
-                dataOut = new KeyValuePair<TimeSpan, string>();
-                return false;
-            }
             // save the data we receive to the file
             BinarySerialLogFile.Append(FilePath, startTime + line.Key, line.Value.Value);
             // the key is the reading time since start

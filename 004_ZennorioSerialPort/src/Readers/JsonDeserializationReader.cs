@@ -40,7 +40,7 @@ namespace Zennorio.SerialPort.Readers
         {
             try
             {
-                jsonReader.Dispose();
+                jsonReader?.Dispose();
             }
             finally
             {

@@ -106,9 +106,9 @@ namespace Zennorio.SerialPort.Readers
                 this.jsonWriter.WriteObjectEnd();
                 throw;
             }
-            // A reading that arrives while the inner reader reports closed is dropped and not
-            // logged.
-            if (!this.IsOpen)
+            // A reading that arrives after Close has dropped the writer is not logged nor
+            // returned; one served just before the inner reader closed itself is kept.
+            if (this.jsonWriter == null)
             {
                 dataOut = default;
                 return false;

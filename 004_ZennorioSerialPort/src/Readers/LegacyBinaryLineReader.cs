@@ -9,7 +9,7 @@ namespace Zennorio.SerialPort.Readers
         private readonly Encoding encoding;
         private readonly bool stripHighBit;
         private readonly bool autoClose;
-        private readonly byte[] buffer = new byte[1024];
+        private byte[] buffer = new byte[1024];
         private readonly IBinarySerialPortReader reader;
         private int bufferSize;
 
@@ -60,8 +60,11 @@ namespace Zennorio.SerialPort.Readers
                 }
                 else
                 {
-                    // When the 1024-byte buffer is full with no newline, this asks for 0 bytes; a
-                    // result of 0 is then taken as the end.
+                    // A buffer full with no newline holds part of a longer line, so it doubles
+                    // before reading on; a result of 0 is then only the end of the stream.
+                    if (bufferSize == buffer.Length)
+                        Array.Resize(ref buffer, buffer.Length * 2);
+
                     var bytesRead = reader.Read(buffer, bufferSize, buffer.Length - bufferSize);
 
                     bufferSize += bytesRead;

@@ -62,8 +62,12 @@ namespace Zennorio.SerialPort.Readers
                     try
                     {
                         // Exceptions are queued in order with the data and rethrown by Read as an
-                        // IOException; the loop keeps reading afterwards.
+                        // IOException; the loop reads on once Read has taken them, or the inner
+                        // reader was closed, so a reader failing on every call is not polled
+                        // nonstop.
                         dataRead!.Add(new Tuple<T, Exception?>(default!, exception));
+                        while (dataRead.Count > 0 && reader.IsOpen)
+                            Thread.Sleep(maxSleepTime);
                     }
                     catch (Exception throwException)
                     {

@@ -106,9 +106,9 @@ namespace Zennorio.SerialPort.Zennorio3D
 			// Clear keeps that same line afterwards.
 			var rawLines = Lines.Take(Lines.Count - (keepLastLine ? 1 : 0)).Select(l => l.Parse()).Where(pl => pl != null)
 				.Select(pl => pl!.Value).ToArray();
-			// GetMetadata runs over all lines, including any kept last line, and it must run
-			// before Clear empties the list.
-			var metadata = GetMetadata();
+			// The metadata comes from this block's lines only, the newest one winning as in
+			// GetMetadata, so a kept last line does not lend its metadata to this block.
+			var metadata = rawLines.Select(pl => pl.Metadata).LastOrDefault(m => m != null);
 			// Only measurement lines are passed to the channel mixer. Metadata and XML lines would
 			// be counted as samples.
 			var rawLinesWithoutMetadataOrXML = rawLines.Where(pl => !pl.IsXmlOrMetadataLine).ToArray();

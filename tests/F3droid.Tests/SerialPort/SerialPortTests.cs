@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using F3droid.Tests.Support;
 using Mechanical.FileFormats;
 using Mechanical.IO;
@@ -37,12 +39,26 @@ namespace F3droid.Tests.SerialPort
             public bool IsOpen { get; private set; } = true;
         }
 
+        // a link that fails on every read until it is closed
+        class FailingPort : IBinarySerialPortReader
+        {
+            public int Reads;
+            public int Read(byte[] buffer, int offset, int count)
+            {
+                if (!IsOpen) return 0;
+                Interlocked.Increment(ref Reads);
+                throw new IOException("link lost");
+            }
+            public void Close() => IsOpen = false;
+            public bool IsOpen { get; private set; } = true;
+        }
+
         [Fact]
         public void DeviceLinesBecomeBlocksAndAreRecorded()
         {
             var log = BinarySerialLogFile.GetUnusedFilePath(NewFolder());
             var start = DateTime.UtcNow.AddSeconds(-1);
-            using (var device = new DeviceListener(
+            using (var device = new DeviceListener(new string('x', 1500),
                 ">>>B,84,4728.1234N01903.5678E 150324 101530",
                 "IN 0 512 487", "IN 1 0 455", "IN 2 498 530", "IN 3 610 575",
                 "IN 0 512 NO", "IN 1 0 455", "IN 2 498 530", "IN 3 610 575",
@@ -82,10 +98,34 @@ namespace F3droid.Tests.SerialPort
             using (var parser = new BinarySerialLogFile.Parser(log))
             {
                 var records = parser.ReadToEnd().ToList();
-                Assert.Equal(13, records.Count);
-                Assert.Equal("IN 0 512 487\r\n", records[1].Value);
+                Assert.Equal(14, records.Count);
+                Assert.Equal(1502, records[0].Value.Length);
+                Assert.Equal("IN 0 512 487\r\n", records[2].Value);
                 Assert.All(records, r => Assert.InRange(r.Key, start, DateTime.UtcNow));
             }
+        }
+
+        [Fact]
+        public void ALinkFailingOnEveryReadIsReadOncePerReportedError()
+        {
+            var port = new FailingPort();
+            var reader = new F3DReader(port, 8, new ChannelMixer(), null);
+            SpinWait.SpinUntil(() => port.Reads > 0, 5000);
+            Thread.Sleep(300);
+            Assert.Equal(1, port.Reads);
+            Assert.Throws<IOException>(() => reader.Read(out _));
+            reader.Close();
+        }
+
+        [Fact]
+        public void APoppedBlockKeepsItsOwnVoltageWhenTheKeptLineHasTheNext()
+        {
+            var builder = new F3DBlockBuilder(F3DRawDataReader.DefaultEncoding);
+            foreach (var line in new[] { "IN 0 512 487", "IN 1 0 455", ">>>B,79," })
+                builder.AddLine(DateTime.UtcNow, Encoding.Latin1.GetBytes(line));
+            var block = builder.PopBlock(new ChannelMixer(), 8, 84, true);
+            Assert.Equal(84, block.Voltage);
+            Assert.Equal(79, builder.GetMetadata().Value.Battery);
         }
 
         [Fact]
@@ -129,9 +169,21 @@ namespace F3droid.Tests.SerialPort
             Assert.Equal(Path.Combine(folder, "01.txt"), BinarySerialLogFile.GetUnusedFilePath(folder));
             var time = new DateTime(2024, 3, 15, 10, 15, 30, 123, DateTimeKind.Utc);
             var path = Path.Combine(folder, "9.txt");
-            BinarySerialLogFile.Append(path, time, Encoding.Latin1.GetBytes("IN 0 512 487"));
-            BinarySerialLogFile.Append(path, time, new byte[0]);
-            BinarySerialLogFile.Append(path, time.AddSeconds(1), new byte[] { (byte)'A', 0xE9, 7 });
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                BinarySerialLogFile.Append(path, time, Encoding.Latin1.GetBytes("IN 0 512 487"));
+                BinarySerialLogFile.Append(path, time, new byte[0]);
+                BinarySerialLogFile.Append(path, time.AddSeconds(1), new byte[] { (byte)'A', 0xE9, 7 });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            BinarySerialLogFile.Append(path, time.AddSeconds(2), Encoding.Latin1.GetBytes("1\n2"));
+            BinarySerialLogFile.Append(path, time.AddSeconds(3), Encoding.Latin1.GetBytes(new string('x', 1500)));
+            BinarySerialLogFile.Append(path, time.AddSeconds(4), Encoding.Latin1.GetBytes("end"));
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "");
             File.WriteAllText(Path.Combine(folder, "02.txt"), "");
 
@@ -139,28 +191,41 @@ namespace F3droid.Tests.SerialPort
             Assert.Equal(new[] { "02.txt", "9.txt" }, BinarySerialLogFile.GetRecordingFilePaths(folder).Select(Path.GetFileName));
             Assert.Equal(Path.Combine(folder, "10.txt"), BinarySerialLogFile.GetUnusedFilePath(folder));
             using (var parser = new BinarySerialLogFile.Parser(path))
-                Assert.Equal(new[] { KeyValuePair.Create(time, "IN 0 512 487\r\n"), KeyValuePair.Create(time.AddSeconds(1), "A□□\r\n") }, parser.ReadToEnd());
+                Assert.Equal(new[] { KeyValuePair.Create(time, "IN 0 512 487\r\n"), KeyValuePair.Create(time.AddSeconds(1), "A□□\r\n"),
+                    KeyValuePair.Create(time.AddSeconds(2), "1\n2\r\n"), KeyValuePair.Create(time.AddSeconds(3), new string('x', 1500) + "\r\n"),
+                    KeyValuePair.Create(time.AddSeconds(4), "end\r\n") }, parser.ReadToEnd());
         }
 
         [Fact]
         public void SerializationReaderPassesLinesOnAndLogsTheirBytes()
         {
             var path = Path.Combine(NewFolder(), "01.txt");
-            var source = new ByteSource("IN 0 512 487\r\n\r\n>>>B,84,\n");
+            var source = new ByteSource("IN 0 512 487\r\n\r\n" + new string('x', 1500) + "\r\n>>>B,84,\n");
             var reader = new BinarySerializationReader(
                 new TimeStampReader<KeyValuePair<string, byte[]>>(new LegacyBinaryLineReader(source, F3DRawDataReader.DefaultEncoding, autoClose: false)), path);
 
             Assert.True(reader.Read(out var first));
             Assert.Equal("IN 0 512 487", first.Value);
+            Assert.True(reader.Read(out var noise));
+            Assert.Equal(1500, noise.Value.Length);
             Assert.True(reader.Read(out var second));
             Assert.Equal(">>>B,84,", second.Value);
             Assert.False(reader.Read(out _));
             Assert.True(source.IsOpen);
 
             using (var parser = new BinarySerialLogFile.Parser(path))
-                Assert.Equal(new[] { "IN 0 512 487\r\n", ">>>B,84,\r\n" }, parser.ReadToEnd().Select(r => r.Value));
+                Assert.Equal(new[] { "IN 0 512 487\r\n", new string('x', 1500) + "\r\n", ">>>B,84,\r\n" }, parser.ReadToEnd().Select(r => r.Value));
             Assert.False(new LegacyBinaryLineReader(source, F3DRawDataReader.DefaultEncoding).Read(out _));
             Assert.False(source.IsOpen);
+
+            // a reader that reports closed right after its last line
+            var listPath = Path.Combine(NewFolder(), "01.txt");
+            var list = new BinarySerializationReader(new TimeStampReader<KeyValuePair<string, byte[]>>(
+                new EnumerableReader<KeyValuePair<string, byte[]>>(KeyValuePair.Create("last", Encoding.ASCII.GetBytes("last")))), listPath);
+            Assert.True(list.Read(out var last));
+            Assert.Equal("last", last.Value);
+            using (var parser = new BinarySerialLogFile.Parser(listPath))
+                Assert.Equal("last\r\n", parser.ReadToEnd().Single().Value);
         }
 
         [Fact]
@@ -169,13 +234,16 @@ namespace F3droid.Tests.SerialPort
             KeyValuePair<TimeSpan, KeyValuePair<string, byte[]>> Line(double seconds, string text)
                 => KeyValuePair.Create(TimeSpan.FromSeconds(seconds), KeyValuePair.Create(text, Encoding.ASCII.GetBytes(text)));
             var source = new EnumerableReader<KeyValuePair<TimeSpan, KeyValuePair<string, byte[]>>>(new Func<KeyValuePair<TimeSpan, KeyValuePair<string, byte[]>>>[] {
-                () => Line(0.5, "IN 0 512 487"), () => throw new IOException("link lost"), () => Line(1.25, "<f2>84<\\f2>"), () => Line(2, "unread") });
+                () => Line(0.5, "IN 0 512 487"), () => throw new IOException("link lost"), () => Line(1.25, "<f2>84<\\f2>"), () => Line(2, "last") });
             var json = new MemoryStream();
             var writer = new JsonSerializationReader(source, new JsonWriter(json.ToTextWriter(Encoding.UTF8, "\n")));
             Assert.True(writer.Read(out var first));
             Assert.Equal("IN 0 512 487", first.Value);
             Assert.Throws<IOException>(() => writer.Read(out _));
             Assert.True(writer.Read(out _));
+            Assert.True(writer.Read(out var last));
+            Assert.Equal("last", last.Value);
+            Assert.False(writer.Read(out _));
             writer.Close();
 
             var reader = new JsonDeserializationReader(new JsonReader(new MemoryStream(json.ToArray()).ToTextReader()));
@@ -184,7 +252,10 @@ namespace F3droid.Tests.SerialPort
             Assert.Contains("link lost", Assert.Throws<IOException>(() => reader.Read(out _)).Data["serialPortException"].ToString());
             Assert.True(reader.Read(out replayed));
             Assert.Equal(KeyValuePair.Create(TimeSpan.FromSeconds(1.25), "<f2>84<\\f2>"), replayed);
+            Assert.True(reader.Read(out replayed));
+            Assert.Equal("last", replayed.Value);
             Assert.False(reader.Read(out _));
+            reader.Close();
         }
     }
 }
