@@ -308,7 +308,7 @@ namespace F3droid {
 		}
 
 		/// <summary>
-		/// Queries the volume behind the tree root with fstatvfs. Available blocks times block size
+		/// Queries the volume behind the tree root with fstatvfs. Available blocks times fragment size
 		/// gives the bytes, for example 1000 × 4096 = 4,096,000. Null input or any failure returns
 		/// null.
 		/// </summary>
@@ -323,7 +323,7 @@ namespace F3droid {
 					return null;
 				}
 				Android.Systems.StructStatVfs stat = Android.Systems.Os.Fstatvfs(file.FileDescriptor);
-				long bytesPerBlock = stat.FBsize; // the fragment size in Bytes
+				long bytesPerBlock = stat.FFrsize; // the fragment size in Bytes
 				return stat.FBavail * bytesPerBlock; // available on unprivileged user:
 			} catch(Exception ex) {
 				Log.Warn("Failed to determine free disk space!", ex);

@@ -14,11 +14,14 @@ namespace Android.Systems {
 
 		internal StructStatVfs(DriveInfo drive) {
 			FBsize = BlockSize;
+			FFrsize = BlockSize;
 			FBavail = drive.AvailableFreeSpace / BlockSize;
 		}
 
 		public long FBavail { get; }
 
 		public long FBsize { get; }
+
+		public long FFrsize { get; }
 	}
 }

@@ -145,7 +145,7 @@ namespace F3droid.Tests.App
         [Theory]
         [InlineData(null)]
         [InlineData("<o><File t='s' v='tree.jpg' /><Title t='s' v='Tree' /></o><o><File t='s' v='TREE.JPG' /><Title t='s' v='Tree' /></o>")]
-        public void ImportedF3dKeepsItsPhotoInTheExport(string entries)
+        public void ImportedF3dKeepsItsPhotoInTheExport(string? entries)
         {
             string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "f3droid-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
