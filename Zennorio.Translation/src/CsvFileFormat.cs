@@ -108,15 +108,15 @@ namespace Zennorio.Translation
 
 				// parse the column headers, which represent languages
 
-				var itemInfo = new CultureInfo[reader.Record.Count - 2];
-				for (var i = 0; i < itemInfo.Length; i++)
+				var languages = new CultureInfo[reader.Record.Count - 2];
+				for (var i = 0; i < languages.Length; i++)
 				{
 					var name = reader.Record[i + 2].ToString();
 					try
 					{
 						// An unknown culture name aborts the load, and the name is attached to the
 						// exception.
-						itemInfo[i] = CultureInfo.GetCultureInfo(name);
+						languages[i] = CultureInfo.GetCultureInfo(name);
 					}
 					catch (Exception ex)
 					{
@@ -130,24 +130,24 @@ namespace Zennorio.Translation
 				var newTranslator = new EditableTranslator();
 				// English is preferred as the current language; otherwise the first language
 				// column is used.
-				var containsEnglish = itemInfo.FirstOrDefault(l => Translator.LanguageComparer.Equals(l, Translator.EnglishLanguage)).NotNullReference();
-				newTranslator.CurrentLanguage = containsEnglish ? Translator.EnglishLanguage : itemInfo[0];
+				var containsEnglish = languages.FirstOrDefault(l => Translator.LanguageComparer.Equals(l, Translator.EnglishLanguage)).NotNullReference();
+				newTranslator.CurrentLanguage = containsEnglish ? Translator.EnglishLanguage : languages[0];
 
 				while (reader.Read())
 				{
 					var catalog = reader.Record[0].ToString();
 					var key = reader.Record[1].ToString();
 
-					for (var i = 0; i < itemInfo.Length; i++)
+					for (var i = 0; i < languages.Length; i++)
 						if (!reader.Record[i + 2].NullOrWhiteSpace)
 						{
 							var translation = reader.Record[i + 2].ToString();
-							newTranslator.SetTranslation(catalog, key, translation, itemInfo[i]);
+							newTranslator.SetTranslation(catalog, key, translation, languages[i]);
 						}
 				}
 
 				// create empty translations for languages
-				itemInfo.ToList().ForEach(l => newTranslator.Catalogs.First().AddOrGetTranslations(l));
+				languages.ToList().ForEach(l => newTranslator.Catalogs.First().AddOrGetTranslations(l));
 
 				return newTranslator;
 			}
