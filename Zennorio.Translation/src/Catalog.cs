@@ -111,12 +111,12 @@ namespace Zennorio.Translation
 
 		public bool RemoveLanguage(CultureInfo language)
 		{
-			if (!translations.TryGetValue(language, out var translation))
+			if (!translations.TryGetValue(language, out var dictionary))
 				return false;
 			translations.Remove(language);
 			// Returns false both for an unknown language and for one that had no keys, although an
 			// empty one is still removed.
-			return translation.Count != 0;
+			return dictionary.Count != 0;
 		}
 
 		public override string ToString()
