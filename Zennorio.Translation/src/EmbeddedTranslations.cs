@@ -19,7 +19,7 @@ namespace Zennorio.Translation
 				// The resource name has to match the embedded file's manifest name, which is the
 				// default namespace plus the file name.
 				using (var stream = assembly.GetManifestResourceStream("Zennorio.Translation.android.csv"))
-					newTranslator = CsvFileFormat.LoadFrom(stream.ToTextReader(), global::Mechanical.FileFormats.CsvFormat.International);
+					newTranslator = CsvFileFormat.LoadFrom(stream.ToTextReader(), Mechanical.FileFormats.CsvFormat.International);
 				Interlocked.CompareExchange(ref translator, newTranslator, null);
 			}
 
