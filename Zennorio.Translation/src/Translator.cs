@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using Mechanical.DataStores;
-using DataStore = Mechanical.DataStores.DataStore;
 
 namespace Zennorio.Translation
 {
