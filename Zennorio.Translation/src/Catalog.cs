@@ -104,9 +104,8 @@ namespace Zennorio.Translation
 			if (translation.NullReference())
 				throw new ArgumentNullException("translation").StoreFileLine();
 
-			var dictionary = AddOrGetTranslations(language);
 			// An existing translation for the key is overwritten.
-			dictionary[key] = translation;
+			AddOrGetTranslations(language)[key] = translation;
 		}
 
 		public bool RemoveLanguage(CultureInfo language)

@@ -157,8 +157,7 @@ namespace Zennorio.Translation
         {
             if (language.NullReference()) language = CurrentLanguage;
             // Setting a translation in an unknown catalog creates that catalog.
-            Catalog catalogInstance = AddOrGetCatalog(catalog);
-            catalogInstance.SetTranslation(key, translation, language);
+            AddOrGetCatalog(catalog).SetTranslation(key, translation, language);
         }
 
         /// <summary>
