@@ -126,7 +126,7 @@ namespace Zennorio.Taxonomy {
             // all entries would end up holding the last row's values.
             string[] translationStrings = new string[translations.Count];
             string[] emptyStrings = new string[translations.Count];
-            double[] constantStrings = new double[constantNames.Count];
+            double[] constantValues = new double[constantNames.Count];
 
             while (reader.Read()) {
 
@@ -172,11 +172,11 @@ namespace Zennorio.Taxonomy {
                     if (str.NullOrWhiteSpace()) {
                         // An empty constant cell becomes NaN, which means the value was not given.
                         // FillDataBase, SaveTo and the export all treat NaN that way.
-                        constantStrings[i] = double.NaN;
+                        constantValues[i] = double.NaN;
                     } else {
                         // When parsing fails, TryParse leaves 0 in the slot. The error is recorded
                         // and the row is still kept.
-                        if (!double.TryParse(str, NumberStyles.Float, reader.Format.Culture, out constantStrings[i])) {
+                        if (!double.TryParse(str, NumberStyles.Float, reader.Format.Culture, out constantValues[i])) {
                             result.errors.Add(new TaxonomyError(SafeString.DebugFormat("Failed to parse constant! Constant name: {0}; Constant Value: {1}", constantNames[i], str), reader.LineNumber));
                         }
                     }
@@ -184,7 +184,7 @@ namespace Zennorio.Taxonomy {
 
                 // Rows with no translation at all share the one emptyStrings array instead of
                 // getting a copy, so that array must only ever hold nulls.
-                entries.Add(new CsvEntry(id, parentId, latin, hasNonNullTranslations ? CopyArray(translationStrings) : emptyStrings, CopyArray(constantStrings)));
+                entries.Add(new CsvEntry(id, parentId, latin, hasNonNullTranslations ? CopyArray(translationStrings) : emptyStrings, CopyArray(constantValues)));
             }
 
             Dictionary<int, SlimTaxonomyNode> createdNodes = new Dictionary<int, SlimTaxonomyNode>();
