@@ -275,8 +275,7 @@ namespace Zennorio.Taxonomy {
                 writer.Write(node.ID);
 
                 if (node.Parent.NullReference()) {
-                    // -1 is NoParentID, so roots load back as roots.
-                    writer.Write(-1);
+                    writer.Write(NoParentID);
                 } else {
                     writer.Write(node.Parent.ID);
                 }
