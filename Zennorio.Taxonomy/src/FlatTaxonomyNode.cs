@@ -210,11 +210,11 @@ namespace Zennorio.Taxonomy
 				{
 					var translation = translationElement.Value;
 
-					var localizationStringKey = DataStore.UnescapeName(translationElement.Name.LocalName);
+					var cultureName = DataStore.UnescapeName(translationElement.Name.LocalName);
 
 					// The element name holds the culture name written by SaveToXElement, such as
 					// "en-US", and an unknown name throws here.
-					var culture = CultureInfo.GetCultureInfo(localizationStringKey);
+					var culture = CultureInfo.GetCultureInfo(cultureName);
 
 					translations.Add(new KeyValuePair<CultureInfo, String>(culture, translation));
 				}
