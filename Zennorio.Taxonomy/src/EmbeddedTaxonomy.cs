@@ -37,9 +37,9 @@ namespace Zennorio.Taxonomy
 				return;
 			}
 
-			var assemb = Assembly.GetExecutingAssembly();
+			var assembly = Assembly.GetExecutingAssembly();
 
-			using (var manifestStream = assemb.GetManifestResourceStream("Zennorio.Taxonomy.filled_taxonomy.csv"))
+			using (var manifestStream = assembly.GetManifestResourceStream("Zennorio.Taxonomy.filled_taxonomy.csv"))
 			{
 				using (var csv = new CsvReader(manifestStream.ToTextReader(), CsvFormat.International))
 				{
