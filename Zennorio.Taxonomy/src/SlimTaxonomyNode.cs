@@ -71,18 +71,18 @@ namespace Zennorio.Taxonomy
 			{
 				StringBuilder path = new StringBuilder();
 
-				SlimTaxonomyNode child = this;
+				SlimTaxonomyNode node = this;
 
-				while (child.NotNullReference())
+				while (node.NotNullReference())
 				{
 					if (path.Length != 0)
 					{
 						path.Insert(0, '/');
 					}
 
-					path.Insert(0, child.Latin);
+					path.Insert(0, node.Latin);
 
-					child = child.Parent;
+					node = node.Parent;
 				}
 
 				return path.ToString();
