@@ -899,7 +899,7 @@ namespace Zennorio.Taxonomy {
 
             // Marks every unprocessed node whose children are all processed. Leaves have no
             // children, so the first call marks exactly the leaves.
-            Action fillMarkedsWithAllProcessedChildren = () => { //adds the sets, whose children are already processed
+            Action markNodesWithAllChildrenProcessed = () => { //adds the nodes whose children are already processed
                 this.ForEachNode((node, depth) => {
                     if (!processedNodes.Contains(node)) {
                         bool allChildrenAreProcessed = true;
@@ -925,7 +925,7 @@ namespace Zennorio.Taxonomy {
             }
             virtualRoot.MutableChildren.AddRange(this.roots);
 
-            fillMarkedsWithAllProcessedChildren();
+            markNodesWithAllChildrenProcessed();
 
             do {
                 this.ForEachNode((node, depth) => {
@@ -998,7 +998,7 @@ namespace Zennorio.Taxonomy {
 
                 keepMarkingsFor.Clear();
 
-                fillMarkedsWithAllProcessedChildren();
+                markNodesWithAllChildrenProcessed();
 
             } while (markedToProcess.Count > 0);
 
