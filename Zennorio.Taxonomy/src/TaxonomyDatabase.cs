@@ -992,8 +992,8 @@ namespace Zennorio.Taxonomy {
                 }
                 markedToProcess.Clear();
 
-                foreach (var kMark in keepMarkingsFor) {
-                    markedToProcess.Add(kMark);
+                foreach (var keptNode in keepMarkingsFor) {
+                    markedToProcess.Add(keptNode);
                 }
 
                 keepMarkingsFor.Clear();
