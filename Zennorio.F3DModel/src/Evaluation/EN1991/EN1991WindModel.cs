@@ -370,29 +370,29 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
 			bool IsValidNumber(double value) =>   (!double.IsNaN(value)) && (!double.IsInfinity(value))  &&  (value > 0.0000000001) ; 
 			
 			//Return the slices for both the trunk and the crown
-			double maxHeight2 = maxHeight;
+			double trunkMaxHeight = maxHeight;
 
 			
 			double centerHeightInMeters;
 			//Trunk
-			double area = GetClampedAreaBetween(minHeight, ref maxHeight2, out centerHeightInMeters, trunkAreaCalculator);
+			double area = GetClampedAreaBetween(minHeight, ref trunkMaxHeight, out centerHeightInMeters, trunkAreaCalculator);
 			if (IsValidNumber(area) && IsValidNumber(centerHeightInMeters))
 			{
 				// The trunk always uses drag factor 1, and only the crown uses DragFactor. The
 				// pressure is taken at the clamped top of the slice, the highest and so largest
 				// value within it.
-				double force = CalculateForceAtHeight(1, area, basicWindVelocity,airTemperatureInCelsius, terrain, maxHeight2);
-				TreeSliceForce result = new TreeSliceForce(minHeight, maxHeight2, centerHeightInMeters, force, true);
+				double force = CalculateForceAtHeight(1, area, basicWindVelocity,airTemperatureInCelsius, terrain, trunkMaxHeight);
+				TreeSliceForce result = new TreeSliceForce(minHeight, trunkMaxHeight, centerHeightInMeters, force, true);
 				results.Add(result);
 			}
 
-			double maxHeight3 = maxHeight;
+			double crownMaxHeight = maxHeight;
 			//Crown
-			area = GetClampedAreaBetween(minHeight, ref maxHeight3, out centerHeightInMeters, crownAreaCalculator);
+			area = GetClampedAreaBetween(minHeight, ref crownMaxHeight, out centerHeightInMeters, crownAreaCalculator);
 			if (IsValidNumber(area) && IsValidNumber(centerHeightInMeters))
 			{
-				double force = CalculateForceAtHeight(crownDragFactor, area, basicWindVelocity,airTemperatureInCelsius, terrain, maxHeight3);
-				TreeSliceForce result = new TreeSliceForce(minHeight, maxHeight3, centerHeightInMeters, force, false);
+				double force = CalculateForceAtHeight(crownDragFactor, area, basicWindVelocity,airTemperatureInCelsius, terrain, crownMaxHeight);
+				TreeSliceForce result = new TreeSliceForce(minHeight, crownMaxHeight, centerHeightInMeters, force, false);
 				results.Add(result);
 			}		
 		}
