@@ -261,18 +261,18 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
 			TreeSliceForce[] allSlices = TestParametersAndCalculateSlices();
 
 			double forceSum = 0;
-			double energySum = 0;
+			double momentSum = 0;
 
 			foreach (TreeSliceForce slice in allSlices)
 			{
 				forceSum += slice.ForceInNewtons;
-				energySum += slice.ForceInNewtons * slice.CenterHeightInMeters;
+				momentSum += slice.ForceInNewtons * slice.CenterHeightInMeters;
 			}
 			forceInNewtons = forceSum;
 			// The force-weighted mean of the slice centre heights. Example: 100 N at 2 m and 300 N
 			// at 6 m give 400 N acting at (200+1800)/400 = 5 m. Slices are only stored with a
 			// positive force, so forceSum is not zero here.
-			heightInMeters = energySum / forceSum;
+			heightInMeters = momentSum / forceSum;
 		}
 
 		//Calculates the momentum for a tree, where the rotation center height is specified in layerHeightInMeters
