@@ -464,10 +464,10 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
 			
 			//See https://fires3d.com/content/general-action-wind-actions-%E2%80%93-en-en1991-1-4dk-macr80-2007
 			//KT = 0.19 * (Z0/Z0,II)^0.07)	for 0.01 < Z0 < 1.0 m
-			double II = TerrainCategory.Agriculture.Z0;
+			double z0II = TerrainCategory.Agriculture.Z0;
 			// Agriculture (category II, z0 = 0.05 m) is the reference roughness, so KT is 0.19 for
 			// that terrain. City gives 0.19 * 20^0.07.
-			double KT = 0.19 * Math.Pow(terrain.Z0 / II, 0.07);
+			double KT = 0.19 * Math.Pow(terrain.Z0 / z0II, 0.07);
 			
 			return KT * Math.Log(z /terrain.Z0);
 		}
