@@ -162,13 +162,13 @@ namespace Zennorio.F3DModel.Evaluation.Uniform
             Ensure.That(layerHeightInMeters).NotInfinityOrNaN().NonNegative();
 
             double dragForce;
-            double layerHeight;
+            double forceHeight;
 
-            CalculateWindForce(out dragForce, out layerHeight);
+            CalculateWindForce(out dragForce, out forceHeight);
 
             // Lever arm is the force height minus the reference layer. A layer above the crown
             // center gives a negative moment.
-            var result = (layerHeight - layerHeightInMeters) * dragForce;
+            var result = (forceHeight - layerHeightInMeters) * dragForce;
             return result;
         }
 
