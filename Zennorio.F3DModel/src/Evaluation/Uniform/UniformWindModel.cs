@@ -182,9 +182,9 @@ namespace Zennorio.F3DModel.Evaluation.Uniform
             {
                 CrownCenterHeightInMeters = manualModel.CrownCenterHeightInMeters;
             }
-            else if (crownModel is UniformCalculatorCrownModel tsModel)
+            else if (crownModel is UniformCalculatorCrownModel calculatorModel)
             {
-                CrownCenterHeightInMeters = tsModel.CrownCenterHeightInMeters;
+                CrownCenterHeightInMeters = calculatorModel.CrownCenterHeightInMeters;
             }
             else
             {
