@@ -78,9 +78,9 @@ namespace Zennorio.F3DModel.Evaluation.Uniform
             }
         }
 
-        private static double GetCustomFactor(CalculatorCrownShape crownChape)
+        private static double GetCustomFactor(CalculatorCrownShape shape)
         {
-            switch (crownChape)
+            switch (shape)
             {
                 case CalculatorCrownShape.Ellipse:
                     // Ellipse inscribed in its bounding box fills pi/4 of it, about 0.785.
@@ -95,7 +95,7 @@ namespace Zennorio.F3DModel.Evaluation.Uniform
                     return 0.79;
             }
 
-            throw new NotSupportedException().Store(nameof(crownChape), crownChape);
+            throw new NotSupportedException().Store(nameof(shape), shape);
         }
 
         public bool TryGetTotalArea(out double areaInSquareMeters)
