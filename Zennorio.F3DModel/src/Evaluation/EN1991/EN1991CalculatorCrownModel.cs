@@ -219,8 +219,7 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
         /// </summary>
         public bool TryGetTotalArea(out double areaInSquareMeters)
         {
-            var centerHeight = 0.0;
-            areaInSquareMeters = GetAreaBetween(MinHeightInMeters,MaxHeightInMeters,out centerHeight);
+            areaInSquareMeters = GetAreaBetween(MinHeightInMeters,MaxHeightInMeters,out _);
             return true;
         }
         #endregion

@@ -296,8 +296,7 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
 				{
 					throw new Exception("Negative \"slice\" forces are invalid!").StoreFileLine();
 				}
-				double momentum = rotatingCenterHeight * slice.ForceInNewtons;
-				momentumSum += momentum;
+				momentumSum += rotatingCenterHeight * slice.ForceInNewtons;
 			}
 			return momentumSum;
 		}

@@ -168,8 +168,7 @@ namespace Zennorio.F3DModel.Evaluation.Uniform
 
             // Lever arm is the force height minus the reference layer. A layer above the crown
             // center gives a negative moment.
-            var result = (forceHeight - layerHeightInMeters) * dragForce;
-            return result;
+            return (forceHeight - layerHeightInMeters) * dragForce;
         }
 
         public void SetCrownModel(ICrownModel crownModel)
