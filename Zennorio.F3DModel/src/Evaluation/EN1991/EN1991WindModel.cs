@@ -261,18 +261,18 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
 			TreeSliceForce[] allSlices = TestParametersAndCalculateSlices();
 
 			double forceSum = 0;
-			double energySum = 0;
+			double momentSum = 0;
 
 			foreach (TreeSliceForce slice in allSlices)
 			{
 				forceSum += slice.ForceInNewtons;
-				energySum += slice.ForceInNewtons * slice.CenterHeightInMeters;
+				momentSum += slice.ForceInNewtons * slice.CenterHeightInMeters;
 			}
 			forceInNewtons = forceSum;
 			// The force-weighted mean of the slice centre heights. Example: 100 N at 2 m and 300 N
 			// at 6 m give 400 N acting at (200+1800)/400 = 5 m. Slices are only stored with a
 			// positive force, so forceSum is not zero here.
-			heightInMeters = energySum / forceSum;
+			heightInMeters = momentSum / forceSum;
 		}
 
 		//Calculates the momentum for a tree, where the rotation center height is specified in layerHeightInMeters
@@ -296,8 +296,7 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
 				{
 					throw new Exception("Negative \"slice\" forces are invalid!").StoreFileLine();
 				}
-				double momentum = rotatingCenterHeight * slice.ForceInNewtons;
-				momentumSum += momentum;
+				momentumSum += rotatingCenterHeight * slice.ForceInNewtons;
 			}
 			return momentumSum;
 		}
@@ -370,29 +369,29 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
 			bool IsValidNumber(double value) =>   (!double.IsNaN(value)) && (!double.IsInfinity(value))  &&  (value > 0.0000000001) ; 
 			
 			//Return the slices for both the trunk and the crown
-			double maxHeight2 = maxHeight;
+			double trunkMaxHeight = maxHeight;
 
 			
 			double centerHeightInMeters;
 			//Trunk
-			double area = GetClampedAreaBetween(minHeight, ref maxHeight2, out centerHeightInMeters, trunkAreaCalculator);
+			double area = GetClampedAreaBetween(minHeight, ref trunkMaxHeight, out centerHeightInMeters, trunkAreaCalculator);
 			if (IsValidNumber(area) && IsValidNumber(centerHeightInMeters))
 			{
 				// The trunk always uses drag factor 1, and only the crown uses DragFactor. The
 				// pressure is taken at the clamped top of the slice, the highest and so largest
 				// value within it.
-				double force = CalculateForceAtHeight(1, area, basicWindVelocity,airTemperatureInCelsius, terrain, maxHeight2);
-				TreeSliceForce result = new TreeSliceForce(minHeight, maxHeight2, centerHeightInMeters, force, true);
+				double force = CalculateForceAtHeight(1, area, basicWindVelocity,airTemperatureInCelsius, terrain, trunkMaxHeight);
+				TreeSliceForce result = new TreeSliceForce(minHeight, trunkMaxHeight, centerHeightInMeters, force, true);
 				results.Add(result);
 			}
 
-			double maxHeight3 = maxHeight;
+			double crownMaxHeight = maxHeight;
 			//Crown
-			area = GetClampedAreaBetween(minHeight, ref maxHeight3, out centerHeightInMeters, crownAreaCalculator);
+			area = GetClampedAreaBetween(minHeight, ref crownMaxHeight, out centerHeightInMeters, crownAreaCalculator);
 			if (IsValidNumber(area) && IsValidNumber(centerHeightInMeters))
 			{
-				double force = CalculateForceAtHeight(crownDragFactor, area, basicWindVelocity,airTemperatureInCelsius, terrain, maxHeight3);
-				TreeSliceForce result = new TreeSliceForce(minHeight, maxHeight3, centerHeightInMeters, force, false);
+				double force = CalculateForceAtHeight(crownDragFactor, area, basicWindVelocity,airTemperatureInCelsius, terrain, crownMaxHeight);
+				TreeSliceForce result = new TreeSliceForce(minHeight, crownMaxHeight, centerHeightInMeters, force, false);
 				results.Add(result);
 			}		
 		}
@@ -464,10 +463,10 @@ namespace Zennorio.F3DModel.Evaluation.EN1991
 			
 			//See https://fires3d.com/content/general-action-wind-actions-%E2%80%93-en-en1991-1-4dk-macr80-2007
 			//KT = 0.19 * (Z0/Z0,II)^0.07)	for 0.01 < Z0 < 1.0 m
-			double II = TerrainCategory.Agriculture.Z0;
+			double z0II = TerrainCategory.Agriculture.Z0;
 			// Agriculture (category II, z0 = 0.05 m) is the reference roughness, so KT is 0.19 for
 			// that terrain. City gives 0.19 * 20^0.07.
-			double KT = 0.19 * Math.Pow(terrain.Z0 / II, 0.07);
+			double KT = 0.19 * Math.Pow(terrain.Z0 / z0II, 0.07);
 			
 			return KT * Math.Log(z /terrain.Z0);
 		}

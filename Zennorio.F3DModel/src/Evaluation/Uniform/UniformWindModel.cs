@@ -162,14 +162,13 @@ namespace Zennorio.F3DModel.Evaluation.Uniform
             Ensure.That(layerHeightInMeters).NotInfinityOrNaN().NonNegative();
 
             double dragForce;
-            double layerHeight;
+            double forceHeight;
 
-            CalculateWindForce(out dragForce, out layerHeight);
+            CalculateWindForce(out dragForce, out forceHeight);
 
             // Lever arm is the force height minus the reference layer. A layer above the crown
             // center gives a negative moment.
-            var result = (layerHeight - layerHeightInMeters) * dragForce;
-            return result;
+            return (forceHeight - layerHeightInMeters) * dragForce;
         }
 
         public void SetCrownModel(ICrownModel crownModel)
@@ -182,9 +181,9 @@ namespace Zennorio.F3DModel.Evaluation.Uniform
             {
                 CrownCenterHeightInMeters = manualModel.CrownCenterHeightInMeters;
             }
-            else if (crownModel is UniformCalculatorCrownModel tsModel)
+            else if (crownModel is UniformCalculatorCrownModel calculatorModel)
             {
-                CrownCenterHeightInMeters = tsModel.CrownCenterHeightInMeters;
+                CrownCenterHeightInMeters = calculatorModel.CrownCenterHeightInMeters;
             }
             else
             {
