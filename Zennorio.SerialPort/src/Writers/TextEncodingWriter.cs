@@ -58,13 +58,12 @@ namespace Zennorio.SerialPort.Writers
                 throw new ArgumentException("Unable to write null to serial port!").StoreFileLine();
             }
 
-            var bytesWritten = 0;
-            while (bytesWritten != data.Length)
+            var charsWritten = 0;
+            while (charsWritten != data.Length)
             {
-                // The name says bytes, but this counts characters of data already encoded.
-                var charsToWrite = Math.Min(charBuffer.Length, data.Length - bytesWritten);
+                var charsToWrite = Math.Min(charBuffer.Length, data.Length - charsWritten);
 
-                data.Origin.CopyTo(data.StartIndex + bytesWritten, charBuffer, 0, charsToWrite);
+                data.Origin.CopyTo(data.StartIndex + charsWritten, charBuffer, 0, charsToWrite);
 
                 // flush=false keeps a surrogate pair split across 1024-char chunks intact until
                 // the next chunk or Close.
@@ -72,7 +71,7 @@ namespace Zennorio.SerialPort.Writers
 
                 writer.Write(byteBuffer, 0, byteCount);
 
-                bytesWritten += charsToWrite;
+                charsWritten += charsToWrite;
             }
         }
     }
