@@ -96,14 +96,14 @@ namespace Zennorio.SerialPort.Caliper
                     if (match.Success)
                     {
                         if (!int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var lengthInMM) ||
-                            !int.TryParse(match.Groups[2].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var lengthInMV))
+                            !int.TryParse(match.Groups[2].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var batteryInMV))
                         {
                             // Digits that overflow an int skip the whole line rather than falling
                             // back to the partial match.
                             continue;
                         }
 
-                        data = new KeyValuePair<TimeSpan, CaliperMeasurement>(pair.Key, new CaliperMeasurement(lengthInMM, lengthInMV));
+                        data = new KeyValuePair<TimeSpan, CaliperMeasurement>(pair.Key, new CaliperMeasurement(lengthInMM, batteryInMV));
                         return true;
                     }
 
