@@ -77,20 +77,20 @@ namespace Zennorio.SerialPort.Zennorio3D
 		{
 			// Bytes are decoded with code page 28591 (ISO-8859-1), which maps each byte to one
 			// character, so no input byte can fail to decode.
-			var binaryReader = new TextDecodingReader(
+			var textReader = new TextDecodingReader(
 				reader,
 				DefaultEncoding);
 
 			var lineReader = new LineReader(
-				binaryReader,
+				textReader,
 				DefaultNewLine,
 				removeNewLine: true);
 
-			var textReader = new TimeStampReader<string>(lineReader);
+			var timestampedLines = new TimeStampReader<string>(lineReader);
 
 			// The same TimeStampReader stamps the lines and serves as the timestamp reader, so the
 			// elapsed times come from the reader that produced them.
-			return new F3DRawDataReader(textReader, textReader, zeroLimit);
+			return new F3DRawDataReader(timestampedLines, timestampedLines, zeroLimit);
 		}
 
 		/// <summary>
