@@ -83,8 +83,7 @@ namespace Zennorio.SerialPort.Zennorio3D
 				String version = m.Groups[1].Value;
 				// The regex's \w already captures exactly one character, so this check only guards
 				// against a future change to the pattern.
-				var isXml = String.IsNullOrEmpty(version) || version.Length != 1;
-				if (isXml)
+				if (String.IsNullOrEmpty(version) || version.Length != 1)
 				{
 					error = "Invalid version part!";
 					return false;
