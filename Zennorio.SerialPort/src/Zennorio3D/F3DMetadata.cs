@@ -298,24 +298,24 @@ namespace Zennorio.SerialPort.Zennorio3D
 					return false;
 				}
 
-				var b = VoltageRegex.Match(str);
+				var voltageMatch = VoltageRegex.Match(str);
 
-				if (!b.Success)
+				if (!voltageMatch.Success)
 				{
 					error = "VoltageRegex mismatch!";
 					return false;
 				}
-				if (!Int32.TryParse(b.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var battery) || !IsValidBattery(battery))
+				if (!Int32.TryParse(voltageMatch.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var battery) || !IsValidBattery(battery))
 				{
 					error = "Invalid battery part!";
 					return false;
 				}
 
-				if (TryParseNmea(str, out var p, out error))
+				if (TryParseNmea(str, out var position, out error))
 				{
 					// XML lines carry no timestamp and use '\0' as the version, which marks them
 					// apart from classic lines.
-					metadata = new F3DMetadata(battery, p, null, XmlVersionChar);
+					metadata = new F3DMetadata(battery, position, null, XmlVersionChar);
 					return true;
 				}
 
@@ -334,21 +334,21 @@ namespace Zennorio.SerialPort.Zennorio3D
 		{
 			position = null;
 
-			var c = NmeaRegex.Match(str);
+			var nmeaMatch = NmeaRegex.Match(str);
 
-			if (!c.Success)
+			if (!nmeaMatch.Success)
 			{
 				error = "NmeaRegex mismatch!";
 				return false;
 			}
 
-			if (!IsValidNmeaCoordinate(c.Groups[1].Value)) //2239.8829,S,17124.0081,E
+			if (!IsValidNmeaCoordinate(nmeaMatch.Groups[1].Value)) //2239.8829,S,17124.0081,E
 			{
 				error = "Invalid NMEA string!";
 				return false;
 			}
 
-			if (!TryParseNmeaCoordinate(c.Groups[1].Value, out var lat, out var lon, out error))
+			if (!TryParseNmeaCoordinate(nmeaMatch.Groups[1].Value, out var lat, out var lon, out error))
 				return false;
 
 			position = new GpsPos(lat, lon);
