@@ -30,9 +30,9 @@ namespace Zennorio.SerialPort.Zennorio3D
 
 			public F3DRawData? Parse()
 			{
-				// Each call parses the line again with a fixed argument of 30, so the queries
+				// Each call parses the line again with the default zero limit, so the queries
 				// below repeat the parsing work for every line on every call.
-				return F3DRawDataReader.Parse(ToString(), 30);
+				return F3DRawDataReader.Parse(ToString(), F3DRawDataReader.DefaultZeroLimit);
 			}
 		}
 
