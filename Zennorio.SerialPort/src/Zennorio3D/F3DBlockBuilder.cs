@@ -64,10 +64,10 @@ namespace Zennorio.SerialPort.Zennorio3D
 		{
 			// Lines that fail to parse are skipped. Only parsed lines take part in the duplicate
 			// check.
-			var p = _lines.Select(l => l.Parse()).Where(p => p != null).Select(p => p.Value);
+			var parsedLines = _lines.Select(l => l.Parse()).Where(p => p != null).Select(p => p.Value);
 			var hashSet = new System.Collections.Generic.HashSet<int>();
 
-			foreach (var item in p)
+			foreach (var item in parsedLines)
 			{
 				if (!hashSet.Add(item.BoxID))
 					return true;
