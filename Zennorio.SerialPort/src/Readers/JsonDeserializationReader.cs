@@ -27,11 +27,11 @@ namespace Zennorio.SerialPort.Readers
             this.jsonReader.ReadName("version", StringComparison.Ordinal);
             int jsonFormatVersion = this.jsonReader.ReadInt32();
             // Only format version 2 is accepted; any other version fails at construction.
-            if (jsonFormatVersion != 2)
+            if (jsonFormatVersion != JsonSerializationReader.FormatVersion)
             {
                 throw new FormatException("Can not read format!")
                     .Store("jsonFormatVersion", jsonFormatVersion)
-                    .Store("currentFormatVersion", 2);
+                    .Store("currentFormatVersion", JsonSerializationReader.FormatVersion);
             }
             this.jsonReader.ReadObjectEnd();
         }
