@@ -63,7 +63,7 @@ namespace Zennorio.SerialPort.Readers
             if (jsonReader.Token == JsonToken.ObjectStart)
             {
                 TimeSpan? timeStamp = null;
-                string data1 = null;
+                string text = null;
                 Exception serialPortException = null;
                 // Reading object
                 while (true)
@@ -86,7 +86,7 @@ namespace Zennorio.SerialPort.Readers
                     else if (string.Equals(name, "hex", StringComparison.Ordinal))
                     {
                         string hexString = jsonReader.ReadString();
-                        data1 = ParseHexString(hexString);
+                        text = ParseHexString(hexString);
                     }
                     else if (string.Equals(name, "exception", StringComparison.Ordinal))
                     {
@@ -111,15 +111,15 @@ namespace Zennorio.SerialPort.Readers
                 }
 
                 // Both timestamp and hex are required unless an exception was logged.
-                if (timeStamp == null || data1 == null)
+                if (timeStamp == null || text == null)
                 {
                     throw new FormatException("Incomplete JSON array item!")
                         .Store("timestamp", timeStamp)
-                        .Store("data", data1)
+                        .Store("data", text)
                         .Store("line", jsonReader.LineNumber)
                         .Store("column", jsonReader.ColumnNumber);
                 }
-                data = new KeyValuePair<TimeSpan, string>(timeStamp.Value, data1);
+                data = new KeyValuePair<TimeSpan, string>(timeStamp.Value, text);
                 return true;
             }
             else if (jsonReader.Token == JsonToken.ArrayEnd)
