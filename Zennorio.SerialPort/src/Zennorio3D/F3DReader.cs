@@ -196,8 +196,7 @@ namespace Zennorio.SerialPort.Zennorio3D
 
 		private bool MaxConnectionSilenceReached()
 		{
-			TimeSpan timeout1 = timer.TimeElapsedFromLastLineToNow;
-			return timeout1 > MaxTimeoutBetweenLines;
+			return timer.TimeElapsedFromLastLineToNow > MaxTimeoutBetweenLines;
 		}
 
 		private void MarkNewLineArrival()
