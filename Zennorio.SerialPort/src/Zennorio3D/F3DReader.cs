@@ -184,7 +184,7 @@ namespace Zennorio.SerialPort.Zennorio3D
 				return this.lineReader.Read(out bytesRead);
 			}
 			catch (TimeoutException) { throw; }
-			catch (Exception rthrow) when (Common.Bluetooth.BluetoothException.FindIn(rthrow) != null)
+			catch (Exception e) when (Common.Bluetooth.BluetoothException.FindIn(e) != null)
 			{
 				throw;
 			}
