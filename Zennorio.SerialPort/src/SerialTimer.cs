@@ -62,11 +62,9 @@ namespace Zennorio.SerialPort
             {
                 // Before a second line arrives, the interval is measured from when the timer
                 // started.
-                var result = LastLineTimestamp == null
+                return LastLineTimestamp == null
                     ? CurrentLineTimestamp - startTime
                     : CurrentLineTimestamp - LastLineTimestamp.Value;
-
-                return result;
             }
         }
 
@@ -76,11 +74,9 @@ namespace Zennorio.SerialPort
             {
                 var now = Now;
 
-                var result = _currentTimestamp == null
+                return _currentTimestamp == null
                     ? now - startTime
                     : now - _currentTimestamp.Value;
-
-                return result;
             }
         }
     }
