@@ -218,18 +218,18 @@ namespace Zennorio.SerialPort
                 if (count == buffer.Length)
                     Array.Resize(ref buffer, buffer.Length * 2);
                 var required = buffer.Length - count;
-                var flag = false;
+                var anyBytesRead = false;
                 while (required > 0)
                 {
-                    var num = this.stream.Read(this.buffer, this.count, required);
-                    if (num == 0)
+                    var bytesRead = this.stream.Read(this.buffer, this.count, required);
+                    if (bytesRead == 0)
                     {
-                        return flag;
+                        return anyBytesRead;
                     }
 
-                    flag = true;
-                    this.count += num;
-                    required -= num;
+                    anyBytesRead = true;
+                    this.count += bytesRead;
+                    required -= bytesRead;
                 }
 
                 return true;
