@@ -170,15 +170,15 @@ namespace Zennorio.SerialPort.Readers
 
         private void RaiseClosed(EventReader.CloseReason reason)
         {
-            var raiseClosed = PrivateClosed;
-            if (raiseClosed == null)
+            var closed = PrivateClosed;
+            if (closed == null)
             {
                 return;
             }
 
             try
             {
-                raiseClosed(reason);
+                closed(reason);
             }
             catch
             {
