@@ -30,9 +30,9 @@ namespace Zennorio.SerialPort.Zennorio3D
 
 			public F3DRawData? Parse()
 			{
-				// Each call parses the line again with a fixed argument of 30, so the queries
+				// Each call parses the line again with the default zero limit, so the queries
 				// below repeat the parsing work for every line on every call.
-				return F3DRawDataReader.Parse(ToString(), 30);
+				return F3DRawDataReader.Parse(ToString(), F3DRawDataReader.DefaultZeroLimit);
 			}
 		}
 
@@ -64,10 +64,10 @@ namespace Zennorio.SerialPort.Zennorio3D
 		{
 			// Lines that fail to parse are skipped. Only parsed lines take part in the duplicate
 			// check.
-			var p = _lines.Select(l => l.Parse()).Where(p => p != null).Select(p => p.Value);
+			var parsedLines = _lines.Select(l => l.Parse()).Where(p => p != null).Select(p => p.Value);
 			var hashSet = new System.Collections.Generic.HashSet<int>();
 
-			foreach (var item in p)
+			foreach (var item in parsedLines)
 			{
 				if (!hashSet.Add(item.BoxID))
 					return true;
