@@ -208,16 +208,14 @@ namespace Zennorio.Common
       try
       {
         var extras = intent.Extras;
-        // These bool results say whether the extra was present, not its value; the values come out
-        // in _c, _conf and _mtp.
-        var connected = TryGetBoolean(extras, "connected", out bool _c);
-        var configured = TryGetBoolean(extras, "configured", out var _conf);
-        var mtp = TryGetBoolean(extras, "mtp", out var _mtp);
-        var charging = TryGetBoolean(extras, "charging", out var _charging) && _charging;
+        var hasConnected = TryGetBoolean(extras, "connected", out bool connected);
+        var hasConfigured = TryGetBoolean(extras, "configured", out var configured);
+        var hasMtp = TryGetBoolean(extras, "mtp", out var mtp);
+        var charging = TryGetBoolean(extras, "charging", out var isCharging) && isCharging;
 
         // States missing connected, configured or mtp are dropped without updating lastState;
         // while charging this is expected, so nothing is logged.
-        if (!connected || !configured || !mtp)
+        if (!hasConnected || !hasConfigured || !hasMtp)
         {
           // Is invariant, or else Android has changed the USB framework and likely other parts of Android
           // such as the ADB framework as well, so we want to know when that happens.
@@ -227,16 +225,16 @@ namespace Zennorio.Common
         }
 
         bool? adb = null;
-        if (TryGetBoolean(extras, "adb", out var _adb))
-          adb = _adb;
+        if (TryGetBoolean(extras, "adb", out var adbValue))
+          adb = adbValue;
         bool? unlocked = null;
-        if (TryGetBoolean(extras, "unlocked", out var _unlocked))
-          unlocked = _unlocked;
+        if (TryGetBoolean(extras, "unlocked", out var unlockedValue))
+          unlocked = unlockedValue;
 
         bool shouldNotify;
         lock (syncLock)
         {
-          var state = new UsbState(_c, _conf, adb, _mtp, unlocked);
+          var state = new UsbState(connected, configured, adb, mtp, unlocked);
           // Compared and stored under one lock, so two broadcasts cannot both see the old state
           // and both notify.
           shouldNotify = lastState != state;
