@@ -279,16 +279,16 @@ namespace Zennorio.Common
       {
         lock (dialogLock)
         {
-          var en = EmbeddedTranslations.Load();
-          var buildr = new AlertDialog.Builder(ZennorioApp.CurrentActivity);
+          var translator = EmbeddedTranslations.Load();
+          var builder = new AlertDialog.Builder(ZennorioApp.CurrentActivity);
           // Not cancelable, so the notice stays until HideDialog is called.
-          buildr.SetCancelable(false);
-          buildr.SetTitle(en.GetText("Home", "UsbLockDialog_Title"));
-          buildr.SetMessage(en.GetText("Home", "UsbLockDialog_Message"));
+          builder.SetCancelable(false);
+          builder.SetTitle(translator.GetText("Home", "UsbLockDialog_Title"));
+          builder.SetMessage(translator.GetText("Home", "UsbLockDialog_Message"));
           // An earlier call may have shown its dialog after this call's HideDialog ran; it is
           // dismissed here, so it is not lost when the field is overwritten.
           dialog?.Dismiss();
-          dialog = buildr.Show();
+          dialog = builder.Show();
         }
       });
     }
