@@ -145,8 +145,7 @@ namespace Zennorio.Common
             var ms = new MemoryStream();
             try
             {
-              // Quality 92 matches LegacyCamera.JpegQuality.
-              await newBitmap.CompressAsync(Bitmap.CompressFormat.Jpeg, 92, ms);
+              await newBitmap.CompressAsync(Bitmap.CompressFormat.Jpeg, LegacyCamera.JpegQuality, ms);
               // The stream is returned at its end position; the caller rewinds it.
               return (ms, exif);
             }
