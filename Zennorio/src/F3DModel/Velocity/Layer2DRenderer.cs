@@ -49,9 +49,9 @@ namespace Zennorio.F3DModel.Velocity
 
             Matrix<double> map;
 
-            // The grid size 51 here must match the colour loops below and the 25-pixel centre
+            // The grid size here must match the colour loops below and the 25-pixel centre
             // offset in GetMap2PlaneMatrix.
-            VelocityMap.CalculateMap(layer.SensorLayout.PlaneCoordinates, regularized_times, 51, projectOptions.MaxVelocityMps, out map, cancellationToken, progress);
+            VelocityMap.CalculateMap(layer.SensorLayout.PlaneCoordinates, regularized_times, VelocityMap.MobileMapResolution, projectOptions.MaxVelocityMps, out map, cancellationToken, progress);
 
             var velocity_graph = VelocityGraph.CalculateGraph(VelocityGraph.CalculateDistances(layer.SensorLayout.PlaneCoordinates), regularized_times);
 
@@ -66,14 +66,14 @@ namespace Zennorio.F3DModel.Velocity
             ColorScheme colorScheme = ColorScheme.Detailed;
 
             /// Color szinezés
-            var Colors = new Color32[51, 51];
-            for (int j = 0; j < 51; j++)
+            var Colors = new Color32[VelocityMap.MobileMapResolution, VelocityMap.MobileMapResolution];
+            for (int j = 0; j < VelocityMap.MobileMapResolution; j++)
             {
-                for (int i = 0; i < 51; i++)
+                for (int i = 0; i < VelocityMap.MobileMapResolution; i++)
                 {
                     // Columns are read in reverse, so j = 0 takes map column 50; the output is
                     // flipped vertically relative to the map.
-                    var v = map[i, 51 - j - 1];
+                    var v = map[i, VelocityMap.MobileMapResolution - j - 1];
 
                     // A zero velocity marks a cell with no value and is drawn fully transparent
                     // instead of being standardized.
