@@ -137,7 +137,7 @@ namespace Zennorio.F3DModel.Velocity
 
             // Fifty pixel steps span the diameter plus 2.5 percent, e.g. maxRadius 20 gives 1.025
             // * 40 / 50 = 0.82 plane units per pixel.
-            double factor = 1.025 * (2 * maxRadius) / 50;
+            double factor = VelocityMap.BPScale * (2 * maxRadius) / 50;
 
             var scale = DenseMatrix.OfArray(
                 new double[,] {
