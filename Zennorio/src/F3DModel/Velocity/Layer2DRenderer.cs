@@ -61,7 +61,7 @@ namespace Zennorio.F3DModel.Velocity
             // rendered map, so the colour scale does not depend on grid resolution.
             ReferenceVelocities.CalculateAutoReferenceVelocities(velocity_graph, out custom_refvmin, out custom_refvmax);
 
-            var way = VelocityStandardizer.FromAutoReferenceVelocities(custom_refvmin, custom_refvmax);
+            var standardizer = VelocityStandardizer.FromAutoReferenceVelocities(custom_refvmin, custom_refvmax);
 
             ColorScheme colorScheme = ColorScheme.Detailed;
 
@@ -83,7 +83,7 @@ namespace Zennorio.F3DModel.Velocity
                     }
                     else
                     {
-                        v = way.Standardize(v);
+                        v = standardizer.Standardize(v);
 
                         var c = colorScheme.Evaluate(v);
                         // Colour channels are fractions scaled to bytes, e.g. 0.5 becomes 127
