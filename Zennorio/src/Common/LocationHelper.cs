@@ -66,7 +66,7 @@ namespace Zennorio.Common
     {
       // https://stackoverflow.com/questions/10311834/how-to-check-if-location-services-are-enabled
 #pragma warning disable CA1416 // CA1416: Validate platform compatibility [Settings.Secure.GetInt is deprecated]
-      if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.P)
+      if (Build.VERSION.SdkInt >= BuildVersionCodes.P)
       {
         var lm = (LocationManager)context.GetSystemService(Context.LocationService);
         return lm.IsLocationEnabled;

@@ -174,7 +174,7 @@ namespace Zennorio.Common
 
         // Seek back to beginning of file - Decode method read bytes from the stream.
         // Either seek back or reopen the stream afterwards.
-        if ((int)Build.VERSION.SdkInt >= 24)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.N)
         {
           // Decoding consumed the stream, so it is rewound before EXIF parsing.
           stream.Position = 0;

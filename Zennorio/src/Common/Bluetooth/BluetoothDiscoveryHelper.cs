@@ -59,7 +59,7 @@ namespace Zennorio.Common.Bluetooth {
 			// request runtime permissions ......................................................................
 
 #pragma warning disable CS0618  // Type or member is obsolete
-			if((int)Build.VERSION.SdkInt >= 31) {
+			if(Build.VERSION.SdkInt >= BuildVersionCodes.S) {
 				if(await Xamarin.Essentials.Permissions.CheckStatusAsync<BluetoothPermission_API32>() == Xamarin.Essentials.PermissionStatus.Granted) {
 					return true;
 				}
