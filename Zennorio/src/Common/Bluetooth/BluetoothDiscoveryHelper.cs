@@ -60,11 +60,11 @@ namespace Zennorio.Common.Bluetooth {
 
 #pragma warning disable CS0618  // Type or member is obsolete
 			if(Build.VERSION.SdkInt >= BuildVersionCodes.S) {
-				if(await Xamarin.Essentials.Permissions.CheckStatusAsync<BluetoothPermission_API32>() == Xamarin.Essentials.PermissionStatus.Granted) {
+				if(await Xamarin.Essentials.Permissions.CheckStatusAsync<BluetoothPermissionAndroid12>() == Xamarin.Essentials.PermissionStatus.Granted) {
 					return true;
 				}
 				
-				return await Xamarin.Essentials.Permissions.RequestAsync<BluetoothPermission_API32>() == Xamarin.Essentials.PermissionStatus.Granted;
+				return await Xamarin.Essentials.Permissions.RequestAsync<BluetoothPermissionAndroid12>() == Xamarin.Essentials.PermissionStatus.Granted;
 			}
 #pragma warning restore CS0618  // Type or member is obsolete
 			return true;
@@ -261,7 +261,7 @@ namespace Zennorio.Common.Bluetooth {
 		}
 
 
-		class BluetoothPermission_API32 : Xamarin.Essentials.Permissions.BasePlatformPermission {
+		class BluetoothPermissionAndroid12 : Xamarin.Essentials.Permissions.BasePlatformPermission {
 			public override (string androidPermission, bool isRuntime)[] RequiredPermissions {
 				get {
 					var list = new List<(string androidPermission, bool isRuntime)>();
