@@ -94,19 +94,19 @@ namespace Zennorio.Common
       const string NumberFormat = "{0} ({1})";
       string AddIndex(string fileName, int index) => String.Format(CultureInfo.InvariantCulture, NumberFormat, Path.GetFileNameWithoutExtension(fileName), index) + Path.GetExtension(fileName);
 
-      var fileName1 = baseFileName;
+      var uniqueFileName = baseFileName;
 
       // Numbering starts at 2 because the unnumbered name counts as the first copy.
-      int index1 = 2;
-      while (project.Images.Contains(fileName1))
+      int nextIndex = 2;
+      while (project.Images.Contains(uniqueFileName))
       {
         // Always built from baseFileName, so indices replace each other rather than stacking into
         // "a (2) (3).jpg".
-        fileName1 = AddIndex(baseFileName, index1);
-        index1++;
+        uniqueFileName = AddIndex(baseFileName, nextIndex);
+        nextIndex++;
       }
 
-      return fileName1;
+      return uniqueFileName;
     }
   }
 }
