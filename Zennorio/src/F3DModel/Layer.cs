@@ -47,11 +47,11 @@ namespace Zennorio.F3DModel
         private double heightInMeters;
         private int sensorCount = DefaultSensorCount;
 
-        private Layer(string name, SensorLayout seonsorLayout, Project proj)
+        private Layer(string name, SensorLayout sensorLayout, Project proj)
         {
             project = proj ?? throw new ArgumentNullException(nameof(proj));
             Name = name;
-            sensorLayout = seonsorLayout;
+            this.sensorLayout = sensorLayout;
             readings = new List<F3DTimeRow>();
             readOnlyReadings = new ReadOnlyList.Wrapper<F3DTimeRow>(readings);
             serialPortRecordingFiles = new List<string>();
