@@ -366,10 +366,10 @@ namespace Zennorio.F3DModel
 
 
             var xRecordingsRoot = XElementHelper.FindFirst(element, XmlKey.Recordings);
-            var xRecordings = xRecordingsRoot == null ? null : xRecordingsRoot.Value;
-            if (!string.IsNullOrEmpty(xRecordings))
+            var recordingsText = xRecordingsRoot == null ? null : xRecordingsRoot.Value;
+            if (!string.IsNullOrEmpty(recordingsText))
             {
-                using (var sr = new StringReader(xRecordings))
+                using (var sr = new StringReader(recordingsText))
                 {
                     string str;
                     // Reading stops at the first empty line.
