@@ -126,34 +126,34 @@ namespace Zennorio.F3DModel.Velocity
             var b_ji = Math.Pow((sec_b.IntersectionPoint - planeCoords[sec_b.J]).Length, alpha);
 
             double slowness_sum = 0;
-            int num_sum = 0, denum_sum = 0, remSum1, remSum2;
+            int hasTerm3 = 0, hasTerm4 = 0, hasTerm1, hasTerm2;
 
-            remSum1 = remSum2 = 0;
+            hasTerm1 = hasTerm2 = 0;
             if (slowness[sec_a.J, sec_b.J] != 0)
             {
-                remSum1 = 1;
+                hasTerm1 = 1;
                 slowness_sum += a_ij * b_ij * slowness[sec_a.J, sec_b.J];     // 1 
             }
             if (slowness[sec_a.J, sec_b.I] != 0)
             {
-                remSum2 = 1;
+                hasTerm2 = 1;
                 slowness_sum += a_ij * b_ji * slowness[sec_a.J, sec_b.I];                     // 2 
             }
             if (slowness[sec_a.I, sec_b.J] != 0)
             {
-                num_sum = 1;
+                hasTerm3 = 1;
                 slowness_sum += a_ji * b_ij * slowness[sec_a.I, sec_b.J];                     // 3 
             }
             if (slowness[sec_a.I, sec_b.I] != 0)
             {
-                denum_sum = 1;
+                hasTerm4 = 1;
                 slowness_sum += a_ji * b_ji * slowness[sec_a.I, sec_b.I];                    // 4
             }
 
             // If all four slownesses are zero the sum stays 0 and no division happens.
-            if ((remSum1 | remSum2 | num_sum | denum_sum) != 0)     // like this to be more stable (if all 4 not 0, then avoids 0/0)
+            if ((hasTerm1 | hasTerm2 | hasTerm3 | hasTerm4) != 0)     // like this to be more stable (if all 4 not 0, then avoids 0/0)
             {
-                slowness_sum *= 1.0 / (remSum1 * a_ij * b_ij + remSum2 * a_ij * b_ji + num_sum * a_ji * b_ij + denum_sum * a_ji * b_ji);
+                slowness_sum *= 1.0 / (hasTerm1 * a_ij * b_ij + hasTerm2 * a_ij * b_ji + hasTerm3 * a_ji * b_ij + hasTerm4 * a_ji * b_ji);
             } 
 
             return slowness_sum;
