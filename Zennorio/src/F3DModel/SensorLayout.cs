@@ -746,12 +746,12 @@ namespace Zennorio.F3DModel
 		{
 			try
 			{
-				KeyValuePair<int, int>? tmp = RawIrregularDataName(ref i);
+				KeyValuePair<int, int>? sensorPair = RawIrregularDataName(ref i);
 
 				// Example with 10 sensors: index 0 is "1 - 2", index 8 is "1 - 10", index 9 is "6
 				// - 2", and index 17 is PD.
-				if (tmp != null)
-					return tmp.Value.Key.ToString(System.Globalization.CultureInfo.InvariantCulture) + " - " + tmp.Value.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+				if (sensorPair != null)
+					return sensorPair.Value.Key.ToString(System.Globalization.CultureInfo.InvariantCulture) + " - " + sensorPair.Value.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
 				//
 				// PD or BT
@@ -788,7 +788,7 @@ namespace Zennorio.F3DModel
 		{
 			// Names are added in index order so that the positional reads in
 			// OnIrregularParametersChanged line up with them.
-			for (int rawIndex = this.RawIrregularDataCount, i = 0; i < rawIndex; ++i)
+			for (int rawCount = this.RawIrregularDataCount, i = 0; i < rawCount; ++i)
 			{
 				string name = GetIrregularDataName(i);
 
@@ -902,14 +902,14 @@ namespace Zennorio.F3DModel
 
 				// For plates, where the radius is less then there is sensor or base plate
 				double maxradius = 0;
-				for (int toggle = 0; toggle != this.SensorCount; toggle++)
+				for (int index = 0; index != this.SensorCount; index++)
 				{
 					// Recalculate with center-related coordinates:
-					Vector2D vec = this.planeCoordinates[toggle] = center - this.planeCoordinates[toggle];
+					Vector2D vec = this.planeCoordinates[index] = center - this.planeCoordinates[index];
 
 					// Recalculate with the distance adjusted with the base plate diameter:
 					vec -= vec * (PD / vec.Length);
-					this.planeCoordinates[toggle] = vec;
+					this.planeCoordinates[index] = vec;
 					maxradius = Math.Max(vec.Length, maxradius);
 				}
 
