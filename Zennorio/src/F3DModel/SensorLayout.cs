@@ -307,7 +307,7 @@ namespace Zennorio.F3DModel
 		{
 		}
 
-		private int sensorCount = 10;
+		private int sensorCount = Layer.DefaultSensorCount;
 		/// <summary>
 		/// Starts outside the defined values so that the constructor's Shape assignment always
 		/// counts as a change and fills in the default parameters.
