@@ -48,14 +48,14 @@ namespace Zennorio.Common
             {
                 // Null entries are shown as empty rows. The result still reports the original
                 // entry, so a null item comes back as null.
-                string[] _items = new string[items.Length];
+                string[] shownItems = new string[items.Length];
 
                 for (int i = 0; i < items.Length; i++)
                 {
                     if (items[i].NullReference())
-                        _items[i] = string.Empty;
+                        shownItems[i] = string.Empty;
                     else
-                        _items[i] = items[i];
+                        shownItems[i] = items[i];
                 }
 
                 var dlg = new AlertDialog.Builder(ZennorioApp.CurrentActivity);
@@ -63,7 +63,7 @@ namespace Zennorio.Common
                 // key would close the dialog and leave the task never completed.
                 dlg.SetCancelable(!string.IsNullOrEmpty(negativeButton));
                 dlg.SetTitle(title);
-                dlg.SetItems(_items, (sender, e) =>
+                dlg.SetItems(shownItems, (sender, e) =>
                 {
                     var selectedItem = items[e.Which];
                     tcs.SetResult(ItemsDialogResult.Success(selectedItem, e.Which));
