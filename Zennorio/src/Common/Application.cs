@@ -173,8 +173,7 @@ namespace Zennorio.Common
             {
                 languageName = settings.GetString(Application.NewLanguageKey, new ApplicationVersion(1, 0, 16), GetDeviceLanguageName());
             }
-            CultureInfo supportedLanguage = GetSupportedLanguage(languageName);
-            this.Translator.CurrentLanguage = supportedLanguage;
+            this.Translator.CurrentLanguage = GetSupportedLanguage(languageName);
         }
 
 
