@@ -145,8 +145,7 @@ namespace Zennorio.Common
             var ms = new MemoryStream();
             try
             {
-              // Quality 92 matches LegacyCamera.JpegQuality.
-              await newBitmap.CompressAsync(Bitmap.CompressFormat.Jpeg, 92, ms);
+              await newBitmap.CompressAsync(Bitmap.CompressFormat.Jpeg, LegacyCamera.JpegQuality, ms);
               // The stream is returned at its end position; the caller rewinds it.
               return (ms, exif);
             }
@@ -175,7 +174,7 @@ namespace Zennorio.Common
 
         // Seek back to beginning of file - Decode method read bytes from the stream.
         // Either seek back or reopen the stream afterwards.
-        if ((int)Build.VERSION.SdkInt >= 24)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.N)
         {
           // Decoding consumed the stream, so it is rewound before EXIF parsing.
           stream.Position = 0;

@@ -59,12 +59,12 @@ namespace Zennorio.Common.Bluetooth {
 			// request runtime permissions ......................................................................
 
 #pragma warning disable CS0618  // Type or member is obsolete
-			if((int)Build.VERSION.SdkInt >= 31) {
-				if(await Xamarin.Essentials.Permissions.CheckStatusAsync<BluetoothPermission_API32>() == Xamarin.Essentials.PermissionStatus.Granted) {
+			if(Build.VERSION.SdkInt >= BuildVersionCodes.S) {
+				if(await Xamarin.Essentials.Permissions.CheckStatusAsync<BluetoothPermissionAndroid12>() == Xamarin.Essentials.PermissionStatus.Granted) {
 					return true;
 				}
 				
-				return await Xamarin.Essentials.Permissions.RequestAsync<BluetoothPermission_API32>() == Xamarin.Essentials.PermissionStatus.Granted;
+				return await Xamarin.Essentials.Permissions.RequestAsync<BluetoothPermissionAndroid12>() == Xamarin.Essentials.PermissionStatus.Granted;
 			}
 #pragma warning restore CS0618  // Type or member is obsolete
 			return true;
@@ -261,7 +261,7 @@ namespace Zennorio.Common.Bluetooth {
 		}
 
 
-		class BluetoothPermission_API32 : Xamarin.Essentials.Permissions.BasePlatformPermission {
+		class BluetoothPermissionAndroid12 : Xamarin.Essentials.Permissions.BasePlatformPermission {
 			public override (string androidPermission, bool isRuntime)[] RequiredPermissions {
 				get {
 					var list = new List<(string androidPermission, bool isRuntime)>();
