@@ -106,20 +106,20 @@ namespace F3droid.F3dFormat {
 	/// Represents one layer content from the desktop F3D.
 	/// </summary>
 	static class F3dLayerContent {
-		internal static void Save(Layer androidLayer, XElement layerContent) {	// "androidLayer" is very misleading. It should just be called "layer".
-			if (androidLayer == null) throw new ArgumentNullException(nameof(androidLayer));
+		internal static void Save(Layer layer, XElement layerContent) {
+			if (layer == null) throw new ArgumentNullException(nameof(layer));
 			if (layerContent == null) throw new ArgumentNullException(nameof(layerContent));
 
 			// Write layer name
-			SettingsFormat.AddOrReplace(F3dContent.GetData(layerContent), SettingsFormat.CreateValue("LayerName", androidLayer.Name));
+			SettingsFormat.AddOrReplace(F3dContent.GetData(layerContent), SettingsFormat.CreateValue("LayerName", layer.Name));
 
 			// Write spatial data of the layer
 			var spatialData = F3dContent.GetData(F3dContent.FindFirstContent(layerContent, "Zennorio.Content.OuterExtSpatialContentType", "Spatial"));
 			// Height is stored in centimetres, so 1.5 m is written as 150. LoadAndAddLayer divides
 			// by 100.
-			SettingsFormat.AddOrReplace(spatialData.Element("Plane_Center"), SettingsFormat.CreateValue("Z", androidLayer.HeightInMeters * 100));
+			SettingsFormat.AddOrReplace(spatialData.Element("Plane_Center"), SettingsFormat.CreateValue("Z", layer.HeightInMeters * 100));
 
-			var sensors = androidLayer.SensorLayout;
+			var sensors = layer.SensorLayout;
 			SettingsFormat.AddOrReplace(spatialData, SettingsFormat.CreateValue("SensorPos_SensorCount", sensors.SensorCount));
 			SettingsFormat.AddOrReplace(spatialData, SettingsFormat.CreateValue("SensorPos_PositionScheme", sensors.Shape.ToString()));
 			// Parameters are written positionally. LoadAndAddLayer maps them back in
@@ -131,7 +131,7 @@ namespace F3droid.F3dFormat {
 			var timeData = F3dContent.GetData(F3dContent.FindFirstContent(layerContent, "Zennorio.Content.RowBasedTimeContentType", "Time"));
 			// Rows made only of missing values become null and are dropped. The reversal must stay
 			// paired with the one in LoadAndAddLayer.
-			var timeRows = SettingsFormat.CreateArrayOfArrays("TimeRows", androidLayer.Readings.Select(row => TrimEnd(ToIntArray(row))).Where(row => row != null).Select(row => ToSettingsArray(row)).Reverse().ToArray());
+			var timeRows = SettingsFormat.CreateArrayOfArrays("TimeRows", layer.Readings.Select(row => TrimEnd(ToIntArray(row))).Where(row => row != null).Select(row => ToSettingsArray(row)).Reverse().ToArray());
 			SettingsFormat.AddOrReplace(timeData, timeRows);
 		}
 		static int[] ToIntArray(F3DTimeRow row) {
