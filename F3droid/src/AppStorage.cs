@@ -397,7 +397,7 @@ namespace F3droid
 					{
 						if (inputStream != null)
 						{
-							((IDisposable)inputStream).Dispose();
+							inputStream.Dispose();
 						}
 					}
 				}

@@ -151,7 +151,7 @@ namespace F3droid
                         AppCore.HandleException(ex);
                     }
                 };
-                ((ViewGroup)FindViewById<LinearLayout>(Resource.Id.layerReadingMainLayout)).AddView(statusView, 0); // add to beginning of list (where we keep it)
+                FindViewById<LinearLayout>(Resource.Id.layerReadingMainLayout).AddView(statusView, 0); // add to beginning of list (where we keep it)
 
                 var channelTextView = FindViewById<TextView>(Resource.Id.labelTextView);
                 var mapTextView = FindViewById<TextView>(Resource.Id.sensorMapValueTextView);

@@ -528,14 +528,14 @@ namespace F3droid.F3dFormat
 		static ProjectOptions LoadProjectOptions(XElement root)
 		{
 			var projectData = F3dContent.GetData(F3dContent.FindFirstContent(root, "Zennorio.Content.ProjectContentType", "ZennorioProject"));
-			var projectOptions = ((XContainer)projectData).Element(SettingNames.ProjectOptions);
+			var projectOptions = projectData.Element(SettingNames.ProjectOptions);
 			if (projectOptions == null)
 			{
 				// Files without a ProjectOptions element load with ProjectOptions.Default.
 				return ProjectOptions.Default;
 			}
 
-			var sensors = ((XContainer)projectOptions).Element(SettingNames.Sensors);
+			var sensors = projectOptions.Element(SettingNames.Sensors);
 			var t0Min = SettingsFormat.ReadInt32Value(sensors, SettingNames.MinT0);
 			var t0Max = SettingsFormat.ReadInt32Value(sensors, SettingNames.MaxT0);
 			var velocity = SettingsFormat.ReadInt32Value(sensors, SettingNames.MaxVelocity);
@@ -848,7 +848,7 @@ namespace F3droid.F3dFormat
 				return null;
 			}
 
-			var template = ((XContainer)((XContainer)dataElement).Element("TreeProperties"))?.Element("Template");
+			var template = dataElement.Element("TreeProperties")?.Element("Template");
 			if (template == null)
 			{
 				return null;
@@ -882,7 +882,7 @@ namespace F3droid.F3dFormat
 				return null;
 			}
 
-			return ((XContainer)options).Element("State");
+			return options.Element("State");
 		}
 
 		#endregion

@@ -14,7 +14,7 @@ namespace F3droid.F3dFormat
     {
         /// <summary>
         /// Builds a slash path from the root down, for error messages only. A null element gives
-        /// null. The cast assumes every parent is an element, which holds for any XElement.
+        /// null.
         /// </summary>
         internal static string GetPath(XElement element)
         {
@@ -22,7 +22,7 @@ namespace F3droid.F3dFormat
                 return null;
             return (element.Parent is null) ?
                 element.Name.LocalName :
-                GetPath((XElement)(element.Parent)) + "/" + element.Name.LocalName;
+                GetPath(element.Parent) + "/" + element.Name.LocalName;
         }
 
         /// <summary>

@@ -164,7 +164,7 @@ namespace F3droid.F3dFormat
 
             // The result is ignored on purpose: a missing NodeTranslation or Translation leaves
             // translation null.
-            SettingsFormat.TryReadValue((XElement)treeContentData.Element("NodeTranslation"), "Translation", out string translation);
+            SettingsFormat.TryReadValue(treeContentData.Element("NodeTranslation"), "Translation", out string translation);
             var translations = new Dictionary<CultureInfo, string>();
             AddF3dOriginalTranslation(translations, latin, translation, rankLatin, rankTranslation);
             string userVisibleName;
