@@ -1032,8 +1032,7 @@ namespace F3droid
 				{
 					// FileMode.Create truncates an existing file, matching the Truncate mode used
 					// for SAF documents.
-					Stream stream = new FileStream(pathOrUri, FileMode.Create, FileAccess.Write, FileShare.Read);
-					return stream;
+					return new FileStream(pathOrUri, FileMode.Create, FileAccess.Write, FileShare.Read);
 				}
 			}
 

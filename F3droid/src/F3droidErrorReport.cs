@@ -506,8 +506,7 @@ namespace F3droid
                 }
                 string fileName = ToFileName(this.HasException ? "ErrorReport" : "Logs", this.AppName, this.AppVersion, this.PlatformName);
                 filePath = Path.Combine(basePath, fileName);
-                var success = this.TrySave(filePath);
-                return success;
+                return this.TrySave(filePath);
             }
             catch (Exception err)
             {

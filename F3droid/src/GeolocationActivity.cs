@@ -235,8 +235,7 @@ namespace F3droid
 
             double distInKilometers = Location.CalculateDistance(loc1, loc2, DistanceUnits.Kilometers);
             // Example: 0.0125 km gives 12.5 m.
-            double distInMeters = distInKilometers * 1000.0;
-            return distInMeters;
+            return distInKilometers * 1000.0;
         }
 
         /// <summary>

@@ -410,8 +410,7 @@ namespace F3droid
             var set = new HashSet<string>(sensorIds ?? new string[0], StringComparer.Ordinal);
             for (int i = 0; i < views.Length; i++)
             {
-                bool conditionSatisfied = set.Contains(paramInfo[i].ID);
-                views[i].HasErrorBackground = conditionSatisfied;
+                views[i].HasErrorBackground = set.Contains(paramInfo[i].ID);
             }
         }
 

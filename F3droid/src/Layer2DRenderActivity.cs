@@ -505,8 +505,7 @@ namespace F3droid
 
         // When even 10 cm is wider than the limit, 10 cm is still used and the bar overflows half
         // the width.
-        double sizeCmChosen = sizeCm[maxSizeIndex ?? sizeCm.Length - 1];
-        return sizeCmChosen;
+        return sizeCm[maxSizeIndex ?? sizeCm.Length - 1];
       }
 
       private void DrawSizeIndicator(float displayDensity, double indicatorSizeCm, double onceCmInPx)

@@ -64,8 +64,7 @@ namespace F3droid
 
         private static Bitmap LoadImage(string filePath)
         {
-            var bitmap = BitmapFactory.DecodeFile(filePath);
-            return bitmap;
+            return BitmapFactory.DecodeFile(filePath);
         }
 
         /// <summary>

@@ -176,9 +176,7 @@ namespace F3droid.F3dFormat
                 userVisibleName = latin;
 
             // Create an F3D specific taxonomical hierarchy level with custom constants
-            var node = new FlatTaxonomyNode(-1, userVisibleName, translations, constants);
-
-            return node;
+            return new FlatTaxonomyNode(-1, userVisibleName, translations, constants);
         }
 
         /// <summary>
@@ -215,9 +213,7 @@ namespace F3droid.F3dFormat
                 throw new FormatException("Could not find tree species!");
             }
 
-            FlatTaxonomyNode result = searchFunc.Invoke(speciesNameString);
-
-            return result;
+            return searchFunc.Invoke(speciesNameString);
         }
 
         private static void AddF3dOriginalTranslation(Dictionary<CultureInfo, string> translations, string nodeLatin, string nodeTranslation, string rankLatin, string rankTranslation)
