@@ -49,8 +49,8 @@ namespace F3droid
 
                 Zennorio.F3DModel.SensorLayout sensorLayout = AppModel.CurrentLayer.SensorLayout;
                 // 48 dp in pixels for the plane-to-screen mapping, e.g. 96 px at density 2.
-                float minorAxisSpace = 48 * density;
-                var plane2ScreenMatrix = Zennorio.F3DModel.Velocity.Layer2DRenderer.GetPlane2ScreenMatrix(sensorLayout, width, height, minorAxisSpace);
+                float screenPadding = Layer2DRenderActivity.SensorLayoutRenderer.ScreenPadding * density;
+                var plane2ScreenMatrix = Zennorio.F3DModel.Velocity.Layer2DRenderer.GetPlane2ScreenMatrix(sensorLayout, width, height, screenPadding);
                 
                 // The bitmap matches the full display size in pixels, the same size used for the
                 // matrix, so drawing coordinates fit the image.
