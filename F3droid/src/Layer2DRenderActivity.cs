@@ -493,13 +493,13 @@ namespace F3droid
       {
         double[] sizeCm = { 1000, 500, 100, 50, 20, 10 };
         double sizeLimitPx = OutputImage.Width * 0.5;
-        double acceptableSizeCm(double cm) => cm * oneCmInPx;
+        double sizeInPx(double cm) => cm * oneCmInPx;
 
         // Cast to int? makes FirstOrDefault return null instead of 0 when no size fits, so the
         // fallback below can tell "none" from index 0.
         int? maxSizeIndex = Enumerable
           .Range(0, sizeCm.Length)
-          .Where(i => acceptableSizeCm(sizeCm[i]) <= sizeLimitPx)
+          .Where(i => sizeInPx(sizeCm[i]) <= sizeLimitPx)
           .Cast<int?>()
           .FirstOrDefault();
 
@@ -508,13 +508,13 @@ namespace F3droid
         return sizeCm[maxSizeIndex ?? sizeCm.Length - 1];
       }
 
-      private void DrawSizeIndicator(float displayDensity, double indicatorSizeCm, double onceCmInPx)
+      private void DrawSizeIndicator(float displayDensity, double indicatorSizeCm, double oneCmInPx)
       {
         float textSize = displayDensity * GeometryTextSize;
         float textStrokeWidth = displayDensity * GeometryTextStrokeWidth;
         // The bar ends at the horizontal centre and extends left by the chosen length, so it is at
         // most half the image wide.
-        float indicatorLineLength = (float)(indicatorSizeCm * onceCmInPx);
+        float indicatorLineLength = (float)(indicatorSizeCm * oneCmInPx);
 
         float startX = OutputImage.Width / 2.0f;
 
@@ -547,47 +547,47 @@ namespace F3droid
         DrawLabels(TextStrokeColor, TextFillColor, textSize, textStrokeWidth, new[] { centeredText });
       }
 
-      private void DrawGrid(float displayDensity, double indicatorSizeCm, double onceCmInPx)
+      private void DrawGrid(float displayDensity, double indicatorSizeCm, double oneCmInPx)
       {
         int fullWidth = OutputImage.Width;
         int fullHeight = OutputImage.Height;
-        void AddHorizontalLine(List<float> lines, float cm)
+        void AddHorizontalLine(List<float> lines, float y)
         {
-          lines.AddRange(new float[] { 0, cm, fullWidth, cm });
+          lines.AddRange(new float[] { 0, y, fullWidth, y });
         }
-        void AddVerticalLine(List<float> lines, float mm)
+        void AddVerticalLine(List<float> lines, float x)
         {
-          lines.AddRange(new float[] { mm, 0, mm, fullHeight });
+          lines.AddRange(new float[] { x, 0, x, fullHeight });
         }
 
         float zeroX = fullWidth / 2.0f;
         float zeroY = fullHeight / 2.0f;
         // Thick lines are one scale-bar length apart and thin lines a tenth of that, both starting
         // at the image centre so a line always passes through it.
-        float step = (float)(indicatorSizeCm * onceCmInPx);
+        float step = (float)(indicatorSizeCm * oneCmInPx);
         float stepSmall = step / 10;
 
         var thickLines = new List<float>();
         var thinLines = new List<float>();
         // If step is zero or too small to change a float, these loops never end; a valid layout
         // keeps oneCmInPx positive.
-        for (float radCoord = zeroY; radCoord >= 0; radCoord -= step)
-          AddHorizontalLine(thickLines, radCoord);
-        for (float radCoord = zeroY; radCoord >= 0; radCoord -= stepSmall)
-          AddHorizontalLine(thinLines, radCoord);
-        for (float radCoord = zeroY; radCoord <= fullHeight; radCoord += step)
-          AddHorizontalLine(thickLines, radCoord);
-        for (float radCoord = zeroY; radCoord <= fullHeight; radCoord += stepSmall)
-          AddHorizontalLine(thinLines, radCoord);
+        for (float y = zeroY; y >= 0; y -= step)
+          AddHorizontalLine(thickLines, y);
+        for (float y = zeroY; y >= 0; y -= stepSmall)
+          AddHorizontalLine(thinLines, y);
+        for (float y = zeroY; y <= fullHeight; y += step)
+          AddHorizontalLine(thickLines, y);
+        for (float y = zeroY; y <= fullHeight; y += stepSmall)
+          AddHorizontalLine(thinLines, y);
 
-        for (float azimuthalCoord = zeroX; azimuthalCoord >= 0; azimuthalCoord -= step)
-          AddVerticalLine(thickLines, azimuthalCoord);
-        for (float azimuthalCoord = zeroX; azimuthalCoord >= 0; azimuthalCoord -= stepSmall)
-          AddVerticalLine(thinLines, azimuthalCoord);
-        for (float azimuthalCoord = zeroX; azimuthalCoord <= fullWidth; azimuthalCoord += step)
-          AddVerticalLine(thickLines, azimuthalCoord);
-        for (float azimuthalCoord = zeroX; azimuthalCoord <= fullWidth; azimuthalCoord += stepSmall)
-          AddVerticalLine(thinLines, azimuthalCoord);
+        for (float x = zeroX; x >= 0; x -= step)
+          AddVerticalLine(thickLines, x);
+        for (float x = zeroX; x >= 0; x -= stepSmall)
+          AddVerticalLine(thinLines, x);
+        for (float x = zeroX; x <= fullWidth; x += step)
+          AddVerticalLine(thickLines, x);
+        for (float x = zeroX; x <= fullWidth; x += stepSmall)
+          AddVerticalLine(thinLines, x);
 
         using (var paint = new Paint())
         using (var canvas = new Canvas(OutputImage))
