@@ -118,12 +118,12 @@ namespace F3droid {
             // Chain: raw bytes are split into text lines with the device's default encoding, each
             // line is time-stamped, then echoed to the screen. autoClose is false, so closing the
             // line reader leaves the Bluetooth reader open.
-            var rawReader = new EditTextAppendingReader(
+            var rawReader = new TextViewAppendingReader(
                 reader: new TimeStampReader<KeyValuePair<string, byte[]>>(
                     reader: new LegacyBinaryLineReader(binaryReader, F3DRawDataReader.DefaultEncoding, autoClose: false)),
-                a: this,
-                tv: this.outputTextView,
-                sv: this.scrollView
+                activity: this,
+                textView: this.outputTextView,
+                scrollView: this.scrollView
                 );
 
             this.statusView.UpdateStatus_DataOK();
@@ -132,13 +132,13 @@ namespace F3droid {
             return rawReader;
         }
 
-        private class EditTextAppendingReader : ISerialPortReader<F3DBlock>, ISerialPortBase {
+        private class TextViewAppendingReader : ISerialPortReader<F3DBlock>, ISerialPortBase {
             /// <summary>
             /// Placeholder block handed to the base class for every line read, so each successful
             /// read reports data even though this screen never parses measurements. One shared
             /// static instance is reused; OnDataRead ignores it.
             /// </summary>
-            private static readonly F3DBlock BadReading = new F3DBlock(new[] {
+            private static readonly F3DBlock PlaceholderBlock = new F3DBlock(new[] {
                 F3DRawData.FromMeasurement( position : 0 ),
                 F3DRawData.FromMeasurement( position : 1 ),
                 F3DRawData.FromMeasurement( position : 2 ),
@@ -150,16 +150,16 @@ namespace F3droid {
             private readonly TextView textView;
             private readonly ScrollView scrollView;
 
-            public EditTextAppendingReader(
+            public TextViewAppendingReader(
                 ISerialPortReader<KeyValuePair<TimeSpan, KeyValuePair<string, byte[]>>> reader,
-                Activity a,
-                TextView tv,
-                ScrollView sv) {
+                Activity activity,
+                TextView textView,
+                ScrollView scrollView) {
 
                 this.reader = reader ?? throw new ArgumentNullException(nameof(reader));
-                this.activity = a ?? throw new ArgumentNullException(nameof(a));
-                this.textView = tv ?? throw new ArgumentNullException(nameof(tv));
-                this.scrollView = sv ?? throw new ArgumentNullException(nameof(sv));
+                this.activity = activity ?? throw new ArgumentNullException(nameof(activity));
+                this.textView = textView ?? throw new ArgumentNullException(nameof(textView));
+                this.scrollView = scrollView ?? throw new ArgumentNullException(nameof(scrollView));
             }
 
             public void Close() {
@@ -216,7 +216,7 @@ namespace F3droid {
                     this.scrollView.FullScroll(FocusSearchDirection.Down);
                 });
 
-                dataOut = BadReading;
+                dataOut = PlaceholderBlock;
                 return true;
             }
         }
