@@ -159,10 +159,10 @@ namespace F3droid
 
                         // Updates the project screen's GPS label only if that screen is the
                         // current activity.
-                        var project2Activity = ZennorioApp.CurrentActivity as ProjectActivity;
-                        if (project2Activity != null)
+                        var projectActivity = ZennorioApp.CurrentActivity as ProjectActivity;
+                        if (projectActivity != null)
                         {
-                            project2Activity.UpdateGpsValueLabel();
+                            projectActivity.UpdateGpsValueLabel();
                         }
                     }
                 }
@@ -266,10 +266,10 @@ namespace F3droid
             private readonly GeolocationAccuracy accuracy;
             private readonly TimeSpan timeout;
 
-            private GpsRequestParameters(GeolocationAccuracy a, TimeSpan t)
+            private GpsRequestParameters(GeolocationAccuracy accuracy, TimeSpan timeout)
             {
-                accuracy = a;
-                timeout = t;
+                this.accuracy = accuracy;
+                this.timeout = timeout;
             }
 
             /// <summary>
