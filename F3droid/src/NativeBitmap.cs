@@ -14,12 +14,12 @@ namespace F3droid
         private const int JpegQuality = 92;
 
         /// <summary>
-        /// Applies exif rotatation and dimension limitation.
+        /// Applies exif rotation and dimension limitation.
         /// </summary>
         internal static void FixImageOrientationAndSize(string filePath)
         {
-            string subExt = Path.GetExtension(filePath);
-            bool isPngType = string.Equals(".png", subExt, StringComparison.OrdinalIgnoreCase);
+            string extension = Path.GetExtension(filePath);
+            bool isPngType = string.Equals(".png", extension, StringComparison.OrdinalIgnoreCase);
 
             using var ms = new MemoryStream();          
 
@@ -36,7 +36,7 @@ namespace F3droid
                 // Scale is added before rotation, so the matrix scales first, then rotates or
                 // flips.
                 ApplyScaling(matrix, bitmap.Width, bitmap.Height, out bool changedByResizing);
-                ApplyExifRotatation(matrix, filePath, out bool changedByExif);
+                ApplyExifRotation(matrix, filePath, out bool changedByExif);
 
                 // The file is left untouched when it needs no change, so there is no second lossy
                 // JPEG pass.
@@ -70,7 +70,7 @@ namespace F3droid
         /// <summary>
         /// Rotates the image according to Exif data.
         /// </summary>
-        private static void ApplyExifRotatation(Matrix matrix, string exifFilePath, out bool changed)
+        private static void ApplyExifRotation(Matrix matrix, string exifFilePath, out bool changed)
         {
             // Starts as true so that a failure part way through still counts as a change.
             changed = true;
@@ -121,7 +121,7 @@ namespace F3droid
             }
             catch (Exception ex)
             {
-                Log.Debug($"{nameof(ApplyExifRotatation)} failed", ex);
+                Log.Debug($"{nameof(ApplyExifRotation)} failed", ex);
             }
         }
 
