@@ -25,7 +25,7 @@ namespace F3droid
             /// </summary>
             int isPlaying; // If == 1, playing, otherwise not
 
-            TaskCompletionSource<object> tsc;
+            TaskCompletionSource<object> tcs;
 
             internal FilePlayer(Context context, Uri uri)
             {
@@ -87,7 +87,7 @@ namespace F3droid
                 if (!SetIsPlaying(true))
                 {
                     // The task is created before Start, so even a very fast completion finds it.
-                    var source = tsc = new TaskCompletionSource<object>();
+                    var source = tcs = new TaskCompletionSource<object>();
                     RecreateMP();
                     UI.Invoke(() =>
                     {
@@ -109,7 +109,7 @@ namespace F3droid
                 {
                     ReleaseMP(ref mediaPlayer);
                 }
-                tsc?.TrySetResult(null);
+                tcs?.TrySetResult(null);
             }
 
             public void Stop()
@@ -202,22 +202,22 @@ namespace F3droid
             {
                 var result = new Dictionary<string, FilePlayer>();
 
-                void nr(string key, string fileName)
+                void AddSound(string key, string fileName)
                 {
                     // The URI points at a raw resource. The translator supplies the file name, so
                     // the number and word cues follow the language.
                     result.Add(key, new FilePlayer(context, Uri.Parse("android.resource://com.zennorio.arborsonic3d/raw/" + fileName)));
                 }
 
-                nr("ding", "ding");
-                nr("error", "error");
-                nr("and", translator.GetText("Sounds", "and"));
-                nr("d1", translator.GetText("Sounds", "D1"));
-                nr("d2", translator.GetText("Sounds", "D2"));
+                AddSound("ding", "ding");
+                AddSound("error", "error");
+                AddSound("and", translator.GetText("Sounds", "and"));
+                AddSound("d1", translator.GetText("Sounds", "D1"));
+                AddSound("d2", translator.GetText("Sounds", "D2"));
 
                 // Number cues cover 1 to 32, keyed by invariant digits such as "7".
                 for (int i = 1; i <= 32; i++)
-                    nr(i.ToString(CultureInfo.InvariantCulture), translator.GetText("Sounds", "number" + i.ToString(CultureInfo.InvariantCulture)));
+                    AddSound(i.ToString(CultureInfo.InvariantCulture), translator.GetText("Sounds", "number" + i.ToString(CultureInfo.InvariantCulture)));
 
                 return result;
             }
