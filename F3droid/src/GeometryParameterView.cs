@@ -156,8 +156,8 @@ namespace F3droid
         private static void SetPadding(Context context, View view, float paddingDp)
         {
             // Converts dp to whole pixels for the current screen; with 0 dp every side gets 0 px.
-            int dp1 = (int)TypedValue.ApplyDimension(ComplexUnitType.Dip, paddingDp, context.Resources.DisplayMetrics);
-            view.SetPadding(dp1, dp1, dp1, dp1);
+            int pixels = (int)TypedValue.ApplyDimension(ComplexUnitType.Dip, paddingDp, context.Resources.DisplayMetrics);
+            view.SetPadding(pixels, pixels, pixels, pixels);
         }
 
         public string NameText

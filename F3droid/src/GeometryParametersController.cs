@@ -205,14 +205,14 @@ namespace F3droid
         /// Creates the controller for the given parameters, their views and
         /// the sensor layout. The arrays must have the same length.
         /// </summary>
-        private GeometryParametersController(ParameterInfo[] infos, GeometryParameterView[] _views, SensorLayout layout)
+        private GeometryParametersController(ParameterInfo[] infos, GeometryParameterView[] views, SensorLayout layout)
         {
             {
                 // Index i of paramInfo, views and errors refers to the same parameter throughout
                 // the class.
-                if (infos.Length != _views.Length) { throw new ArgumentException("Invalid arguments: array size mismatch!"); }
+                if (infos.Length != views.Length) { throw new ArgumentException("Invalid arguments: array size mismatch!"); }
                 paramInfo = infos;
-                views = _views;
+                this.views = views;
                 // create len default errors (i.e. no errors)
                 ErrorInfo noError = ErrorInfo.NoErrors;
                 // All entries share the same NoErrors value; being a struct, each slot is an
@@ -221,11 +221,11 @@ namespace F3droid
             }//note: the 3 arrays have the same length
 
             // Initialize events
-            foreach (var t in views)//init event routing
+            foreach (var view in views)//init event routing
             {
-                t.FormatError += View_FormatError;
-                t.ValidatingChange += View_ValidatingChange;
-                t.ValidChange += View_ValidChange;
+                view.FormatError += View_FormatError;
+                view.ValidatingChange += View_ValidatingChange;
+                view.ValidChange += View_ValidChange;
             }
 
             // The null check comes after the event wiring, so on a null layout the views are
