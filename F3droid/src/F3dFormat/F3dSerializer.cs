@@ -112,14 +112,14 @@ namespace F3droid.F3dFormat
 				}
 
 				// Save all other files of the folder
-				var apf_extracted_files = Directory.GetFiles(androidProject.Files.ExtractedFilesDir
+				var extractedFiles = Directory.GetFiles(androidProject.Files.ExtractedFilesDir
 					, "*"
 					, SearchOption.AllDirectories);
 				nameTransform = new ZipNameTransform(androidProject.Files.ExtractedFilesDir);
 
 				projectXmlFilePath = Path.Combine(androidProject.Files.ExtractedFilesDir, "project");
 
-				foreach (var file in apf_extracted_files)
+				foreach (var file in extractedFiles)
 				{
 					// The file is compared by full path ignoring case, so only the project XML at
 					// the top of the extraction dir is skipped; a project.f3d in a subfolder is
@@ -581,14 +581,14 @@ namespace F3droid.F3dFormat
 
 		static void StripImagesFromF3dx(string inputPathOrUri, string outputInternalPath)
 		{
-			using (var memory = new FileStream(outputInternalPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+			using (var outputStream = new FileStream(outputInternalPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
 			{
 				using (var inputStream = AppStorage.LegacyOrSAF.OpenReadFile(inputPathOrUri, out _))
 				{
-					inputStream.CopyTo(memory);
+					inputStream.CopyTo(outputStream);
 				}
-				memory.Position = 0;
-				using (var archive = new ZipArchive(memory, ZipArchiveMode.Update))
+				outputStream.Position = 0;
+				using (var archive = new ZipArchive(outputStream, ZipArchiveMode.Update))
 				{
 					// FullName differs from Name only for entries inside a folder, so only entries
 					// under images/ are deleted. ToArray is needed because deleting while
