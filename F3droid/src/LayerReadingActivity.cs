@@ -155,9 +155,9 @@ namespace F3droid
 
                 var channelTextView = FindViewById<TextView>(Resource.Id.labelTextView);
                 var mapTextView = FindViewById<TextView>(Resource.Id.sensorMapValueTextView);
-                string mapper = AppModel.GeneralSettings.ChannelMixer.ToString();
+                string mappings = AppModel.GeneralSettings.ChannelMixer.ToString();
                 // The channel mapping row is hidden when the mixer gives no text.
-                if (string.IsNullOrWhiteSpace(mapper))
+                if (string.IsNullOrWhiteSpace(mappings))
                 {
                     channelTextView.Visibility = ViewStates.Gone;
                     mapTextView.Visibility = ViewStates.Gone;
@@ -166,7 +166,7 @@ namespace F3droid
                 {
                     channelTextView.Visibility = ViewStates.Visible;
                     mapTextView.Visibility = ViewStates.Visible;
-                    mapTextView.Text = mapper;
+                    mapTextView.Text = mappings;
                 }
                 LinearLayout.LayoutParams mapParams = new LinearLayout.LayoutParams(
                                                                                  LinearLayout.LayoutParams.MatchParent,

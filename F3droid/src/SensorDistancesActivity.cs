@@ -76,11 +76,11 @@ namespace F3droid
 					
 					// Create number by adding '+1' to i
 					TextView sensorDistanceTableRowLabel = new TextView(this);
-					LinearLayout.LayoutParams llp1 = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
+					LinearLayout.LayoutParams labelLayoutParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
 					// 12 sp converted to pixels with the current display metrics and rounded, e.g.
 					// 12 sp at a scaled density of 2.0 gives a 24 px gap.
-					llp1.RightMargin = (int)Math.Round(TypedValue.ApplyDimension(ComplexUnitType.Sp, 12, Resources.DisplayMetrics));
-					sensorDistanceTableRowLabel.LayoutParameters = llp1;
+					labelLayoutParams.RightMargin = (int)Math.Round(TypedValue.ApplyDimension(ComplexUnitType.Sp, 12, Resources.DisplayMetrics));
+					sensorDistanceTableRowLabel.LayoutParameters = labelLayoutParams;
 					sensorDistanceTableRowLabel.SetTypeface(SensorDistancesTable_Label.Typeface, TypefaceStyle.Bold);
 					sensorDistanceTableRowLabel.SetTextSize(ComplexUnitType.Sp, 20);
 					// Row numbers are 1-based: index 0 is shown as "1".

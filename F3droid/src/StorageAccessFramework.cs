@@ -189,8 +189,8 @@ namespace F3droid {
 				initialUri = previousUri?.Uri;
 			}
 			if(initialUri == null && TryGetInitialExternalDirectory(out string initialUriText)) {
-				Uri parse = Uri.Parse(initialUriText);
-				initialUri = DocumentFile.FromTreeUri(context, parse).Uri;
+				Uri initialTreeUri = Uri.Parse(initialUriText);
+				initialUri = DocumentFile.FromTreeUri(context, initialTreeUri).Uri;
 			}
 			if(initialUri != null) {
 				intent.PutExtra(DocumentsContract.ExtraInitialUri, initialUri);
