@@ -37,7 +37,7 @@ namespace F3droid
 
         private readonly EditText valueEditText;
 
-        private readonly string sensorId;
+        private readonly string parameterId;
 
         private readonly Drawable defaultEditTextBackground;
 
@@ -47,11 +47,11 @@ namespace F3droid
 
         public double LastValidValue { get; private set; } = double.NaN;
 
-        public GeometryParameterView(Context context, string sensorId, double initialValue, int unitSpacing, int marginBottom) : base(context)
+        public GeometryParameterView(Context context, string parameterId, double initialValue, int unitSpacing, int marginBottom) : base(context)
         {
-            if (string.IsNullOrEmpty(sensorId))
+            if (string.IsNullOrEmpty(parameterId))
             {
-                throw new ArgumentException("Invalid parameter: sensorId!");
+                throw new ArgumentException("Invalid parameter: parameterId!");
             }
 
             LayoutParams lp;
@@ -135,7 +135,7 @@ namespace F3droid
             valueEditText.TextChanged += ValueEditText_TextChanged;
             this.AddView(valueEditText);
 
-            this.sensorId = sensorId;
+            this.parameterId = parameterId;
 
             // Captured after padding is set, so the error background can be undone exactly:
             // SetBackgroundColor replaces the drawable and its padding.

@@ -246,12 +246,12 @@ namespace F3droid
         /// Returns the index of a parameter of the sensor layout controller
         /// or minus 1, if the identifier is undefined within the layout.
         /// </summary>
-        private int IndexOf(string sensorId)
+        private int IndexOf(string parameterId)
         {
             for (int i = 0; i < paramInfo.Length; i++)
             {
                 // Case-insensitive, so "pd" and "PD" find the same parameter.
-                if (string.Equals(paramInfo[i].ID, sensorId, StringComparison.OrdinalIgnoreCase)) { return i; }
+                if (string.Equals(paramInfo[i].ID, parameterId, StringComparison.OrdinalIgnoreCase)) { return i; }
             }
             return -1;
         }
@@ -279,7 +279,7 @@ namespace F3droid
             }
             return new GeometryParametersController(paramInfo, views, layout);
         }
-        private static ParameterInfo CreateParameterInfo(string sensorId, double value)
+        private static ParameterInfo CreateParameterInfo(string parameterId, double value)
         {
             bool IgnoreCaseEquals(string s1, string s2) { return string.Equals(s1, s2, StringComparison.OrdinalIgnoreCase); }
 
@@ -288,30 +288,30 @@ namespace F3droid
             int dispSensor2 = -1;
             ITranslator translator = AppModel.GeneralSettings.Translator;
 
-            if (IgnoreCaseEquals(sensorId, "C"))
+            if (IgnoreCaseEquals(parameterId, "C"))
             {
                 paramName = translator.GetText("Geometry", "CircumferenceLabel", throwException: true);
             }
-            else if (IgnoreCaseEquals(sensorId, "PD"))
+            else if (IgnoreCaseEquals(parameterId, "PD"))
             {
                 paramName = translator.GetText("Geometry", "PenetrationDepthLabel", throwException: true);
             }
-            else if (IgnoreCaseEquals(sensorId, "BT"))
+            else if (IgnoreCaseEquals(parameterId, "BT"))
             {
                 paramName = translator.GetText("Geometry", "BarkThicknessLabel", throwException: true);
             }
-            else if (IsIrregularSensorPairName(sensorId))
+            else if (IsIrregularSensorPairName(parameterId))
             {
-                paramName = ReverseIrregularSensorPairOrder(sensorId, out string n1, out string n2);
+                paramName = ReverseIrregularSensorPairOrder(parameterId, out string n1, out string n2);
                 // Irregular pair names must consist of integers, otherwise int.Parse throws here.
                 dispSensor1 = int.Parse(n1, NumberStyles.Integer, CultureInfo.InvariantCulture);
                 dispSensor2 = int.Parse(n2, NumberStyles.Integer, CultureInfo.InvariantCulture);
             }
             else
             {
-                paramName = sensorId;
+                paramName = parameterId;
             }
-            return new ParameterInfo(sensorId, paramName, dispSensor1, dispSensor2, value);
+            return new ParameterInfo(parameterId, paramName, dispSensor1, dispSensor2, value);
         }
 
         /// <param name="info"></param>
