@@ -264,8 +264,8 @@ namespace F3droid
                 AppStorage.InternalStorage.EmailShareAttachments.Add(
                     DateTime.UtcNow,
                     projectFilePath,
-                    out var distributedFilePath);
-                this.AddFile(distributedFilePath);
+                    out var attachmentFilePath);
+                this.AddFile(attachmentFilePath);
             }
             catch
             {
