@@ -159,10 +159,10 @@ namespace F3droid
 
                         // Updates the project screen's GPS label only if that screen is the
                         // current activity.
-                        var project2Activity = ZennorioApp.CurrentActivity as ProjectActivity;
-                        if (project2Activity != null)
+                        var projectActivity = ZennorioApp.CurrentActivity as ProjectActivity;
+                        if (projectActivity != null)
                         {
-                            project2Activity.UpdateGpsValueLabel();
+                            projectActivity.UpdateGpsValueLabel();
                         }
                     }
                 }
@@ -235,8 +235,7 @@ namespace F3droid
 
             double distInKilometers = Location.CalculateDistance(loc1, loc2, DistanceUnits.Kilometers);
             // Example: 0.0125 km gives 12.5 m.
-            double distInMeters = distInKilometers * 1000.0;
-            return distInMeters;
+            return distInKilometers * 1000.0;
         }
 
         /// <summary>
@@ -267,10 +266,10 @@ namespace F3droid
             private readonly GeolocationAccuracy accuracy;
             private readonly TimeSpan timeout;
 
-            private GpsRequestParameters(GeolocationAccuracy a, TimeSpan t)
+            private GpsRequestParameters(GeolocationAccuracy accuracy, TimeSpan timeout)
             {
-                accuracy = a;
-                timeout = t;
+                this.accuracy = accuracy;
+                this.timeout = timeout;
             }
 
             /// <summary>

@@ -205,14 +205,14 @@ namespace F3droid
         /// Creates the controller for the given parameters, their views and
         /// the sensor layout. The arrays must have the same length.
         /// </summary>
-        private GeometryParametersController(ParameterInfo[] infos, GeometryParameterView[] _views, SensorLayout layout)
+        private GeometryParametersController(ParameterInfo[] infos, GeometryParameterView[] views, SensorLayout layout)
         {
             {
                 // Index i of paramInfo, views and errors refers to the same parameter throughout
                 // the class.
-                if (infos.Length != _views.Length) { throw new ArgumentException("Invalid arguments: array size mismatch!"); }
+                if (infos.Length != views.Length) { throw new ArgumentException("Invalid arguments: array size mismatch!"); }
                 paramInfo = infos;
-                views = _views;
+                this.views = views;
                 // create len default errors (i.e. no errors)
                 ErrorInfo noError = ErrorInfo.NoErrors;
                 // All entries share the same NoErrors value; being a struct, each slot is an
@@ -221,11 +221,11 @@ namespace F3droid
             }//note: the 3 arrays have the same length
 
             // Initialize events
-            foreach (var t in views)//init event routing
+            foreach (var view in views)//init event routing
             {
-                t.FormatError += View_FormatError;
-                t.ValidatingChange += View_ValidatingChange;
-                t.ValidChange += View_ValidChange;
+                view.FormatError += View_FormatError;
+                view.ValidatingChange += View_ValidatingChange;
+                view.ValidChange += View_ValidChange;
             }
 
             // The null check comes after the event wiring, so on a null layout the views are
@@ -246,12 +246,12 @@ namespace F3droid
         /// Returns the index of a parameter of the sensor layout controller
         /// or minus 1, if the identifier is undefined within the layout.
         /// </summary>
-        private int IndexOf(string sensorId)
+        private int IndexOf(string parameterId)
         {
             for (int i = 0; i < paramInfo.Length; i++)
             {
                 // Case-insensitive, so "pd" and "PD" find the same parameter.
-                if (string.Equals(paramInfo[i].ID, sensorId, StringComparison.OrdinalIgnoreCase)) { return i; }
+                if (string.Equals(paramInfo[i].ID, parameterId, StringComparison.OrdinalIgnoreCase)) { return i; }
             }
             return -1;
         }
@@ -279,7 +279,7 @@ namespace F3droid
             }
             return new GeometryParametersController(paramInfo, views, layout);
         }
-        private static ParameterInfo CreateParameterInfo(string sensorId, double value)
+        private static ParameterInfo CreateParameterInfo(string parameterId, double value)
         {
             bool IgnoreCaseEquals(string s1, string s2) { return string.Equals(s1, s2, StringComparison.OrdinalIgnoreCase); }
 
@@ -288,30 +288,30 @@ namespace F3droid
             int dispSensor2 = -1;
             ITranslator translator = AppModel.GeneralSettings.Translator;
 
-            if (IgnoreCaseEquals(sensorId, "C"))
+            if (IgnoreCaseEquals(parameterId, "C"))
             {
                 paramName = translator.GetText("Geometry", "CircumferenceLabel", throwException: true);
             }
-            else if (IgnoreCaseEquals(sensorId, "PD"))
+            else if (IgnoreCaseEquals(parameterId, "PD"))
             {
                 paramName = translator.GetText("Geometry", "PenetrationDepthLabel", throwException: true);
             }
-            else if (IgnoreCaseEquals(sensorId, "BT"))
+            else if (IgnoreCaseEquals(parameterId, "BT"))
             {
                 paramName = translator.GetText("Geometry", "BarkThicknessLabel", throwException: true);
             }
-            else if (IsIrregularSensorPairName(sensorId))
+            else if (IsIrregularSensorPairName(parameterId))
             {
-                paramName = ReverseIrregularSensorPairOrder(sensorId, out string n1, out string n2);
+                paramName = ReverseIrregularSensorPairOrder(parameterId, out string n1, out string n2);
                 // Irregular pair names must consist of integers, otherwise int.Parse throws here.
                 dispSensor1 = int.Parse(n1, NumberStyles.Integer, CultureInfo.InvariantCulture);
                 dispSensor2 = int.Parse(n2, NumberStyles.Integer, CultureInfo.InvariantCulture);
             }
             else
             {
-                paramName = sensorId;
+                paramName = parameterId;
             }
-            return new ParameterInfo(sensorId, paramName, dispSensor1, dispSensor2, value);
+            return new ParameterInfo(parameterId, paramName, dispSensor1, dispSensor2, value);
         }
 
         /// <param name="info"></param>
@@ -410,8 +410,7 @@ namespace F3droid
             var set = new HashSet<string>(sensorIds ?? new string[0], StringComparer.Ordinal);
             for (int i = 0; i < views.Length; i++)
             {
-                bool conditionSatisfied = set.Contains(paramInfo[i].ID);
-                views[i].HasErrorBackground = conditionSatisfied;
+                views[i].HasErrorBackground = set.Contains(paramInfo[i].ID);
             }
         }
 
