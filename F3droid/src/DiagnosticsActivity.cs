@@ -139,10 +139,10 @@ namespace F3droid {
             /// static instance is reused; OnDataRead ignores it.
             /// </summary>
             private static readonly F3DBlock PlaceholderBlock = new F3DBlock(new[] {
-                F3DRawData.FromMeasurement( position : 0 ),
-                F3DRawData.FromMeasurement( position : 1 ),
-                F3DRawData.FromMeasurement( position : 2 ),
-                F3DRawData.FromMeasurement( position : 3 ),
+                F3DRawData.FromMeasurement( boxID : 0 ),
+                F3DRawData.FromMeasurement( boxID : 1 ),
+                F3DRawData.FromMeasurement( boxID : 2 ),
+                F3DRawData.FromMeasurement( boxID : 3 ),
             }, 8);
 
             private readonly ISerialPortReader<KeyValuePair<TimeSpan, KeyValuePair<string, byte[]>>> reader;

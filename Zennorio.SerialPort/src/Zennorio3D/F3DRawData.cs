@@ -52,7 +52,7 @@ namespace Zennorio.SerialPort.Zennorio3D
 			return new F3DRawData(boxID, microseconds1, microseconds2, null);
 		}
 
-		public static F3DRawData FromMeasurement(int position) => FromMeasurement(position, null, null);
+		public static F3DRawData FromMeasurement(int boxID) => FromMeasurement(boxID, null, null);
 
 		public static F3DRawData FromMetadata(F3DMetadata metadata)
 		{
