@@ -137,7 +137,7 @@ namespace Zennorio.Common
           // Scaling is applied before rotation, so the size limit compares the stored width and
           // height; for 1200x1200 the order makes no difference.
           ApplyScaling(matrix, sourceImage.Width, sourceImage.Height);
-          ApplyExifRotatation(matrix, exif);
+          ApplyExifRotation(matrix, exif);
 
           // The final argument turns on filtering so downscaled images are smoothed.
           using (var newBitmap = Bitmap.CreateBitmap(sourceImage, 0, 0, sourceImage.Width, sourceImage.Height, matrix, true))
@@ -197,7 +197,7 @@ namespace Zennorio.Common
       }
     }
 
-    static void ApplyExifRotatation(Matrix matrix, ExifInterface exif)
+    static void ApplyExifRotation(Matrix matrix, ExifInterface exif)
     {
       try
       {
@@ -247,7 +247,7 @@ namespace Zennorio.Common
       {
         // A failed rotation is logged and the image is kept in its stored orientation instead of
         // failing the import.
-        Log.Debug("ApplyExifRotatation failed", exc);
+        Log.Debug("ApplyExifRotation failed", exc);
       }
     }
 
