@@ -206,7 +206,7 @@ namespace F3droid
                 {
                     // The URI points at a raw resource. The translator supplies the file name, so
                     // the number and word cues follow the language.
-                    result.Add(key, new FilePlayer(context, Uri.Parse("android.resource://com.zennorio.arborsonic3d/raw/" + fileName)));
+                    result.Add(key, new FilePlayer(context, Uri.Parse("android.resource://" + context.PackageName + "/raw/" + fileName)));
                 }
 
                 AddSound("ding", "ding");

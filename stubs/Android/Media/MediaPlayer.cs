@@ -29,8 +29,8 @@ namespace Android.Media {
 			return field == null ? null : Load(field.Name);
 		}
 
-		// android.resource://<package>/raw/<name>
-		public static MediaPlayer Create(Context context, Uri uri) => uri.Scheme == "android.resource" ? Load(uri.LastPathSegment) : null;
+		// android.resource://<package>/raw/<name>; null when <package> is not the context's, as no other package is installed
+		public static MediaPlayer Create(Context context, Uri uri) => uri.Scheme == "android.resource" && uri.Authority == context.PackageName ? Load(uri.LastPathSegment) : null;
 
 		private static MediaPlayer Load(string resourceName) {
 			string name = resourceName.ToLowerInvariant();

@@ -274,6 +274,7 @@ namespace F3droid.Tests.App
                 caliper.Send("DATA=+123mm,BAT=3700mV");
 
                 phone.Until(() => phone.Items("caliperParameterListView")[0] == "2 - 1: 12.3 cm");
+                phone.Until(() => phone.Events("sound").Contains("ding")); // the app's own raw sounds, as the caliper screen loads them
                 Assert.Equal("Measure next: 3 - 1", phone.Text("caliperNextTextView"));
                 Assert.Equal("3.7 V", phone.Text("#0.1.2"));
                 // the line that does not parse is skipped: the next length still goes to 3 - 1
